@@ -1,0 +1,102 @@
+using ZENLELIO.MTB.Api;
+using CZCANSRVLib;
+using ZENLELIO.MTB.MicControl;
+using System.Runtime.Remoting.Lifetime;
+
+namespace ZENLELIO.MTB.MicControl
+{
+    /// <summary>
+    /// CAN 29 bit version of the zoom
+    /// </summary>
+	public class MTBCtrlCan29Zoom : MTBCtrlZoom
+	{
+        /// <summary>Reference to log system</summary>
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+        #region private/protetced member
+        /// <summary>
+        /// analyses the received message and sets the new values
+        /// </summary>
+        /// <param name="msgType">type of message</param>
+        /// <param name="destAddr">destination address</param>
+        /// <param name="sourceAddr">source address</param>
+        /// <param name="cmdClass">command class</param>
+        /// <param name="cmdNr">command number</param>
+        /// <param name="cmdSubNr">command subnumber</param>
+        /// <param name="PID">node ID</param>
+        /// <param name="message">message data</param>
+        protected virtual void AnalyseMessage(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
+        { }
+
+        /// <summary>
+        /// Called when a new CAN data message is received
+        /// </summary>
+        /// <param name="msgType">type of message</param>
+        /// <param name="destAddr">destination address</param>
+        /// <param name="sourceAddr">source address</param>
+        /// <param name="cmdClass">command class</param>
+        /// <param name="cmdNr">command number</param>
+        /// <param name="cmdSubNr">command subnumber</param>
+        /// <param name="PID">node ID</param>
+        /// <param name="message">message data</param>
+        protected virtual void OnCanMessageReceived(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
+        {
+            AnalyseMessage(msgType, destAddr, sourceAddr, cmdClass, cmdNr, cmdSubNr, PID, message);
+        }
+
+        /// <summary>
+        /// Called when a new CAN data message is received
+        /// </summary>
+        /// <param name="msgType">type of message</param>
+        /// <param name="destAddr">destination address</param>
+        /// <param name="sourceAddr">source address</param>
+        /// <param name="cmdClass">command class</param>
+        /// <param name="cmdNr">command number</param>
+        /// <param name="cmdSubNr">command subnumber</param>
+        /// <param name="PID">node ID</param>
+        /// <param name="message">message data</param>
+        protected virtual void OnCanMessageReceivedSync(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
+        {
+            AnalyseMessage(msgType, destAddr, sourceAddr, cmdClass, cmdNr, cmdSubNr, PID, message);
+        }
+        #endregion private/protetced member
+
+        #region IMTBMotorizedZoom member
+
+        /// <summary>
+        /// do the update of current values and call the appropriate events
+        /// </summary>
+        public override void UpdatePosition(int position)
+        {
+            base.UpdatePosition(position);
+
+            if (MTBTool.IsInRange(position, m_MaxPositionADValue, m_MaxADDeviation))
+            {
+                if (m_IsOnLimit != MTBLimits.tlMinimum)
+                {
+                    OnHWLimitReached(true, MTBLimits.tlMinimum);
+                }
+
+                m_IsOnLimit = MTBLimits.tlMinimum;
+            }
+            else if (MTBTool.IsInRange(position, m_MinPositionADValue, m_MaxADDeviation))
+            {
+                if (m_IsOnLimit != MTBLimits.tlMaximum)
+                {
+                    OnHWLimitReached(true, MTBLimits.tlMaximum);
+                }
+
+                m_IsOnLimit = MTBLimits.tlMaximum;
+            }
+            else
+            {
+                if (m_IsOnLimit != MTBLimits.tlNoLimit)
+                {
+                    OnHWLimitReached(false, m_IsOnLimit);
+                }
+
+                m_IsOnLimit = MTBLimits.tlNoLimit;
+            }
+        }
+        #endregion //IMTBMotorizedZoom member
+    }
+}

@@ -1,0 +1,347 @@
+using System;
+using System.Threading;
+using System.Reflection;
+using CZCANSRVLib;
+using log4net;
+using ZENLELIO.MTB.Api;
+
+
+namespace ZENLELIO.MTB.MicControl
+{
+    /// <summary>
+    /// Can29Device implementation of an Trigger for Servo Lamp
+    /// Warning: Should be interacted by only one MTBCtrlTrigger. Multi-
+    /// connections are no longer supported, even if controller tries to. 
+    /// </summary>
+    public class MTBCan29ServoLampTrigger : MTBContinualTrigger
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private short m_CmdNr;
+        private ManualResetEvent m_CompletionEvent;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="MTBCan29ServoLampTrigger "/> class.
+        /// </summary>
+        /// <param name="continual">Continual the trigger belongs to.</param>
+		/// <param name="cmdNr">Command number used for the Trigger.</param>
+		public MTBCan29ServoLampTrigger(MTBCtrlContinual continual, short cmdNr)
+			: base(continual)
+        {
+			m_CmdNr = cmdNr;
+			m_CompletionEvent = new ManualResetEvent(false);
+            m_UndefinedListValue = 0x8000;
+		}
+
+        #region message analyzer
+
+        /// <summary>
+        /// Implementation for OnDataMessage.
+        /// </summary>
+        /// <param name="msgType">Message type.</param>
+        /// <param name="destAddr">Destination address.</param>
+        /// <param name="sourceAddr">Source address.</param>
+        /// <param name="cmdClass">Command class.</param>
+        /// <param name="cmdNr">Command number.</param>
+        /// <param name="cmdSubNr">Command sub number.</param>
+        /// <param name="PID">PID.</param>
+        /// <param name="message">Message data.</param>
+        public void AnalyseMessage(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
+		{
+			byte[] msgData = null;
+			if (message != DBNull.Value) msgData = (byte[])message;
+			if (msgData == null || msgData.Length == 0) return;	// message without data not usable
+
+			if ((msgData[0] != m_OwnerContinual.CanID && msgData[0] != 0 && msgData[0] != 1) || msgType != CZCom_MessageType.CZCom_MessageType_Reply || sourceAddr != ((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanNodeAddress || cmdNr != m_CmdNr) return;
+
+			switch (cmdClass)
+			{
+				case 7:	// get
+					if (cmdSubNr != 0x90) return;
+					MTBTriggerMode retTriggerMode = DeviceToMTBTriggerMode(msgData[1]);
+					OnTriggerModeChanged(retTriggerMode);
+					m_TriggerMode = retTriggerMode;
+					return;
+				case 9: // set state
+					if (cmdSubNr == 0x90) m_CompletionEvent.Set();
+					return;
+				case 8: // alert
+					return;
+				default:
+					return;
+			}
+        }
+
+        #endregion message analyzer
+
+		#region trigger
+
+		private byte MTBToDeviceTriggerMode(MTBTriggerMode mtbTriggerMode)
+		{
+			switch (mtbTriggerMode)
+			{
+				case MTBTriggerMode.Disabled: return (byte)0;
+				case MTBTriggerMode.StartPosition: return (byte)0;
+				case MTBTriggerMode.SingleStep: return (byte)0;
+				case MTBTriggerMode.UserStep: return (byte)0;
+				case MTBTriggerMode.UserSteps: return (byte)1;
+				case MTBTriggerMode.UserList: return (byte)2;
+				default: return (byte)0;
+			}
+		}
+
+		private MTBTriggerMode DeviceToMTBTriggerMode(byte deviceTriggerMode)
+		{
+			switch (deviceTriggerMode)
+			{
+				case 0x00: return MTBTriggerMode.Disabled;
+				case 0x01: return MTBTriggerMode.UserSteps;
+				case 0x02: return MTBTriggerMode.UserList;
+				default: return MTBTriggerMode.Disabled;
+			}
+		}
+
+		#region general
+
+		/// <summary>
+		/// Reads the trigger mode.
+		/// </summary>
+		/// <returns>Trigger mode.</returns>
+		protected override MTBTriggerMode ReadTriggerMode()
+		{
+			object deviceData;
+			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
+			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x90, msgData, out deviceData)) return MTBTriggerMode.Disabled;
+
+			return DeviceToMTBTriggerMode(((byte[])deviceData)[1]);
+		}
+
+		/// <summary>
+		/// Sets the trigger mode command.
+		/// </summary>
+		/// <param name="triggerMode">Trigger mode.</param>
+		/// <param name="cmdSetMode">Command set mode.</param>
+		/// <param name="timeout">Timeout in ms. If the timeout is -1, the default timeout will be taken.</param>
+		/// <returns>If command is successful.</returns>
+		protected override bool SetTriggerModeCmd(MTBTriggerMode triggerMode, MTBCmdSetModes cmdSetMode, int timeout)
+		{
+			byte[] msgData = new byte[2] { (byte)m_OwnerContinual.CanID, MTBToDeviceTriggerMode(triggerMode) };
+
+			m_CompletionEvent.Reset();
+			if (!m_OwnerContinual.SendMessage(25, m_CmdNr, 0x90, msgData)) return false;
+			if ((cmdSetMode & MTBCmdSetModes.WaitUntilHasChanged) == MTBCmdSetModes.WaitUntilHasChanged || triggerMode == MTBTriggerMode.Disabled)
+			{
+				if (!m_CompletionEvent.WaitOne(timeout < 0 ? m_OwnerContinual.SyncTimeout : timeout, false)) log.ErrorFormat("Timeout on setting trigger mode synchronously for {0}", m_OwnerContinual.ID);
+			}
+			if (triggerMode == MTBTriggerMode.Disabled) m_OwnerContinual.UpdatePosition(m_OwnerContinual.ReadPosition());
+
+			return true;
+		}
+
+		#endregion general
+
+		#region UserList
+
+		/// <summary>
+		/// Reads the maximum length of the position list.
+		/// </summary>
+		/// <returns>Number of entries.</returns>
+		protected override int ReadMaxTriggerPositionListLength()
+		{
+			object deviceData;
+			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
+			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x94, msgData, out deviceData)) return 0;
+			return (int)MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
+		}
+
+		/// <summary>
+		/// Reads the length of the position list.
+		/// </summary>
+		/// <returns>Number of entries.</returns>
+		protected override int ReadTriggerPositionListLength()
+		{
+			object deviceData;
+			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
+			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x93, msgData, out deviceData)) return 0;
+			return (int)MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
+		}
+
+		/// <summary>
+		/// Reads the trigger position list.
+		/// </summary>
+		/// <param name="mode">Specifies which list should be read. If mode contains multiple modes the list will be concatenated (the order of the modes is not garanteed).</param>
+		/// <returns>Array of integer.</returns>
+		protected override int[] ReadTriggerPositionList(MTBTriggerMode mode)
+		{
+			// read with multi message
+			object deviceData;
+			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
+			if (!((MTBCtrlCan29Device)m_OwnerContinual.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanNodeAddress, 16, 21, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanProcID)) return new int[0];
+
+			object[] deviceArray = (object[])deviceData;
+			int[] posArr = new int[deviceArray.Length - 1];
+			int i = 0;
+			for (i = 0; i < deviceArray.Length - 1; i++)
+			{
+				int pos = MTBTool.ConvertCan29Short((byte[])((object[])deviceData)[i], 3);
+			    if (pos == (short)m_UndefinedListValue) break;
+				posArr[i] = pos;
+			}
+			Array.Resize<int>(ref posArr, i);
+
+			return posArr;
+		}
+
+		/// <summary>
+		/// Sets the trigger position list.
+		/// </summary>
+		/// <param name="mode">Specifies which list should be set.</param>
+		/// <param name="list">Array of integer.</param>
+		/// <returns>True if no error accours.</returns>
+		protected override bool SetTriggerPositionListCmd(MTBTriggerMode mode, int[] list)
+		{
+			for (int i = 0; i < list.Length; i++)
+			{
+				if (!SetTriggerPositionListEntryCmd(mode, i, list[i])) return false;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Reads an entry of the position list.
+		/// </summary>
+		/// <param name="mode">Specifies which list entry should be read.</param>
+		/// <param name="index">Index of the entry.</param>
+		/// <returns>Value of the entry.</returns>
+		protected override int ReadTriggerPositionListEntry(MTBTriggerMode mode, int index)
+		{
+			object deviceData;
+			byte[] msgData = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, (ushort)index);
+			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x91, msgData, out deviceData)) return 0;
+			return MTBTool.ConvertCan29Short((byte[])deviceData, 3);
+		}
+
+		/// <summary>
+		/// Sets an entry of a position list.
+		/// </summary>
+		/// <param name="mode">Specifies which list entry should be set.</param>
+		/// <param name="index">Index of the entry.</param>
+		/// <param name="entry">Value of the entry.</param>
+		/// <returns>True if no error accours.</returns>
+		protected override bool SetTriggerPositionListEntryCmd(MTBTriggerMode mode, int index, int entry)
+		{
+			object deviceData;
+			byte[] msgData = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, (ushort)index, (short)entry);
+			if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr, 0x91, msgData, out deviceData)) return false;
+			return true;
+		}
+
+		/// <summary>
+		/// Clears the trigger position list.
+		/// </summary>
+		/// <returns>True if no error accours.</returns>
+		protected override bool ClearTriggerPositionListCmd()
+		{
+			object deviceData;
+			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
+			if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr, 0x92, msgData, out deviceData)) return false;
+			return true;
+		}
+
+		/// <summary>
+		/// Reads the internal trigger step pointer.
+		/// </summary>
+		/// <returns>Pointer value.</returns>
+		protected override int ReadTriggerPositionListPointer()
+		{
+			object deviceData;
+			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
+			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x95, msgData, out deviceData)) return 0;
+			return MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
+		}
+
+		/// <summary>
+		/// Sets the internal trigger eg. step pointer.
+		/// </summary>
+		/// <param name="pointer">Pointer value.</param>
+		/// <returns>True if no error accours.</returns>
+		protected override bool SetTriggerPositionListPointerCmd(int pointer)
+		{
+			object deviceData;
+			byte[] msgData = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, (ushort)pointer);
+			if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr, 0x95, msgData, out deviceData)) return false;
+			return true;
+		}
+
+		#endregion UserList
+
+		#region UserStep
+
+		/// <summary>
+		/// Reads the trigger step definition.
+		/// </summary>
+		/// <param name="startPosition">Start position.</param>
+		/// <param name="stepSize">Step size as largest motor position diverence between two offset positions.</param>
+		/// <param name="numOfSteps">Number of trigger steps. Not all steps must be used.</param>
+		/// <returns>True if no error accours.</returns>
+		protected override bool ReadTriggerStepDefinition(out int startPosition, out int stepSize, out int numOfSteps)
+		{
+			object deviceData;
+			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
+			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x96, msgData, out deviceData))
+			{
+				startPosition = 0;
+				stepSize = 0;
+				numOfSteps = 0;
+				return false;
+			}
+			startPosition = MTBTool.ConvertCan29Short((byte[])deviceData, 1);
+			stepSize = MTBTool.ConvertCan29Short((byte[])deviceData, 3);
+			numOfSteps = MTBTool.ConvertCan29Short((byte[])deviceData, 5);
+			return true;
+		}
+
+		/// <summary>
+		/// Sets the trigger step definition.
+		/// </summary>
+		/// <param name="startPosition">Start position.</param>
+		/// <param name="stepSize">Step size as largest motor position diverence between two offset positions.</param>
+		/// <param name="numOfSteps">Number of trigger steps. Not all steps must be used.</param>
+		/// <returns>True if no error accours.</returns>
+		protected override bool SetTriggerStepDefinitionCmd(int startPosition, int stepSize, int numOfSteps)
+		{
+			object deviceData;
+			byte[] msgData = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, (short)startPosition, (short)stepSize, (ushort)numOfSteps);
+			if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr, 0x96, msgData, out deviceData)) return false;
+			return true;
+		}
+
+		/// <summary>
+		/// Reads the trigger step number.
+		/// </summary>
+		/// <returns>Step number.</returns>
+		protected override int ReadTriggerStepNumber()
+		{
+			object deviceData;
+			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
+			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x97, msgData, out deviceData)) return 0;
+			return MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
+		}
+
+		/// <summary>
+		/// Sets the trigger step number.
+		/// </summary>
+		/// <param name="stepNumber">Step number.</param>
+		/// <returns>True if no error accours.</returns>
+		protected override bool SetTriggerStepNumberCmd(int stepNumber)
+		{
+			object deviceData;
+			byte[] msgData = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, (ushort)stepNumber);
+			if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr, 0x97, msgData, out deviceData)) return false;
+			return true;
+		}
+		#endregion UserStep
+
+		#endregion trigger
+
+    }
+}
