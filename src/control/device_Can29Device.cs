@@ -37,6 +37,13 @@ namespace ZENLELIO.MTB.MicControl
     protected int m_CanBIOSNodeAddress;
     private bool  m_DescriptorLocked;
 
+    public MTBCtrlCan29Device(MTBCtrlRoot root) : base(root)
+    {
+      m_MultipleAnswersCmd = new Can29MsgID();
+      m_MultipleAnswers = new ArrayList();
+      m_SyncMultipleAnswers = new AutoResetEvent(false);
+    }
+
 
     protected virtual void AnalyseMessage(CZCom_MessageType msgType, short destAddr, short sourceAddr,
                                           short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
@@ -74,7 +81,7 @@ namespace ZENLELIO.MTB.MicControl
     }
 
     public bool SendReadMultipleCan29Msg(short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr,
-                                         object data, out object readData, short PID, int timeOut)
+                                         object data, out object readData, short PID, int timeOut = 0)
     {
       readData = data;
 

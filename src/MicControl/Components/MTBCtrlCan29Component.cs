@@ -12,6 +12,13 @@ namespace ZENLELIO.MTB.MicControl
     {
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
+        /// <summary>
+        /// Creates the component on its device.
+        /// </summary>
+        public MTBCtrlCan29Component(MTBCtrlDevice device) : base(device)
+        {
+        }
+
         #region Helper
         /// <summary>
         /// Event Receiver (Callback) für CAN Messages. 
