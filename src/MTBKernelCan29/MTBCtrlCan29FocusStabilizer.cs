@@ -18,6 +18,13 @@ namespace ZENLELIO.MTB.MicControl
 
         private byte[] m_CompletionData;
 
+        /// <summary>
+        /// Creates the focus stabilizer on its device.
+        /// </summary>
+        public MTBCtrlCan29FocusStabilizer(MTBCtrlDevice device) : base(device)
+        {
+        }
+
         protected virtual void AnalyseMessage(CZCANSRVLib.CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
         {
             byte[] lBuf = null;
