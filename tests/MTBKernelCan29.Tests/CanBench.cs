@@ -14,6 +14,7 @@ namespace MTBKernelCan29.Tests
     {
         public short Dest, Source, Class, Nr, Sub, PID;
         public object Data;
+        public CanBench Bench;
 
         public byte[] Bytes
         {
@@ -47,7 +48,7 @@ namespace MTBKernelCan29.Tests
             Answer = answer;
             Port.Node = delegate(short dest, short source, short cmdClass, short nr, short sub, short pid, object data)
             {
-                Frame frame = new Frame { Dest = dest, Source = source, Class = cmdClass, Nr = nr, Sub = sub, PID = pid, Data = data };
+                Frame frame = new Frame { Bench = this, Dest = dest, Source = source, Class = cmdClass, Nr = nr, Sub = sub, PID = pid, Data = data };
 
                 lock (m_Sent)
                     m_Sent.Add(frame);
