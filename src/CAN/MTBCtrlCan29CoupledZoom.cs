@@ -10,6 +10,14 @@ namespace ZENLELIO.MTB.MicControl
     /// </summary>
     public class MTBCtrlCan29CoupledZoom : MTBCtrlCoupledZoom
     {
+        /// <summary>
+        /// Creates the component on its device.
+        /// </summary>
+        public MTBCtrlCan29CoupledZoom(MTBCtrlDevice device)
+            : base(device)
+        {
+        }
+
         /// <summary>Reference to log system</summary>
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 

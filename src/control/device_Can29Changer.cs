@@ -11,6 +11,14 @@ namespace ZENLELIO.MTB.MicControl
 {
   public class MTBCtrlCan29Changer : MTBCtrlChanger
   {
+    /// <summary>
+    /// Creates the component on its device.
+    /// </summary>
+    public MTBCtrlCan29Changer(MTBCtrlDevice device)
+      : base(device)
+    {
+    }
+
     protected virtual void AnalyseMessage(CZCom_MessageType msgType, short destAddr, short sourceAddr,
                                           short cmdClass, short cmdNr, short cmdSubNr, short PID, object message) { }
 

@@ -10,6 +10,14 @@ namespace ZENLELIO.MTB.MicControl
     /// </summary>
     public class MTBCtrlCan29MicroscopeManager : MTBCtrlMicroscopeManager
     {
+        /// <summary>
+        /// Creates the component on its device.
+        /// </summary>
+        public MTBCtrlCan29MicroscopeManager(MTBCtrlDevice device)
+            : base(device)
+        {
+        }
+
         #region Fields
 
         private static readonly ILog log = LogManager.GetLogger(

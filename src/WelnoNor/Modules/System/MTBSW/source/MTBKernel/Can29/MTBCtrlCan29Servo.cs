@@ -11,6 +11,14 @@ namespace ZENLELIO.MTB.MicControl
     /// </summary>
     public class MTBCtrlCan29Servo : MTBCtrlServo
     {
+        /// <summary>
+        /// Creates the component on its device.
+        /// </summary>
+        public MTBCtrlCan29Servo(MTBCtrlDevice device)
+            : base(device)
+        {
+        }
+
         #region Fields
 
         private static readonly ILog log = LogManager.GetLogger(

@@ -1,0 +1,42 @@
+using ZENLELIO.MTB.Api;
+
+namespace ZENLELIO.MTB.MicControl
+{
+    /// <summary>
+    /// Base class of the axes (focus, stage axes).
+    /// </summary>
+    public abstract class MTBCtrlAxis : MTBCtrlContinual, IMTBFocus
+    {
+        /// <summary>
+        /// Creates the axis on its device.
+        /// </summary>
+        protected MTBCtrlAxis(MTBCtrlDevice device)
+            : base(device)
+        {
+        }
+
+        #region IMTBFocus
+        /// <summary>
+        /// Waits until the axis is settled.
+        /// </summary>
+        /// <param name="timeout">Time in ms to wait.</param>
+        /// <returns>false if the axis did not settle in time</returns>
+        public bool WaitReady(int timeout)
+        {
+            return m_SettledEvent.WaitOne(timeout, false);
+        }
+
+        /// <summary>
+        /// Sets the position in a unit of the axis's scales.
+        /// </summary>
+        /// <param name="position">The position in the unit.</param>
+        /// <param name="unit">The unit.</param>
+        /// <param name="mode">The set mode.</param>
+        /// <returns>false if the position could not be set</returns>
+        public bool SetPosition(double position, string unit, MTBCmdSetModes mode)
+        {
+            return SetPosition(PositionScales[unit].GetADValue(position), mode, -1);
+        }
+        #endregion IMTBFocus
+    }
+}
