@@ -200,6 +200,30 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Sends a positioning that the node answers once the position is reached: keeps the target, waits for the
+        /// answer, then updates the position and sets the settled state.
+        /// </summary>
+        /// <returns>false if the node did not answer: the component stays unsettled and <see cref="LastErrorCode"/> tells the failure</returns>
+        protected bool SendPositioning(int position, short cmdNr, short cmdSubNr, byte[] data, MTBCmdSetModes mode, int timeout)
+        {
+            object answer;
+
+            m_TargetPosition = position;
+            OnTargetPositionChanged(position);
+            LastErrorCode = MTBExceptionCode.CPL_OK;
+            m_SettledEvent.Reset();
+
+            if (!SendReadMessage(0x19, cmdNr, cmdSubNr, data, out answer))
+            {
+                LastErrorCode = MTBExceptionCode.CPL_CAN_COMMAND_FAILED;
+                return false;
+            }
+
+            UpdateSettled(position);
+            return DoSynchronous(mode, timeout);
+        }
+
+        /// <summary>
         /// Adds or removes the position offset.
         /// </summary>
         public int UseOffset(int position, UseOffsetReturn direction)

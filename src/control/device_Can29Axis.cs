@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Xml;
 
 using log4net;
 
@@ -17,6 +18,32 @@ namespace ZENLELIO.MTB.MicControl
     public MTBCtrlCan29Axis(MTBCtrlDevice device)
       : base(device)
     {
+    }
+
+    private short m_CmdNr;
+
+    public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
+    {
+      base.InitFromXML(node, toCompare);
+      m_CmdNr = (short)MTBCtrlRoot.GetNumberAttribute(node, "CmdNr", m_CmdNr);
+    }
+
+    public override bool SetPositionCmd(int position, MTBCmdSetModes mode, int timeout)
+    {
+      if (!base.SetPositionCmd(position, mode, timeout))
+        return false;
+
+      return SendPositioning(position, m_CmdNr, 0x01, MTBTool.ConvertCan29Data((byte)m_CanID, GetPositionMoveMode(mode), position), mode, timeout);
+    }
+
+    public override int ReadPosition()
+    {
+      object data;
+
+      if (!SendReadMessage(0x18, m_CmdNr, 0x01, new byte[] { (byte)m_CanID }, out data))
+        return m_Position;
+
+      return MTBTool.ConvertCan29Long((byte[])data, 1);
     }
 
     protected virtual void AnalyseMessage(CZCom_MessageType msgType, short destAddr, short sourceAddr,

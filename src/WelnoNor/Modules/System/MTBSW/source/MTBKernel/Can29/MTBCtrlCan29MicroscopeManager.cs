@@ -16,6 +16,7 @@ namespace ZENLELIO.MTB.MicControl
         public MTBCtrlCan29MicroscopeManager(MTBCtrlDevice device)
             : base(device)
         {
+            device.OnCan29Error += OnCan29Error;
         }
 
         #region Fields

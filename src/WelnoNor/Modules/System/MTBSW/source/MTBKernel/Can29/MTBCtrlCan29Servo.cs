@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Xml;
 using log4net;
 using CZCANSRVLib;
 using ZENLELIO.MTB.Api;
@@ -23,6 +24,11 @@ namespace ZENLELIO.MTB.MicControl
 
         private static readonly ILog log = LogManager.GetLogger(
                                     System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
+        /// <summary>
+        /// The command number of the servo
+        /// </summary>
+        private short m_CmdNr;
 
         #endregion Fields
 
@@ -84,6 +90,44 @@ namespace ZENLELIO.MTB.MicControl
         #endregion Communication
 
         #region Moving
+
+        /// <summary>
+        /// Inits the component from the given xml data node: the command number (CmdNr).
+        /// </summary>
+        /// <param name="node">The xml node.</param>
+        /// <param name="toCompare">The identifier with that to compare.</param>
+        public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)
+        {
+            base.InitFromXML(node, toCompare);
+            m_CmdNr = (short)MTBCtrlRoot.GetNumberAttribute(node, "CmdNr", m_CmdNr);
+        }
+
+        /// <summary>
+        /// Sets the position; the node answers when it is reached.
+        /// </summary>
+        /// <param name="position">The position.</param>
+        /// <param name="mode">The set mode.</param>
+        /// <param name="timeout">The timeout in ms.</param>
+        /// <returns>If the position was reached.</returns>
+        public override bool SetPositionCmd(int position, MTBCmdSetModes mode, int timeout)
+        {
+            if (!base.SetPositionCmd(position, mode, timeout))
+                return false;
+            byte[] lSendData = MTBTool.ConvertCan29Data((byte)m_CanID, (short)position);
+            return SendPositioning(position, m_CmdNr, (short)(m_IsLocked ? 0x12 : 0x02), lSendData, mode, timeout);
+        }
+
+        /// <summary>
+        /// Reads the position.
+        /// </summary>
+        /// <returns>The position, the last one if the position could not be read.</returns>
+        public override int ReadPosition()
+        {
+            object data;
+            if (!SendReadMessage(0x18, m_CmdNr, 0x02, new byte[] { (byte)m_CanID }, out data))
+                return m_Position;
+            return MTBTool.ConvertCan29Short((byte[])data, 1);
+        }
 
         /// <summary>
         /// Updates the current position
