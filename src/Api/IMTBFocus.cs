@@ -13,9 +13,9 @@ namespace ZENLELIO.MTB.Api
         bool WaitReady(int timeout);
 
         /// <summary>
-        /// Sets the position of the focus in a unit.
+        /// Moves the focus by a distance in a unit.
         /// </summary>
-        /// <param name="position">The position in the unit.</param>
+        /// <param name="position">The distance in the unit.</param>
         /// <param name="unit">The unit, one of the focus's scales.</param>
         /// <param name="mode">The set mode.</param>
         /// <returns>false if the position could not be set</returns>

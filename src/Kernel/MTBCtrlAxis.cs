@@ -27,15 +27,15 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Sets the position in a unit of the axis's scales.
+        /// Moves the axis by a distance in a unit of the axis's scales.
         /// </summary>
-        /// <param name="position">The position in the unit.</param>
+        /// <param name="position">The distance in the unit.</param>
         /// <param name="unit">The unit.</param>
         /// <param name="mode">The set mode.</param>
         /// <returns>false if the position could not be set</returns>
         public bool SetPosition(double position, string unit, MTBCmdSetModes mode)
         {
-            return SetPosition(PositionScales[unit].GetADValue(position), mode, -1);
+            return SetPosition(m_Position + PositionScales[unit].GetADValue(position), mode, -1);
         }
         #endregion IMTBFocus
     }

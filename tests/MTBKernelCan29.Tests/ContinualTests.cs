@@ -95,7 +95,7 @@ namespace MTBKernelCan29.Tests
             Assert.True(CanBench.WaitFor(() => settled == 1000));
 
             Assert.True(((IMTBFocus)focus).SetPosition(2.5, "µm", MTBCmdSetModes.NoWait));
-            Assert.Equal(new byte[] { 1, 0, 0, 0, 0, 100 }, bench.SentTo(0x19, 0x5F, 0x01).Last().Bytes);
+            Assert.Equal(new byte[] { 1, 0, 0, 0, 0x04, 0x4C }, bench.SentTo(0x19, 0x5F, 0x01).Last().Bytes);
 
             Assert.Equal(12345, focus.GetPosition());
             Assert.Equal("10->19 18/5F/01 [01]", bench.SentTo(0x18, 0x5F, 0x01).Single().ToString());
