@@ -38,5 +38,10 @@ namespace ZENLELIO.MTB.MicControl
             return SetPosition(PositionScales[unit].GetADValue(position), mode, -1);
         }
         #endregion IMTBFocus
+
+        /// <summary>
+        /// Analog control of the axis; null if the axis has none.
+        /// </summary>
+        public MTBAxisAnalogControl AnalogControl { get; internal set; }
     }
 }

@@ -44,5 +44,10 @@ namespace ZENLELIO.MTB.MicControl
         {
             return m_ObjectiveCorrFocusCorrectionPositions.Contains(objectivePosition);
         }
+
+        /// <summary>
+        /// UI controller of the microscope manager; null if it has none.
+        /// </summary>
+        public MTBUIController UIController { get; internal set; }
     }
 }
