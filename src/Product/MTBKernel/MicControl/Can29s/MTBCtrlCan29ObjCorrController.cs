@@ -21,6 +21,17 @@ namespace ZENLELIO.MTB.MicControl
         private double m_LastWorkingDistance;
         private double? m_WorkingDistanceSet;
         #endregion
+
+        /// <summary>
+        /// Creates the component on its device.
+        /// </summary>
+        public MTBCtrlCan29ObjCorrController(MTBCtrlDevice device)
+            : base(device)
+        {
+            m_ApplyCompletionThreadID = MTBThreadPool.RegisterCallback(HandleApplyCmdCompletion);
+            m_LastWorkingDistance = double.NaN;
+        }
+
         #region Message Dispatching
 
         protected virtual void AnalyseMessage(CZCANSRVLib.CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass,
