@@ -38,5 +38,10 @@ namespace ZENLELIO.MTB.MicControl
             return SetPosition(PositionScales[unit].GetADValue(position), mode, -1);
         }
         #endregion IMTBFocus
+
+        /// <summary>
+        /// Focus map of the focus axis; null if it has none.
+        /// </summary>
+        public MTBFocusMapping FocusMapping { get; internal set; }
     }
 }

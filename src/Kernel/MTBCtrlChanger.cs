@@ -37,6 +37,11 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Trigger of the changer; null if it has none.
+        /// </summary>
+        public MTBChangerTrigger Trigger { get; internal set; }
+
+        /// <summary>
         /// Reads the elements from the configuration node: each &lt;Element/&gt; or &lt;Objective/&gt; child holds the next position.
         /// </summary>
         public override void InitFromXML(XmlNode node, MTBCtrlIdent toCompare)

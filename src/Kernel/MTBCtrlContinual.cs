@@ -96,6 +96,11 @@ namespace ZENLELIO.MTB.MicControl
         {
             get { return m_PositionScales; }
         }
+
+        /// <summary>
+        /// Trigger of the component; null if it has none.
+        /// </summary>
+        public MTBContinualTrigger Trigger { get; internal set; }
         #endregion Properties
 
         #region Initialization

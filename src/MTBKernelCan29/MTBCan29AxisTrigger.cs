@@ -1,8 +1,5 @@
 using System;
 using ZENLELIO.MTB.Api;
-using MTBKernel.Microscope;
-using Util.Debug;
-using MTBTool;
 using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.MicControl

@@ -2,9 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ZENLELIO.MTB.Api;
-using MTBKernel.Microscope;
-using Util.Debug;
-using MTBTool;
 using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.MicControl
