@@ -43,5 +43,10 @@ namespace ZENLELIO.MTB.MicControl
         /// Analog control of the axis; null if the axis has none.
         /// </summary>
         public MTBAxisAnalogControl AnalogControl { get; internal set; }
+
+        /// <summary>
+        /// Focus map of the focus axis; null if it has none.
+        /// </summary>
+        public MTBFocusMapping FocusMapping { get; internal set; }
     }
 }
