@@ -45,6 +45,16 @@ namespace ZENLELIO.MTB.MicControl
 
         #endregion Fields
 
+        /// <summary>
+        /// Initializes a new instance of the <see cref="MTBCtrlCan29FluorescenceLamp" /> class.
+        /// </summary>
+        /// <param name="device">The parent device.</param>
+        public MTBCtrlCan29FluorescenceLamp(MTBCtrlDevice device)
+            : base(device)
+        {
+            m_MonitoringCanAddress = 0x19;
+        }
+
         #region Properties
         #endregion Properties
         #region Methods
@@ -503,6 +513,7 @@ namespace ZENLELIO.MTB.MicControl
             m_TargetPosition = position;
             this.OnTargetPositionChanged(position);
             byte[] lSendData = MTBTool.ConvertCan29Data((byte)m_CanID, (short)position);
+            m_SettledEvent.Reset();
             if (!SendMessage(0x19, 0x51, (byte)(m_IsLocked ? 0x12 : 0x02), lSendData))
                 return false;
             if (!this.DoSynchronous(mode, timeout))
