@@ -18,6 +18,13 @@ namespace ZENLELIO.MTB.MicControl
         private UInt16 m_Error;
         private bool m_LockingChanging;
 
+        /// <summary>
+        /// Creates the autofocus on its device.
+        /// </summary>
+        public MTBCtrlCan29AutoFocus(MTBCtrlDevice device) : base(device)
+        {
+        }
+
         #region Helper
         /// <summary>
         /// Event Sync Receiver (Callback) für CAN Messages. Funktion wurde aus dem Code des Originalhandlers extrahiert 
