@@ -35,6 +35,13 @@ namespace ZENLELIO.MTB.MicControl
         protected MTBOnOff m_ReferenceModeUsage = MTBOnOff.Off;
         protected MTBOnOff m_PiezoFocusUsage = MTBOnOff.Off;
 
+        /// <summary>
+        /// Creates the focus stabilizer on its device.
+        /// </summary>
+        public MTBCtrlCan29FocusStabilizer2(MTBCtrlDevice device) : base(device)
+        {
+        }
+
         // Analyse Can29Msg.
         protected virtual void AnalyseMessage(CZCANSRVLib.CZCom_MessageType msgType, Int16 destAddr,
             Int16 sourceAddr, Int16 cmdClass, Int16 cmdNr, Int16 cmdSubNr, Int16 PID, object message)
