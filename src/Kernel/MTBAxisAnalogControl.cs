@@ -45,7 +45,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetAxisAnalogControlOnOff(MTBOnOff onOff)
         {
-            CheckWritable();
+            m_OwnerAxis.CheckWritable();
             return SetAxisAnalogControlOnOffCmd(onOff);
         }
 
@@ -54,7 +54,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public MTBOnOff GetAxisAnalogControlOnOff()
         {
-            CheckControllable();
+            m_OwnerAxis.CheckControllable();
 
             if (!m_OwnerAxis.IsMonitoring)
             {
@@ -74,7 +74,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetAxisAnalogControlScale(int scale)
         {
-            CheckWritable();
+            m_OwnerAxis.CheckWritable();
 
             if (scale < 0 || scale > m_MaxScaleRange)
                 throw new ArgumentOutOfRangeException("scale", scale, "0.." + m_MaxScaleRange);
@@ -87,7 +87,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetAxisAnalogControlScale()
         {
-            CheckControllable();
+            m_OwnerAxis.CheckControllable();
 
             if (!m_OwnerAxis.IsMonitoring)
             {
@@ -98,20 +98,6 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             return m_Scale;
-        }
-
-        private void CheckControllable()
-        {
-            if ((m_OwnerAxis.Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-        }
-
-        private void CheckWritable()
-        {
-            CheckControllable();
-
-            if (m_OwnerAxis.IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
         }
         #endregion Public API
 

@@ -26,7 +26,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public short[] GetTriggerPositionList(MTBTriggerMode mode)
         {
-            CheckControllable();
+            m_OwnerChanger.CheckControllable();
             return ReadTriggerPositionList(mode);
         }
 
@@ -36,7 +36,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if an entry could not be set</returns>
         public bool SetTriggerPositionList(short[] list)
         {
-            CheckWritable();
+            m_OwnerChanger.CheckWritable();
             return SetTriggerPositionListCmd(list);
         }
 
@@ -45,7 +45,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public short GetTriggerPositionListEntry(int index)
         {
-            CheckControllable();
+            m_OwnerChanger.CheckControllable();
             return ReadTriggerPositionListEntry(index);
         }
 
@@ -55,7 +55,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetTriggerPositionListEntry(int index, short entry)
         {
-            CheckWritable();
+            m_OwnerChanger.CheckWritable();
             return SetTriggerPositionListEntryCmd(index, entry);
         }
 
@@ -65,7 +65,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if it could not be read</returns>
         public bool GetTriggerStepDefinition(out short startPosition, out short stepSize, out int numOfSteps)
         {
-            CheckControllable();
+            m_OwnerChanger.CheckControllable();
             return ReadTriggerStepDefinition(out startPosition, out stepSize, out numOfSteps);
         }
 
@@ -75,7 +75,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetTriggerStepDefinition(short startPosition, short stepSize, int numOfSteps)
         {
-            CheckWritable();
+            m_OwnerChanger.CheckWritable();
             return SetTriggerStepDefinitionCmd(startPosition, stepSize, numOfSteps);
         }
         #endregion Public API

@@ -28,7 +28,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int[] GetTriggerPositionList(MTBTriggerMode mode)
         {
-            CheckControllable();
+            m_OwnerContinual.CheckControllable();
             return ReadTriggerPositionList(mode);
         }
 
@@ -38,7 +38,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if an entry could not be set</returns>
         public bool SetTriggerPositionList(MTBTriggerMode mode, int[] list)
         {
-            CheckWritable();
+            m_OwnerContinual.CheckWritable();
             return SetTriggerPositionListCmd(mode, list);
         }
 
@@ -47,7 +47,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetTriggerPositionListEntry(MTBTriggerMode mode, int index)
         {
-            CheckControllable();
+            m_OwnerContinual.CheckControllable();
             return ReadTriggerPositionListEntry(mode, index);
         }
 
@@ -57,7 +57,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetTriggerPositionListEntry(MTBTriggerMode mode, int index, int entry)
         {
-            CheckWritable();
+            m_OwnerContinual.CheckWritable();
             return SetTriggerPositionListEntryCmd(mode, index, entry);
         }
 
@@ -67,7 +67,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if it could not be read</returns>
         public bool GetTriggerStepDefinition(out int startPosition, out int stepSize, out int numOfSteps)
         {
-            CheckControllable();
+            m_OwnerContinual.CheckControllable();
             return ReadTriggerStepDefinition(out startPosition, out stepSize, out numOfSteps);
         }
 
@@ -77,7 +77,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetTriggerStepDefinition(int startPosition, int stepSize, int numOfSteps)
         {
-            CheckWritable();
+            m_OwnerContinual.CheckWritable();
             return SetTriggerStepDefinitionCmd(startPosition, stepSize, numOfSteps);
         }
 
@@ -87,7 +87,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if they could not be read or the trigger has none</returns>
         public bool GetTriggerPositionListPointerLimits(out int lowerLimitIndex, out int upperLimitIndex)
         {
-            CheckControllable();
+            m_OwnerContinual.CheckControllable();
             return ReadTriggerPositionListPointerLimits(out lowerLimitIndex, out upperLimitIndex);
         }
 
@@ -97,7 +97,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed or the trigger has none</returns>
         public bool SetTriggerPositionListPointerLimits(int lowerLimitIndex, int upperLimitIndex)
         {
-            CheckWritable();
+            m_OwnerContinual.CheckWritable();
             return SetTriggerPositionListPointerLimitsCmd(lowerLimitIndex, upperLimitIndex);
         }
 
@@ -107,7 +107,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if they could not be read or the trigger has none</returns>
         public bool GetTriggerStepNumberLimits(out int lowerLimitStep, out int upperLimitStep)
         {
-            CheckControllable();
+            m_OwnerContinual.CheckControllable();
             return ReadTriggerStepNumberLimits(out lowerLimitStep, out upperLimitStep);
         }
 
@@ -117,7 +117,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed or the trigger has none</returns>
         public bool SetTriggerStepNumberLimits(int lowerLimitStep, int upperLimitStep)
         {
-            CheckWritable();
+            m_OwnerContinual.CheckWritable();
             return SetTriggerStepNumberLimitsCmd(lowerLimitStep, upperLimitStep);
         }
 
@@ -127,7 +127,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if they could not be read or the trigger has none</returns>
         public bool GetTriggerOutWindowLimits(out int lowerLimit, out int upperLimit)
         {
-            CheckControllable();
+            m_OwnerContinual.CheckControllable();
             return ReadTriggerOutWindowLimits(out lowerLimit, out upperLimit);
         }
 
@@ -137,7 +137,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed or the trigger has none</returns>
         public bool SetTriggerOutWindowLimits(int lowerLimit, int upperLimit)
         {
-            CheckWritable();
+            m_OwnerContinual.CheckWritable();
             return SetTriggerOutWindowLimitsCmd(lowerLimit, upperLimit);
         }
         #endregion Public API

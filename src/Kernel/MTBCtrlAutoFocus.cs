@@ -336,20 +336,6 @@ namespace ZENLELIO.MTB.MicControl
 
             return m_MountingAngle;
         }
-
-        private void CheckControllable()
-        {
-            if ((m_Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-        }
-
-        private void CheckWritable()
-        {
-            CheckControllable();
-
-            if (m_IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
-        }
         #endregion Public API
 
         #region Hardware

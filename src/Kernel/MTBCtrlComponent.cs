@@ -289,6 +289,29 @@ namespace ZENLELIO.MTB.MicControl
             lock (m_MonitoringClients)
                 return m_MonitoringClients.Remove(clientID);
         }
+
+        /// <summary>
+        /// Throws when the component is not controllable.
+        /// </summary>
+        protected internal void CheckControllable()
+        {
+            if ((m_Accessibility & MTBAccessibility.Controllable) == 0)
+                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
+        }
+
+        /// <summary>
+        /// Throws when the component is not controllable or is locked; with a client ID, when it is locked by another client.
+        /// </summary>
+        protected internal void CheckWritable(string clientID = null)
+        {
+            CheckControllable();
+
+            if (clientID == null && m_IsLocked)
+                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
+
+            if (clientID != null && IsLockedForOtherClient(clientID))
+                throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.WrongLockingID);
+        }
         #endregion Locking and monitoring
 
         #region Communication

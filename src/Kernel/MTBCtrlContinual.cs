@@ -137,11 +137,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the position could not be set</returns>
         public bool SetPosition(int position, MTBCmdSetModes mode, int timeout)
         {
-            if ((m_Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-
-            if (IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
+            CheckWritable();
 
             return SetPositionCmd(position, mode, timeout);
         }
@@ -151,8 +147,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetPosition()
         {
-            if ((m_Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
+            CheckControllable();
 
             if (!IsMonitoring)
                 UpdatePosition(ReadPosition());

@@ -134,20 +134,6 @@ namespace ZENLELIO.MTB.MicControl
             return m_IsWarmingUp;
         }
 
-        private void CheckControllable()
-        {
-            if ((m_Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-        }
-
-        private void CheckWritable()
-        {
-            CheckControllable();
-
-            if (m_IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
-        }
-
         private static bool IsLevel(int level)
         {
             return level == 1 || level == 2;

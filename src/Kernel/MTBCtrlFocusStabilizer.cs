@@ -60,7 +60,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent</returns>
         public bool StabilizePeriodically(MTBOnOff onOff, uint period)
         {
-            CheckWritable(null);
+            CheckWritable();
             return StabilizePeriodicallyCmd(onOff, period);
         }
 
@@ -105,7 +105,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent</returns>
         public bool SetPeriod(uint period)
         {
-            CheckWritable(null);
+            CheckWritable();
             return SetPeriodCmd(period);
         }
 
@@ -145,7 +145,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent or the stabilizing failed</returns>
         public bool StabilizeNow(MTBCmdSetModes mode, int timeout)
         {
-            CheckWritable(null);
+            CheckWritable();
             return StabilizeNowCmd(mode, timeout);
         }
 
@@ -171,7 +171,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>the data of the initialization; empty if it failed</returns>
         public byte[] InitStabilizerPosition(byte[] data, MTBCmdSetModes mode, int timeout)
         {
-            CheckWritable(null);
+            CheckWritable();
             return InitStabilizerPositionCmd(data, mode, timeout);
         }
 
@@ -223,7 +223,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent</returns>
         public bool SetExclusiveMode(MTBOnOff onOff)
         {
-            CheckWritable(null);
+            CheckWritable();
             return SetExclusiveModeCmd(onOff);
         }
 
@@ -253,23 +253,6 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             return m_ExclusiveMode;
-        }
-
-        private void CheckControllable()
-        {
-            if ((m_Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-        }
-
-        private void CheckWritable(string clientID)
-        {
-            CheckControllable();
-
-            if (clientID == null && m_IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
-
-            if (clientID != null && IsLockedForOtherClient(clientID))
-                throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.WrongLockingID);
         }
         #endregion Public API
 

@@ -62,7 +62,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent</returns>
         public bool StabilizePeriodically(MTBOnOff onOff, uint period)
         {
-            CheckWritable(null);
+            CheckWritable();
             return StabilizePeriodicallyCmd(onOff, period);
         }
 
@@ -94,7 +94,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent</returns>
         public bool SetPeriod(uint period)
         {
-            CheckWritable(null);
+            CheckWritable();
             return SetPeriodCmd(period);
         }
 
@@ -124,7 +124,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent or the stabilizing failed</returns>
         public bool StabilizeNow(MTBCmdSetModes mode, int timeout)
         {
-            CheckWritable(null);
+            CheckWritable();
             return StabilizeNowCmd(mode, timeout);
         }
 
@@ -168,7 +168,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent</returns>
         public bool SetOperationMode(MTBFocusStabilizer2OperationMode mode)
         {
-            CheckWritable(null);
+            CheckWritable();
             return SetOperationModeCmd(mode);
         }
 
@@ -200,7 +200,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent or the stop failed</returns>
         public bool Stop(MTBCmdSetModes mode, int timeout)
         {
-            CheckWritable(null);
+            CheckWritable();
             return StopCmd(mode, timeout);
         }
 
@@ -230,23 +230,6 @@ namespace ZENLELIO.MTB.MicControl
         {
             CheckControllable();
             return ReadFocusPositionOffset();
-        }
-
-        private void CheckControllable()
-        {
-            if ((m_Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-        }
-
-        private void CheckWritable(string clientID)
-        {
-            CheckControllable();
-
-            if (clientID == null && m_IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
-
-            if (clientID != null && IsLockedForOtherClient(clientID))
-                throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.WrongLockingID);
         }
         #endregion Public API
 

@@ -159,11 +159,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the mode is unknown or the parameters could not be applied</returns>
         public bool ApplyParameters(int modeID, MTBCmdSetModes cmdSetMode)
         {
-            if ((m_Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-
-            if (IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
+            CheckWritable();
 
             MTBObjectiveCorrMode mode;
 

@@ -47,7 +47,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetMappingMode(MTBFocusMappingMode mappingMode)
         {
-            CheckWritable();
+            m_OwnerFocus.CheckWritable();
             return SetMappingModeCmd(mappingMode);
         }
 
@@ -56,7 +56,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public MTBFocusMappingMode GetMappingMode()
         {
-            CheckControllable();
+            m_OwnerFocus.CheckControllable();
 
             if (!m_OwnerFocus.IsMonitoring)
             {
@@ -75,7 +75,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetMappingOnOff(MTBOnOff onOff)
         {
-            CheckWritable();
+            m_OwnerFocus.CheckWritable();
             return SetMappingOnOffCmd(onOff);
         }
 
@@ -84,7 +84,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public MTBOnOff GetMappingOnOff()
         {
-            CheckControllable();
+            m_OwnerFocus.CheckControllable();
 
             if (!m_OwnerFocus.IsMonitoring)
             {
@@ -102,7 +102,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetMaxMappingPositionListLength()
         {
-            CheckControllable();
+            m_OwnerFocus.CheckControllable();
             return ReadMaxMappingPositionListLength();
         }
 
@@ -111,7 +111,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetMappingPositionListLength()
         {
-            CheckControllable();
+            m_OwnerFocus.CheckControllable();
             return ReadMappingPositionListLength();
         }
 
@@ -120,7 +120,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public ArrayList GetMappingPositionList()
         {
-            CheckControllable();
+            m_OwnerFocus.CheckControllable();
             return ReadMappingPositionList();
         }
 
@@ -130,7 +130,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if an entry could not be set</returns>
         public bool SetMappingPositionList(ArrayList list)
         {
-            CheckWritable();
+            m_OwnerFocus.CheckWritable();
             return SetMappingPositionListCmd(list);
         }
 
@@ -139,7 +139,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int[] GetMappingPositionListEntry(int index)
         {
-            CheckControllable();
+            m_OwnerFocus.CheckControllable();
             return ReadMappingPositionListEntry(index);
         }
 
@@ -149,7 +149,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetMappingPositionListEntry(int index, int[] entry)
         {
-            CheckWritable();
+            m_OwnerFocus.CheckWritable();
             return SetMappingPositionListEntryCmd(index, entry);
         }
 
@@ -159,7 +159,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool ClearMappingPositionList()
         {
-            CheckWritable();
+            m_OwnerFocus.CheckWritable();
             return ClearMappingPositionListCmd();
         }
 
@@ -169,22 +169,8 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool ActivateFocusMap()
         {
-            CheckWritable();
+            m_OwnerFocus.CheckWritable();
             return ActivateFocusMapCmd();
-        }
-
-        private void CheckControllable()
-        {
-            if ((m_OwnerFocus.Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-        }
-
-        private void CheckWritable()
-        {
-            CheckControllable();
-
-            if (m_OwnerFocus.IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
         }
         #endregion Public API
 

@@ -35,7 +35,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command could not be sent</returns>
         public bool SetTriggerMode(MTBTriggerMode triggerMode, MTBCmdSetModes cmdSetMode, int timeout)
         {
-            CheckWritable();
+            m_Owner.CheckWritable();
             return SetTriggerModeCmd(triggerMode, cmdSetMode, timeout);
         }
 
@@ -44,7 +44,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public MTBTriggerMode GetTriggerMode()
         {
-            CheckControllable();
+            m_Owner.CheckControllable();
 
             if (!m_Owner.IsMonitoring)
             {
@@ -62,7 +62,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetMaxTriggerPositionListLength()
         {
-            CheckControllable();
+            m_Owner.CheckControllable();
             return ReadMaxTriggerPositionListLength();
         }
 
@@ -71,7 +71,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetTriggerPositionListLength()
         {
-            CheckControllable();
+            m_Owner.CheckControllable();
             return ReadTriggerPositionListLength();
         }
 
@@ -81,7 +81,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool ClearTriggerPositionList()
         {
-            CheckWritable();
+            m_Owner.CheckWritable();
             return ClearTriggerPositionListCmd();
         }
 
@@ -90,7 +90,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetTriggerPositionListPointer()
         {
-            CheckControllable();
+            m_Owner.CheckControllable();
             return ReadTriggerPositionListPointer();
         }
 
@@ -100,7 +100,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetTriggerPositionListPointer(int pointer)
         {
-            CheckWritable();
+            m_Owner.CheckWritable();
             return SetTriggerPositionListPointerCmd(pointer);
         }
 
@@ -109,7 +109,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetTriggerStepNumber()
         {
-            CheckControllable();
+            m_Owner.CheckControllable();
             return ReadTriggerStepNumber();
         }
 
@@ -119,28 +119,8 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the command failed</returns>
         public bool SetTriggerStepNumber(int stepNumber)
         {
-            CheckWritable();
+            m_Owner.CheckWritable();
             return SetTriggerStepNumberCmd(stepNumber);
-        }
-
-        /// <summary>
-        /// Throws when the owner is not controllable.
-        /// </summary>
-        protected void CheckControllable()
-        {
-            if ((m_Owner.Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-        }
-
-        /// <summary>
-        /// Throws when the owner is not controllable or locked.
-        /// </summary>
-        protected void CheckWritable()
-        {
-            CheckControllable();
-
-            if (m_Owner.IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
         }
         #endregion Public API
 

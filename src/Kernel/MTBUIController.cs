@@ -42,7 +42,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the request failed</returns>
         public bool SetDialog(int dialogID)
         {
-            CheckWritable();
+            m_OwnerMicroscopeManager.CheckWritable();
             return SetDialogCmd(dialogID);
         }
 
@@ -51,7 +51,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetDialog()
         {
-            CheckControllable();
+            m_OwnerMicroscopeManager.CheckControllable();
 
             if (!m_OwnerMicroscopeManager.IsMonitoring)
                 UpdateDialog(ReadDialog());
@@ -66,7 +66,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the request failed</returns>
         public bool SetPopup(int popupID)
         {
-            CheckWritable();
+            m_OwnerMicroscopeManager.CheckWritable();
             return SetPopupCmd(popupID);
         }
 
@@ -75,26 +75,12 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public int GetPopup()
         {
-            CheckControllable();
+            m_OwnerMicroscopeManager.CheckControllable();
 
             if (!m_OwnerMicroscopeManager.IsMonitoring)
                 UpdatePopup(ReadPopup());
 
             return m_PopupID;
-        }
-
-        private void CheckControllable()
-        {
-            if ((m_OwnerMicroscopeManager.Accessibility & MTBAccessibility.Controllable) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-        }
-
-        private void CheckWritable()
-        {
-            CheckControllable();
-
-            if (m_OwnerMicroscopeManager.IsLocked)
-                throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
         }
         #endregion Public API
 
