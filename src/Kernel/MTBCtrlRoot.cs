@@ -22,7 +22,6 @@ namespace ZENLELIO.MTB.MicControl
         private readonly IPort m_CanPort;
         private readonly List<MTBCtrlDevice> m_Devices = new List<MTBCtrlDevice>();
         private readonly List<MTBCtrlComponent> m_Components = new List<MTBCtrlComponent>();
-        private readonly List<object> m_SubObjects = new List<object>();
         private readonly HashSet<string> m_FailedHardwareInits = new HashSet<string>();
 
         /// <summary>
@@ -55,14 +54,6 @@ namespace ZENLELIO.MTB.MicControl
         public IList<MTBCtrlComponent> Components
         {
             get { return m_Components.AsReadOnly(); }
-        }
-
-        /// <summary>
-        /// The sub-objects (triggers, focus mapping, ...) created from the configuration.
-        /// </summary>
-        public IList<object> SubObjects
-        {
-            get { return m_SubObjects.AsReadOnly(); }
         }
 
         /// <summary>
@@ -205,7 +196,6 @@ namespace ZENLELIO.MTB.MicControl
                     args[i] = GetParameter(node, parameters[i]);
 
                 object subObject = constructor.Invoke(args);
-                m_SubObjects.Add(subObject);
 
                 MTBCtrlCanPortDevice device = owner.Device as MTBCtrlCanPortDevice;
 
