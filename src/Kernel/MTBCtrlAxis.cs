@@ -27,7 +27,7 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Moves the axis by a distance in a unit of the axis's scales.
+        /// Moves the axis by a distance in a unit of the axis's scales, from the position <see cref="MTBCtrlContinual.GetPosition"/> gives.
         /// </summary>
         /// <param name="position">The distance in the unit.</param>
         /// <param name="unit">The unit.</param>
@@ -35,7 +35,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>false if the position could not be set</returns>
         public bool SetPosition(double position, string unit, MTBCmdSetModes mode)
         {
-            return SetPosition(m_Position + PositionScales[unit].GetADValue(position), mode, -1);
+            return SetPosition(GetPosition() + PositionScales[unit].GetADValue(position), mode, -1);
         }
         #endregion IMTBFocus
 

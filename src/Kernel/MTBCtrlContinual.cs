@@ -201,17 +201,34 @@ namespace ZENLELIO.MTB.MicControl
 
         /// <summary>
         /// Sends a positioning that the node answers once the position is reached: keeps the target, waits for the
-        /// answer, then updates the position and sets the settled state.
+        /// answer, then updates the position and sets the settled state. Without the Synchronous bit the answer is
+        /// awaited on the thread pool and the call returns at once.
         /// </summary>
-        /// <returns>false if the node did not answer: the component stays unsettled and <see cref="LastErrorCode"/> tells the failure</returns>
+        /// <returns>false if the node did not answer a synchronous positioning: the component stays unsettled and
+        /// <see cref="LastErrorCode"/> tells the failure</returns>
         protected bool SendPositioning(int position, short cmdNr, short cmdSubNr, byte[] data, MTBCmdSetModes mode, int timeout)
         {
-            object answer;
-
             m_TargetPosition = position;
             OnTargetPositionChanged(position);
             LastErrorCode = MTBExceptionCode.CPL_OK;
             m_SettledEvent.Reset();
+
+            if ((mode & MTBCmdSetModes.Synchronous) == 0)
+            {
+                ThreadPool.QueueUserWorkItem(delegate
+                {
+                    if (!AwaitPositioning(position, cmdNr, cmdSubNr, data))
+                        m_SettledEvent.Set();
+                });
+                return true;
+            }
+
+            return AwaitPositioning(position, cmdNr, cmdSubNr, data) && DoSynchronous(mode, timeout);
+        }
+
+        private bool AwaitPositioning(int position, short cmdNr, short cmdSubNr, byte[] data)
+        {
+            object answer;
 
             if (!SendReadMessage(0x19, cmdNr, cmdSubNr, data, out answer))
             {
@@ -220,7 +237,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             UpdateSettled(position);
-            return DoSynchronous(mode, timeout);
+            return true;
         }
 
         /// <summary>

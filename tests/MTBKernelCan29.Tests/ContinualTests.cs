@@ -94,11 +94,13 @@ namespace MTBKernelCan29.Tests
             Assert.True(focus.WaitReady(0));
             Assert.True(CanBench.WaitFor(() => settled == 1000));
 
-            Assert.True(((IMTBFocus)focus).SetPosition(2.5, "µm", MTBCmdSetModes.NoWait));
-            Assert.Equal(new byte[] { 1, 0, 0, 0, 0x04, 0x4C }, bench.SentTo(0x19, 0x5F, 0x01).Last().Bytes);
-
             Assert.Equal(12345, focus.GetPosition());
             Assert.Equal("10->19 18/5F/01 [01]", bench.SentTo(0x18, 0x5F, 0x01).Single().ToString());
+
+            Assert.True(((IMTBFocus)focus).SetPosition(2.5, "µm", MTBCmdSetModes.NoWait));
+            Assert.Equal(2, bench.SentTo(0x18, 0x5F, 0x01).Length);
+            Assert.True(focus.WaitReady(3000));
+            Assert.Equal(new byte[] { 1, 0, 0, 0, 0x30, 0x9D }, bench.SentTo(0x19, 0x5F, 0x01).Last().Bytes);
             Assert.Equal(12295, focus.UseOffset(12345, MTBCtrlContinual.UseOffsetReturn.Steps));
             Assert.Equal(12395, focus.UseOffset(12345, MTBCtrlContinual.UseOffsetReturn.MTBUO_UnusedToOffset));
             Assert.Equal(308.625, (double)focus.GetScaledPositions(12345)["µm"], 6);
@@ -113,7 +115,7 @@ namespace MTBKernelCan29.Tests
         {
             CanBench bench = new CanBench(Config, Node);
 
-            Assert.True(bench.Get<MTBCtrlAxis>("MTBFocus").SetPosition(-1, mode, -1));
+            Assert.True(bench.Get<MTBCtrlAxis>("MTBFocus").SetPosition(-1, mode | MTBCmdSetModes.Synchronous, -1));
             Assert.Equal(new byte[] { 1, (byte)moveMode, 0xFF, 0xFF, 0xFF, 0xFF }, bench.SentTo(0x19, 0x5F, 0x01).Single().Bytes);
         }
 
@@ -123,7 +125,7 @@ namespace MTBKernelCan29.Tests
             CanBench bench = new CanBench(Config);
             MTBCtrlAxis focus = bench.Get<MTBCtrlAxis>("MTBFocus");
 
-            Assert.False(focus.SetPosition(1000, MTBCmdSetModes.NoWait, -1));
+            Assert.False(focus.SetPosition(1000, MTBCmdSetModes.Synchronous, -1));
             Assert.False(focus.WaitReady(0));
             Assert.Equal(MTBExceptionCode.CPL_CAN_COMMAND_FAILED, focus.LastErrorCode);
             Assert.Equal(0, focus.GetPosition());
@@ -145,7 +147,7 @@ namespace MTBKernelCan29.Tests
             MTBCtrlServo servo = bench.Get<MTBCtrlServo>("MTBServo");
             ConcurrentQueue<string> limits = Limits(servo);
 
-            Assert.True(servo.SetPositionCmd(998, MTBCmdSetModes.NoWait, -1));
+            Assert.True(servo.SetPositionCmd(998, MTBCmdSetModes.Synchronous, -1));
             Assert.Equal("10->19 19/70/02 [02-03-E6]", bench.SentTo(0x19, 0x70, 0x02).Single().ToString());
             Assert.True(servo.SettledEvent.WaitOne(0));
             Assert.Equal(500, servo.GetPosition());
@@ -153,17 +155,21 @@ namespace MTBKernelCan29.Tests
             AssertLimits(limits, "True 1", "False 1");
 
             servo.Lock("MainCtrl");
-            Assert.True(servo.SetPositionCmd(300, MTBCmdSetModes.NoWait, -1));
+            Assert.True(servo.SetPositionCmd(300, MTBCmdSetModes.Synchronous, -1));
             Assert.Equal(new byte[] { 2, 0x01, 0x2C }, bench.SentTo(0x19, 0x70, 0x12).Single().Bytes);
         }
 
         [Fact]
-        public void ServoWriteWithoutAnswerFailsUnsettled()
+        public void ServoWriteWithoutAnswerFailsUnsettledOrSettlesWithTheErrorWithoutWaiting()
         {
             MTBCtrlServo servo = new CanBench(Config).Get<MTBCtrlServo>("MTBServo");
 
-            Assert.False(servo.SetPositionCmd(300, MTBCmdSetModes.NoWait, -1));
+            Assert.False(servo.SetPositionCmd(300, MTBCmdSetModes.Synchronous, -1));
             Assert.False(servo.SettledEvent.WaitOne(0));
+            Assert.Equal(MTBExceptionCode.CPL_CAN_COMMAND_FAILED, servo.LastErrorCode);
+
+            Assert.True(servo.SetPositionCmd(300, MTBCmdSetModes.NoWait, -1));
+            Assert.True(servo.SettledEvent.WaitOne(3000));
             Assert.Equal(MTBExceptionCode.CPL_CAN_COMMAND_FAILED, servo.LastErrorCode);
         }
 

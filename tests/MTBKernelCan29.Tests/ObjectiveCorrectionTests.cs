@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using Xunit;
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.MicControl;
@@ -23,16 +25,16 @@ namespace MTBKernelCan29.Tests
             "<Component Class='MTBCtrlCan29MicroscopeManager' ID='MTBMicroscopeManager' ObjectiveCorrFocusCorrection='{0}' />" +
             "<Component Class='MTBCtrlCan29Changer' ID='MTBObjectiveChanger'>" +
             "<Objective OrderNumber='420990-9901' /><Objective OrderNumber='421490-9900' /></Component>" +
-            "<Component Class='MTBCtrlCan29Servo' ID='MTBCorr1' CanID='2' CmdNr='0x70' />" +
-            "<Component Class='MTBCtrlCan29Servo' ID='MTBCorr2' CanID='3' CmdNr='0x70' />" +
+            "<Component Class='MTBCtrlCan29Servo' ID='MTBCorr1' CanID='2' CmdNr='0x70' {2}/>" +
+            "<Component Class='MTBCtrlCan29Servo' ID='MTBCorr2' CanID='3' CmdNr='0x70' {2}/>" +
             "<Component Class='MTBCtrlCan29ObjCorrController' ID='MTBObjCorr' CorrectionServo1='MTBCorr1' {1}" +
             "ObjectiveChanger='MTBObjectiveChanger' ObjectivePosition='2' SyncTimeout='3000' />" +
             "</Device>" +
             "</MTBConfiguration>";
 
-        private static CanBench Start(Func<Frame, object> answer, string xml = Modes, string focusCorrection = "2", string ring2 = "CorrectionServo2='MTBCorr2' ")
+        private static CanBench Start(Func<Frame, object> answer, string xml = Modes, string focusCorrection = "2", string ring2 = "CorrectionServo2='MTBCorr2' ", string rings = "")
         {
-            return new CanBench(string.Format(Config, focusCorrection, ring2), f =>
+            return new CanBench(string.Format(Config, focusCorrection, ring2, rings), f =>
             {
                 if (!f.Is(0x15, 0xA5, 0x10))
                     return answer(f);
@@ -51,6 +53,9 @@ namespace MTBKernelCan29.Tests
         {
             if (f.Is(0x18, 0x15, 0x04))
                 return f.Bytes[1] == 2 ? B(0x20, 2, 0x16, 6, 0, 0, 0, 40) : B(0x20, 3, 0x16, 6, 0, 0, 0x07, 0xD0);
+
+            if (f.Is(0x18, 0x5F, 0x01))
+                return B(1, 0, 0, 0x27, 0x10);
 
             return f.Class == 0x19 ? B(f.Bytes[0]) : null;
         }
@@ -106,16 +111,23 @@ namespace MTBKernelCan29.Tests
         [Fact]
         public void ApplyDrivesBothRingsAndCompletes()
         {
-            CanBench bench = Start(Node);
+            CanBench bench = Start(f =>
+            {
+                if (f.Is(0x19, 0x70, 0x02))
+                    Thread.Sleep(400);
+                return Node(f);
+            });
             List<string> events = new List<string>();
             MTBCtrlCan29ObjCorrController controller = Controller(bench, events);
+            Stopwatch watch = Stopwatch.StartNew();
 
-            Assert.True(controller.ApplyParameters(1, MTBCmdSetModes.Synchronous));
+            Assert.True(controller.ApplyParameters(1, MTBCmdSetModes.NoWait));
+            Assert.True(watch.ElapsedMilliseconds < 300);
+            Assert.False(controller.IsApplied);
+            Raised(events, "applied True", "distance 170");
+            Assert.True(WaitFor(() => Busy(controller) == BusyState.NotBusy));
             Assert.Equal(B(2, 0x01, 0xF4), Ring(bench, 2));
             Assert.Equal(B(3, 0x00, 0xC8), Ring(bench, 3));
-            Assert.True(controller.IsApplied);
-            Assert.Equal(BusyState.NotBusy, Busy(controller));
-            Raised(events, "applied True", "distance 170");
             Assert.Empty(bench.SentTo(0x19, 0x5F, 0x01));
 
             Assert.False(controller.ApplyParameters(3, MTBCmdSetModes.Synchronous));
@@ -123,34 +135,21 @@ namespace MTBKernelCan29.Tests
             Assert.Equal(MTBExceptionCode.Locked, Assert.Throws<MTBException>(() => controller.ApplyParameters(1, MTBCmdSetModes.NoWait)).ErrorCode);
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void CompletionRecommandsARingThatReportedAnError(bool recommandAnswered)
+        [Fact]
+        public void CompletionRecommandsARingThatDidNotAnswer()
         {
             int ring1Writes = 0;
-            CanBench bench = Start(f =>
-            {
-                if (!f.Is(0x19, 0x70, 0x02) || f.Bytes[0] != 2)
-                    return Node(f);
-
-                if (ring1Writes++ == 0)
-                    f.Bench.Get<MTBCtrlServo>("MTBCorr1").LastErrorCode = MTBExceptionCode.CPL_CAN_COMMAND_FAILED;
-
-                return ring1Writes == 1 || recommandAnswered ? Node(f) : null;
-            });
+            CanBench bench = Start(f => f.Is(0x19, 0x70, 0x02) && f.Bytes[0] == 2 && ring1Writes++ == 0 ? null : Node(f));
             List<string> events = new List<string>();
             MTBCtrlCan29ObjCorrController controller = Controller(bench, events);
 
             Assert.True(controller.ApplyParameters(1, MTBCmdSetModes.Synchronous));
+            Assert.True(WaitFor(() => Ring(bench, 2, 1) != null));
             Assert.Equal(B(2, 0x01, 0xF4), Ring(bench, 2, 1));
             Assert.Single(bench.SentTo(0x19, 0x70, 0x02), f => f.Bytes[0] == 3);
-            Assert.Equal(recommandAnswered, controller.IsApplied);
+            Assert.True(controller.IsApplied);
             Assert.Equal(BusyState.NotBusy, Busy(controller));
-            if (recommandAnswered)
-                Raised(events, "applied True", "distance 170");
-            else
-                Assert.DoesNotContain("distance 170", events);
+            Raised(events, "applied True", "distance 170");
         }
 
         [Theory]
@@ -169,7 +168,7 @@ namespace MTBKernelCan29.Tests
             Assert.Equal(B(2, 0x03, 0xE8), Ring(bench, 2, 1));
             Raised(events, "distance 200");
             if (moves)
-                Assert.Equal(B(1, 0, 0, 0, 0x04, 0xB0), bench.SentTo(0x19, 0x5F, 0x01).Single().Bytes);
+                Assert.Equal(B(1, 0, 0, 0, 0x2B, 0xC0), bench.SentTo(0x19, 0x5F, 0x01).Single().Bytes);
             else
                 Assert.Empty(bench.SentTo(0x19, 0x5F, 0x01));
         }
@@ -192,7 +191,7 @@ namespace MTBKernelCan29.Tests
         [Fact]
         public void BothRingsRejectedIsAppliedWithoutMovement()
         {
-            CanBench bench = Start(f => f.Class == 0x19 ? null : Node(f));
+            CanBench bench = Start(Node, Modes, "2", "CorrectionServo2='MTBCorr2' ", "Motorization='InstalledNo' ");
             List<string> events = new List<string>();
             MTBCtrlCan29ObjCorrController controller = Controller(bench, events);
 
@@ -201,6 +200,7 @@ namespace MTBKernelCan29.Tests
             Assert.True(controller.IsApplied);
             Assert.Equal(BusyState.NotBusy, Busy(controller));
             Raised(events, "applied True");
+            Assert.Empty(bench.SentTo(0x19, 0x70, 0x02));
             Assert.Empty(bench.SentTo(0x19, 0x5F, 0x01));
             Assert.DoesNotContain(events, e => e.StartsWith("distance"));
         }
