@@ -105,6 +105,19 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Switches the periodic focusing on or off for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="onOff">On to focus periodically.</param>
+        /// <param name="period">The focusing period in ms.</param>
+        /// <returns>false if the command could not be sent</returns>
+        public bool FocusPeriodically(string clientID, MTBOnOff onOff, uint period)
+        {
+            CheckWritable(clientID);
+            return FocusPeriodicallyCmd(onOff, period);
+        }
+
+        /// <summary>
         /// Tells whether the autofocus focuses periodically.
         /// </summary>
         /// <param name="reason">The reason of the last change.</param>
@@ -134,6 +147,18 @@ namespace ZENLELIO.MTB.MicControl
         public bool SetPeriod(uint period)
         {
             CheckWritable();
+            return SetPeriodCmd(period);
+        }
+
+        /// <summary>
+        /// Sets the focusing period for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="period">The period in ms.</param>
+        /// <returns>false if the command could not be sent</returns>
+        public bool SetPeriod(string clientID, uint period)
+        {
+            CheckWritable(clientID);
             return SetPeriodCmd(period);
         }
 
@@ -168,6 +193,19 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Focuses once for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="mode">Synchronous: returns when the focusing is finished.</param>
+        /// <param name="timeout">Time in ms to wait; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
+        /// <returns>false if the command could not be sent or the focusing failed</returns>
+        public bool FocusNow(string clientID, MTBCmdSetModes mode, int timeout)
+        {
+            CheckWritable(clientID);
+            return FocusNowCmd(mode, timeout);
+        }
+
+        /// <summary>
         /// Stops the autofocus.
         /// </summary>
         /// <param name="mode">Synchronous: returns when the autofocus is stopped.</param>
@@ -176,6 +214,19 @@ namespace ZENLELIO.MTB.MicControl
         public bool Stop(MTBCmdSetModes mode, int timeout)
         {
             CheckWritable();
+            return StopCmd(mode, timeout);
+        }
+
+        /// <summary>
+        /// Stops the autofocus for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="mode">Synchronous: returns when the autofocus is stopped.</param>
+        /// <param name="timeout">Time in ms to wait; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
+        /// <returns>false if the command could not be sent or failed</returns>
+        public bool Stop(string clientID, MTBCmdSetModes mode, int timeout)
+        {
+            CheckWritable(clientID);
             return StopCmd(mode, timeout);
         }
 
@@ -193,6 +244,20 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Sets the focus position offset for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="offset">The offset.</param>
+        /// <param name="mode">Synchronous: returns when the offset is set.</param>
+        /// <param name="timeout">Time in ms to wait; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
+        /// <returns>false if the command could not be sent or failed</returns>
+        public bool SetFocusPositionOffset(string clientID, int offset, MTBCmdSetModes mode, int timeout)
+        {
+            CheckWritable(clientID);
+            return SetFocusPositionOffsetCmd(offset, mode, timeout);
+        }
+
+        /// <summary>
         /// Sets the focus position offset from the current focus position.
         /// </summary>
         /// <param name="mode">Synchronous: returns when the offset is set.</param>
@@ -201,6 +266,19 @@ namespace ZENLELIO.MTB.MicControl
         public bool SetFocusPositionOffsetForCurrentPosition(MTBCmdSetModes mode, int timeout)
         {
             CheckWritable();
+            return SetFocusPositionOffsetForCurrentPositionCmd(mode, timeout);
+        }
+
+        /// <summary>
+        /// Sets the focus position offset from the current focus position for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="mode">Synchronous: returns when the offset is set.</param>
+        /// <param name="timeout">Time in ms to wait; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
+        /// <returns>false if the command could not be sent or failed</returns>
+        public bool SetFocusPositionOffsetForCurrentPosition(string clientID, MTBCmdSetModes mode, int timeout)
+        {
+            CheckWritable(clientID);
             return SetFocusPositionOffsetForCurrentPositionCmd(mode, timeout);
         }
 

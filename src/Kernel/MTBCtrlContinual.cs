@@ -143,6 +143,21 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Sets the position for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="position">The position (AD value).</param>
+        /// <param name="mode">The set mode.</param>
+        /// <param name="timeout">Time in ms a synchronous command waits; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
+        /// <returns>false if the position could not be set</returns>
+        public bool SetPosition(string clientID, int position, MTBCmdSetModes mode, int timeout)
+        {
+            CheckWritable(clientID);
+
+            return SetPositionCmd(position, mode, timeout);
+        }
+
+        /// <summary>
         /// Gets the position (AD value).
         /// </summary>
         public int GetPosition()

@@ -52,6 +52,20 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Switches the lamp to a level for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="level">The level (1 or 2).</param>
+        /// <param name="mode">Synchronous: returns when the lamp is settled.</param>
+        /// <param name="timeout">Time in ms to wait; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
+        /// <returns>false if the level could not be set</returns>
+        public bool SetLevel(string clientID, int level, MTBCmdSetModes mode, int timeout)
+        {
+            CheckWritable(clientID);
+            return SetLevelCmd(level, mode, timeout);
+        }
+
+        /// <summary>
         /// Current level.
         /// </summary>
         public int GetLevel()
@@ -80,6 +94,21 @@ namespace ZENLELIO.MTB.MicControl
         public bool SetLevelPosition(int position, int level, MTBCmdSetModes mode, int timeout)
         {
             CheckWritable();
+            return SetLevelPositionCmd(position, level, mode, timeout);
+        }
+
+        /// <summary>
+        /// Sets the position of a level for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="position">The position (AD value).</param>
+        /// <param name="level">The level (1 or 2).</param>
+        /// <param name="mode">Synchronous: returns when the lamp is settled.</param>
+        /// <param name="timeout">Time in ms to wait; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
+        /// <returns>false if the position could not be set</returns>
+        public bool SetLevelPosition(string clientID, int position, int level, MTBCmdSetModes mode, int timeout)
+        {
+            CheckWritable(clientID);
             return SetLevelPositionCmd(position, level, mode, timeout);
         }
 

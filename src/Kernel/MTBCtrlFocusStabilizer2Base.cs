@@ -67,6 +67,19 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Switches the periodic stabilizing on or off for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="onOff">On to stabilize periodically.</param>
+        /// <param name="period">The stabilizing period.</param>
+        /// <returns>false if the command could not be sent</returns>
+        public bool StabilizePeriodically(string clientID, MTBOnOff onOff, uint period)
+        {
+            CheckWritable(clientID);
+            return StabilizePeriodicallyCmd(onOff, period);
+        }
+
+        /// <summary>
         /// Tells whether the focus is stabilized periodically.
         /// </summary>
         /// <param name="reason">The reason of the last change.</param>
@@ -99,6 +112,17 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Sets the stabilizing period for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <returns>false if the command could not be sent</returns>
+        public bool SetPeriod(string clientID, uint period)
+        {
+            CheckWritable(clientID);
+            return SetPeriodCmd(period);
+        }
+
+        /// <summary>
         /// Stabilizing period.
         /// </summary>
         public uint GetPeriod()
@@ -125,6 +149,19 @@ namespace ZENLELIO.MTB.MicControl
         public bool StabilizeNow(MTBCmdSetModes mode, int timeout)
         {
             CheckWritable();
+            return StabilizeNowCmd(mode, timeout);
+        }
+
+        /// <summary>
+        /// Stabilizes the focus once for a client.
+        /// </summary>
+        /// <param name="clientID">The client that calls.</param>
+        /// <param name="mode">Synchronous: returns when the stabilizing is finished.</param>
+        /// <param name="timeout">Time in ms to wait; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
+        /// <returns>false if the command could not be sent or the stabilizing failed</returns>
+        public bool StabilizeNow(string clientID, MTBCmdSetModes mode, int timeout)
+        {
+            CheckWritable(clientID);
             return StabilizeNowCmd(mode, timeout);
         }
 

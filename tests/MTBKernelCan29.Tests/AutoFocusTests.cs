@@ -307,6 +307,9 @@ namespace MTBKernelCan29.Tests
             Raised(events, "locked True");
             Assert.False(a.Lock("afLockA"));
             Assert.Equal(MTBExceptionCode.AlreadyLocked, Assert.Throws<MTBException>(() => a.Lock("afLockB")).ErrorCode);
+            Assert.True(a.FocusNow("afLockA", MTBCmdSetModes.NoWait, -1));
+            Assert.Equal(B(4), Assert.Single(bench.SentTo(0x19, AF, 3 | 0x80)).Bytes);
+            Assert.Equal(MTBExceptionCode.WrongLockingID, Assert.Throws<MTBException>(() => a.FocusNow("afLockB", MTBCmdSetModes.NoWait, -1)).ErrorCode);
             Assert.False(a.Unlock("afLockB"));
             Assert.True(a.Unlock("afLockA"));
             Assert.Equal(B(4, 0), bench.SentTo(0x19, AF, 17)[1].Bytes);

@@ -149,8 +149,9 @@ namespace MTBKernelCan29.Tests
 
             Assert.True(lamp.Lock("MainCtrl"));
             Assert.Equal(MTBExceptionCode.Locked, Assert.Throws<MTBException>(() => lamp.SetPosition(600, MTBCmdSetModes.NoWait, -1)).ErrorCode);
-            Assert.True(lamp.SetPositionCmd(600, MTBCmdSetModes.NoWait, -1));
+            Assert.True(lamp.SetPosition("MainCtrl", 600, MTBCmdSetModes.NoWait, -1));
             Assert.Equal(B(0, 0x02, 0x58), Assert.Single(bench.SentTo(0x19, 0x51, 0x12)).Bytes);
+            Assert.Equal(MTBExceptionCode.WrongLockingID, Assert.Throws<MTBException>(() => lamp.SetPosition("flOther", 700, MTBCmdSetModes.NoWait, -1)).ErrorCode);
             Assert.True(lamp.Unlock("MainCtrl"));
             Assert.Equal(new[] { B(0, 1), B(0, 0) }, Data(bench.SentTo(0x1B, 0x51, 0x61)));
         }
