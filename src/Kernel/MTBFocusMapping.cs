@@ -48,7 +48,13 @@ namespace ZENLELIO.MTB.MicControl
         public bool SetMappingMode(MTBFocusMappingMode mappingMode)
         {
             m_OwnerFocus.CheckWritable();
-            return SetMappingModeCmd(mappingMode);
+
+            if (!SetMappingModeCmd(mappingMode))
+                return false;
+
+            OnMappingModeChanged(mappingMode);
+            m_MappingMode = mappingMode;
+            return true;
         }
 
         /// <summary>

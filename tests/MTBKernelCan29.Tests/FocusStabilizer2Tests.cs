@@ -229,7 +229,7 @@ namespace MTBKernelCan29.Tests
             bench.Post(0x19, 0x07, 179, 12, 0, 3, 0, 0);
             bench.Post(0x19, 0x07, 179, 14, 0, 3, 0);
             bench.Post(0x19, 0x07, 179, 15, 0, 3, 0);
-            Raised(events, "piezo 0", "locate 0 0", "tubelens 0", "reference 0");
+            Raised(events, "piezo 0", "locate 0 0", "tubelens 0", "reference 0", "error " + (int)MTBExceptionCode.MTBNegativeCmdStop);
         }
 
         [Fact]

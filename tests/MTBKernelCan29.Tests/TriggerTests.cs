@@ -271,11 +271,11 @@ namespace MTBKernelCan29.Tests
             MTBFocusMapping mapping = FocusMapping(bench);
 
             Assert.True(mapping.SetMappingPositionList(new ArrayList { new[] { 10, 1 }, new[] { 20, 2 } }));
-            bench.Post(0x19, 0x07, 0x5F, 0xD0, 0x22, 1, 1);
-            Raised("mapping 1", "onOff 1");
+            Assert.True(mapping.SetMappingMode(MTBFocusMappingMode.MTBFocusMappingModeXFocus));
+            Raised("mapping 1");
             Assert.True(mapping.SetMappingPositionListEntry(0, new[] { 10, 1 }));
             Assert.True(mapping.SetMappingPositionListEntry(1, new[] { int.MinValue, 5 }));
-            Assert.Equal("1B/D1:01-00-00-00-00-07-DA-00-00-00-65 19/D1:01-00-01-00-00-07-E4-00-00-00-66 " +
+            Assert.Equal("1B/D1:01-00-00-00-00-07-DA-00-00-00-65 19/D1:01-00-01-00-00-07-E4-00-00-00-66 19/D0:01-01 " +
                          "19/D1:01-00-00-00-00-03-F2-00-00-00-65 19/D1:01-00-01-80-00-00-00-00-00-00-05", Frames(bench, 0x5F));
 
             m_Multi = new[] { B(1, 0, 0, 0, 0, 3, 0xF2, 0, 0, 0, 0x65), B(1, 0, 1, 0x80, 0, 0, 0, 0, 0, 0, 0), B(1) };

@@ -289,7 +289,7 @@ namespace ZENLELIO.MTB.MicControl
                                             m_PiezoFocusUsage = onOff;
                                             // Std CAN Error
                                             string cmdErrMsg = String.Empty;
-                                            MTBExceptionCode ec = GetMTBExceptionCode(m_Error, out cmdErrMsg);
+                                            MTBExceptionCode ec = GetMTBExceptionCode(errorCode, out cmdErrMsg);
                                             if (ec != MTBExceptionCode.Success)
                                             {
                                                 OnMTBError(ec, cmdErrMsg);
