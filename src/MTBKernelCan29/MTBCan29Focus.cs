@@ -268,7 +268,7 @@ namespace ZENLELIO.MTB.MicControl
                     return false;
                 }
             }
-            if (!SetMappingPositionListEntryCmd(list.Count - 1,
+            if ((list.Count > 0) && !SetMappingPositionListEntryCmd(list.Count - 1,
               (int[])(list[list.Count - 1]), true))
             {
                 return false;

@@ -400,6 +400,7 @@ namespace ZENLELIO.MTB.MicControl
             m_SettledEvent.Reset();
             if (!SendMessage(25, 179, (short)(m_IsLocked ? 131 : 3), data))
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.BUSY_FINISHED);
                 return false;
             }
 
@@ -434,8 +435,10 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             m_SettledEvent.Reset();
+            m_CompletionData = lNullData;
             if (!SendMessage(25, 179, (short)(m_IsLocked ? 130 : 2), lData))
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.BUSY_FINISHED);
                 return lNullData;
             }
 
@@ -554,9 +557,11 @@ namespace ZENLELIO.MTB.MicControl
             }
             ProcessStatus();
 
-            MTBOnOff onOff = ReadStabilizePeriodically(out m_Reason);
-            OnMTBPeriodicallyOnOffChanged(onOff, default(MTBFocusStabilizerPeriodicallyOnOffChangedReason));
+            MTBFocusStabilizerPeriodicallyOnOffChangedReason reason;
+            MTBOnOff onOff = ReadStabilizePeriodically(out reason);
+            OnMTBPeriodicallyOnOffChanged(onOff, reason);
             m_OnOff = onOff;
+            m_Reason = reason;
 
             uint period = ReadPeriod();
             OnMTBPeriodChanged(period);
@@ -623,7 +628,10 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     byte[] data = new byte[] { (byte)m_CanID, 1 };
                     object lReply;
-                    SendReadMessage(25, 179, 17, data, out lReply);
+                    if (!SendReadMessage(25, 179, 17, data, out lReply))
+                    {
+                        return false;
+                    }
                 }
 
                 m_LockerClientID = clientID;

@@ -314,6 +314,11 @@ namespace MTBKernelCan29.Tests
             Assert.True(a.Unlock("afLockA"));
             Assert.Equal(B(4, 0), bench.SentTo(0x19, AF, 17)[1].Bytes);
             Assert.Equal(MTBExceptionCode.ClientNotAvailable, Assert.Throws<MTBException>(() => a.Lock("afUnknown")).ErrorCode);
+            bench.Post(0x19, 0x07, AF, 17, 0x11, 4, 1);
+            Assert.True(a.IsLocked);
+            Assert.False(a.Unlock("afLockB"));
+            bench.Post(0x19, 0x07, AF, 17, 0x11, 4, 0);
+            Assert.False(a.IsLocked);
 
             a = AutoFocus(Start(Reads, false, "Monitorable"));
             Assert.Equal(MTBExceptionCode.NotControllable, Assert.Throws<MTBException>(() => a.GetPeriod()).ErrorCode);

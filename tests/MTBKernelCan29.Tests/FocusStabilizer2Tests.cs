@@ -160,7 +160,8 @@ namespace MTBKernelCan29.Tests
         public void StabilizingDataIsInitializedOffsetAndRead()
         {
             int error = 0;
-            CanBench bench = Start(f => Completes(f, 2, 3, 0xAA, 0xBB, 0, error));
+            bool withData = true;
+            CanBench bench = Start(f => Completes(f, 2, withData ? new[] { 3, 0xAA, 0xBB, 0, error } : new[] { 3, 0, 0 }));
             MTBCtrlCan29FocusStabilizer2 s = Stabilizer(bench);
             byte[] data;
 
@@ -177,6 +178,10 @@ namespace MTBKernelCan29.Tests
             Assert.Empty(data);
             Assert.False(s.InitWithStabilizingData(MTBCmdSetModes.Synchronous, new byte[256]));
             Assert.Equal(5, bench.SentTo(0x19, 179, 2).Length);
+
+            withData = false;
+            Assert.True(s.InitOnCurrentFocusPosition(out data));
+            Assert.Empty(data);
         }
 
         [Fact]
@@ -282,7 +287,7 @@ namespace MTBKernelCan29.Tests
         [Fact]
         public void LockingAndAccessRules()
         {
-            CanBench bench = Start(f => null);
+            CanBench bench = Start(f => f.Is(0x19, 179, 17) ? B(3) : null);
             MTBCtrlCan29FocusStabilizer2 s = Stabilizer(bench);
             MTBClientMgr.Register("df2A");
             MTBClientMgr.Register("df2B");
@@ -298,6 +303,12 @@ namespace MTBKernelCan29.Tests
             Assert.Equal(new[] { "19 88", "19 89", "19 8C" }, bench.Sent.Where(f => f.Sub > 128).Select(f => f.Class.ToString("X2") + " " + f.Sub.ToString("X2")));
             Assert.True(s.Unlock("df2A"));
             Assert.Equal(B(3, 0), bench.SentTo(0x19, 179, 17)[1].Bytes);
+            Fails(MTBExceptionCode.ClientNotAvailable, () => s.Lock("df2X"));
+            bench.Post(0x19, 0x07, 179, 17, 0, 3, 1);
+            Assert.True(s.IsLocked);
+            Assert.False(s.Unlock("df2B"));
+            bench.Post(0x19, 0x07, 179, 17, 0, 3, 0);
+            Assert.False(s.IsLocked);
 
             s = Stabilizer(Start(f => null, false, "Monitorable"));
             Fails(MTBExceptionCode.NotControllable, () => s.GetPeriod());

@@ -231,7 +231,7 @@ namespace MTBKernelCan29.Tests
 
             Assert.True(s.StartMonitoring("stabilizerMonitor"));
             Assert.Equal(B(3, 0x10), Assert.Single(bench.SentTo(0x1B, 179, 5)).Bytes);
-            Raised(events, "onOff 1 0", "period 1000", "deviation -10", "exclusive 1");
+            Raised(events, "onOff 1 2", "period 1000", "deviation -10", "exclusive 1");
 
             bench.Post(0x19, 0x07, 179, 1, 0, 3, 0, 4);
             bench.Post(0x19, 0x07, 179, 2, 0, 3, 2, 9, 8);
@@ -264,7 +264,7 @@ namespace MTBKernelCan29.Tests
         [Fact]
         public void LockerSendsTheLockedCommands()
         {
-            CanBench bench = Start(Reads);
+            CanBench bench = Start(f => f.Is(0x19, 179, 17) ? B(3) : Reads(f));
             MTBCtrlCan29FocusStabilizer s = Stabilizer(bench);
             MTBClientMgr.Register("stabilizerA");
             MTBClientMgr.Register("stabilizerB");

@@ -270,6 +270,7 @@ namespace MTBKernelCan29.Tests
             CanBench bench = Start();
             MTBFocusMapping mapping = FocusMapping(bench);
 
+            Assert.True(mapping.SetMappingPositionList(new ArrayList()));
             Assert.True(mapping.SetMappingPositionList(new ArrayList { new[] { 10, 1 }, new[] { 20, 2 } }));
             Assert.True(mapping.SetMappingMode(MTBFocusMappingMode.MTBFocusMappingModeXFocus));
             Raised("mapping 1");

@@ -98,7 +98,7 @@ namespace ZENLELIO.MTB.MicControl
     internal enum MTBChannel
     {
         /// <summary>Mounting angle of the autofocus.</summary>
-        MTBMountingAngle = AutoFocusCommandSet.MTBLogAddress.MTBMountingAngle
+        MTBMountingAngle = (int)AutoFocusCommandSet.MTBLogAddress.MTBMountingAngle
     }
 
     /// <summary>

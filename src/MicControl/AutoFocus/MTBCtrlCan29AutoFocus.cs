@@ -568,6 +568,7 @@ namespace ZENLELIO.MTB.MicControl
                             bytes);
             if (!ok)
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Free);
                 return false;
             }
 
@@ -598,6 +599,7 @@ namespace ZENLELIO.MTB.MicControl
                             bytes);
             if (!ok)
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Free);
                 return false;
             }
 
@@ -629,6 +631,7 @@ namespace ZENLELIO.MTB.MicControl
                             bytes);
             if (!ok)
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Free);
                 return false;
             }
 
@@ -685,6 +688,7 @@ namespace ZENLELIO.MTB.MicControl
                             bytes);
             if (!ok)
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Free);
                 return false;
             }
 
@@ -979,7 +983,6 @@ namespace ZENLELIO.MTB.MicControl
             {
                 log.Debug("Lock ID " + clientID);
             }
-            m_LockingChanging = true;
             bool isMain = (clientID == "MainCtrl");
 
             if (IsLocked)
@@ -1003,6 +1006,7 @@ namespace ZENLELIO.MTB.MicControl
                 throw new MTBException(MTBResource.Instance.GetResString("errClientNotAvailable"), 
                                        MTBExceptionCode.ClientNotAvailable, clientID);
             }
+            m_LockingChanging = true;
             if (((m_Accessibility & (MTBAccessibility.SyncRead | MTBAccessibility.SyncWrite)) != 0)
                 && (!isMain))
             {
@@ -1011,10 +1015,14 @@ namespace ZENLELIO.MTB.MicControl
                 bytes[1] = (Byte)(int)MTBOnOff.On; // Aktiv
 
                 Object oValues;
-                SendReadMessage((Int16)MTBCommandNumber.CmdWriteWait, 
+                if (!SendReadMessage((Int16)MTBCommandNumber.CmdWriteWait, 
                                 (Int16)MTBCanClass.AutoFocus, 
                                 (Int16)MTBCanSubClass.AutoFocus_Start_Sequence_Authorization, 
-                                bytes, out oValues);
+                                bytes, out oValues))
+                {
+                    m_LockingChanging = false;
+                    return false;
+                }
             }
             m_LockerClientID = clientID;
             IsLocked = true;
@@ -1033,13 +1041,13 @@ namespace ZENLELIO.MTB.MicControl
             {
                 log.Debug("Unlock ID " + clientID);
             }
-            m_LockingChanging = true;
             bool isMain = (clientID == "MainCtrl");
 
             if ((!isMain) && (!IsLockedForClient(clientID)))
             {
                 return false;
             }
+            m_LockingChanging = true;
 
             if (((m_Accessibility & (MTBAccessibility.SyncRead | MTBAccessibility.SyncWrite)) != 0)
                 && (!isMain))

@@ -701,6 +701,7 @@ namespace ZENLELIO.MTB.MicControl
 
             m_Device.UpdateComponentIsBusy(m_ID, BusyState.BusyLocal);
             m_SettledEvent.Reset();
+            m_CompletionData = newData;
             if (!SendMessage(
                     (short)eCanClass.MTBExecute,
                     (short)eCanNodeItem.MTBStab,
@@ -1207,7 +1208,6 @@ namespace ZENLELIO.MTB.MicControl
         public override bool Lock(String clientID)
         {
             if (log.IsDebugEnabled) log.Debug("Lock ID " + clientID);
-            m_LockingChanging = true;
             bool isMainCtrl = (clientID == "MainCtrl");
             if (IsLocked)
             {
@@ -1233,6 +1233,7 @@ namespace ZENLELIO.MTB.MicControl
                         MTBExceptionCode.ClientNotAvailable, clientID);
                 }
             }
+            m_LockingChanging = true;
             if ((m_Accessibility == MTBAccessibility.Controllable) ||
                 (m_Accessibility == MTBAccessibility.Full))
             {
@@ -1240,8 +1241,12 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     byte[] data = { (byte)m_CanID, 1 };	//lock
                     object res;
-                    SendReadMessage((short)eCanClass.MTBExecute, (short)eCanNodeItem.MTBStab,
-                        (short)eCanMTBStab.MTBStabLock, data, out res, 0);
+                    if (!SendReadMessage((short)eCanClass.MTBExecute, (short)eCanNodeItem.MTBStab,
+                        (short)eCanMTBStab.MTBStabLock, data, out res, 0))
+                    {
+                        m_LockingChanging = false;
+                        return false;
+                    }
                 }
             }
             m_LockerClientID = clientID;
@@ -1254,12 +1259,12 @@ namespace ZENLELIO.MTB.MicControl
         public override bool Unlock(String clientID)
         {
             if (log.IsDebugEnabled) log.Debug("Unlock ID " + clientID);
-            m_LockingChanging = true;
             bool isMainCtrl = (clientID == "MainCtrl");
             if (!(isMainCtrl) && !IsLockedForClient(clientID))
             {
                 return false;
             }
+            m_LockingChanging = true;
             if ((m_Accessibility == MTBAccessibility.Controllable) ||
                 (m_Accessibility == MTBAccessibility.Full))
             {
