@@ -277,7 +277,11 @@ namespace ZENLELIO.MTB.MicControl
             break;
 
           default:
-            return null;
+            if(avoidException)
+              return null;
+
+            return new MTBException(MTBResource.Instance.GetResString("errDescriptor"), (MTBExceptionCode)MTBResource.XException.errDescriptor,
+                                    blockID.ToString("X"), entryID.ToString("X"), CanNodeAddress.ToString("X"), this.Name);
         }
       }
 
@@ -767,6 +771,8 @@ namespace ZENLELIO.MTB.MicControl
             return typeof(System.UInt32);
           case DescriptorDataType.FloatD:
             return typeof(System.Single);
+          case DescriptorDataType.DoubleD:
+            return typeof(System.Double);
         }
 
         return typeof(System.Object);
@@ -790,7 +796,7 @@ namespace ZENLELIO.MTB.MicControl
         else if(value == typeof(System.Single))
           m_DataType = DescriptorDataType.FloatD;
         else if(value == typeof(System.Double))
-          m_DataType = DescriptorDataType.FloatD;
+          m_DataType = DescriptorDataType.DoubleD;
         else
           m_DataType = DescriptorDataType.NothingD;
       }

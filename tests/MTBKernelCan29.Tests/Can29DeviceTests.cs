@@ -143,6 +143,18 @@ namespace MTBKernelCan29.Tests
         }
 
         [Fact]
+        public void DescriptorOfTypeDoubleHasTheDoubleSystemType()
+        {
+            MTBCan29Descriptor descriptor = new MTBCan29Descriptor(CanBench.B(0x20, 0x03, 0x16, 0x11, 0x40, 0x09, 0x21, 0xFB, 0x54, 0x44, 0x2D, 0x18));
+            Assert.Equal(typeof(double), descriptor.DataSystemType);
+
+            descriptor.DataSystemType = typeof(float);
+            Assert.Equal(MTBCan29Descriptor.DescriptorDataType.FloatD, descriptor.DataType);
+            descriptor.DataSystemType = typeof(double);
+            Assert.Equal(MTBCan29Descriptor.DescriptorDataType.DoubleD, descriptor.DataType);
+        }
+
+        [Fact]
         public void WriteSessionLocksWritesAndUnlocks()
         {
             CanBench bench = Start();

@@ -189,20 +189,20 @@ namespace MTBKernelCan29.Tests
         }
 
         [Fact]
-        public void BothRingsRejectedIsAppliedWithoutMovement()
+        public void RingsThatAllRejectTheirPositionFailUnapplied()
         {
             CanBench bench = Start(Node, Modes, "2", "CorrectionServo2='MTBCorr2' ", "Motorization='InstalledNo' ");
             List<string> events = new List<string>();
             MTBCtrlCan29ObjCorrController controller = Controller(bench, events);
 
-            Assert.True(controller.ApplyParameters(1, MTBCmdSetModes.Synchronous));
-            Assert.True(controller.ApplyParameters(2, MTBCmdSetModes.Synchronous));
-            Assert.True(controller.IsApplied);
+            Assert.False(controller.ApplyParameters(1, MTBCmdSetModes.Synchronous));
+            Assert.False(controller.ApplyParameters(2, MTBCmdSetModes.Synchronous));
+            Assert.False(controller.IsApplied);
             Assert.Equal(BusyState.NotBusy, Busy(controller));
-            Raised(events, "applied True");
             Assert.Empty(bench.SentTo(0x19, 0x70, 0x02));
             Assert.Empty(bench.SentTo(0x19, 0x5F, 0x01));
-            Assert.DoesNotContain(events, e => e.StartsWith("distance"));
+            Thread.Sleep(100);
+            Assert.Empty(events);
         }
     }
 }

@@ -71,7 +71,7 @@ namespace ZENLELIO.MTB.MicControl
                     CompName = "(CAN addr.: 0x" + Param.DeviceCanAddress.ToString("X2") + "/DevId: 0x" + Param.DeviceID.ToString("X2") + ")";
 
                 // Find component element in XML
-                if ((ComponentNode = XmlComps.SelectSingleNode("/Components/Component[@ComponentName='" + CompName + "' and DeviceID='0x" + Param.DeviceID.ToString("X2") + "']")) == null)
+                if ((ComponentNode = XmlComps.SelectSingleNode("/Components/Component[@ComponentName=concat('" + CompName.Replace("'", "', \"'\", '") + "', '') and DeviceID='0x" + Param.DeviceID.ToString("X2") + "']")) == null)
                 {
                     XmlElem = XmlComps.CreateElement("Component");
                     XmlElem.SetAttribute("ComponentName", CompName);

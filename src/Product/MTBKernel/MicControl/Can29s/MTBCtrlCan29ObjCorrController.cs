@@ -256,11 +256,11 @@ namespace ZENLELIO.MTB.MicControl
                 }
             }
 
-            if (!parametersAreApplied1 && !parametersAreApplied2)
+            if (!parametersAreApplied1 && (!parametersAreApplied2 || double.IsNaN(correction2)))
             {
-                UpdateIsApplied(true);
+                UpdateIsApplied(false);
                 OnApplyParametersCompleted();
-                return true;
+                return false;
             }
             
             // Do not move nosepiece if objective corr rings have not moved

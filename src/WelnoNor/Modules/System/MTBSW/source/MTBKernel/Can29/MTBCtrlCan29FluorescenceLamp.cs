@@ -578,7 +578,11 @@ namespace ZENLELIO.MTB.MicControl
             }
             byte[] lSendData = MTBTool.ConvertCan29Data((byte)3, (short)level);
             if (!this.SendMessage(0x19, 0x51, (byte)(m_IsLocked ? 0x12 : 0x02), lSendData))
+            {
+                if (curFpos != curSpos)
+                    m_Device.UpdateComponentIsBusy(m_ID, BusyState.free);
                 return false;
+            }
             
             //if position are different, motor will run and needs to be checked for settled state
             if (curFpos != curSpos)
@@ -649,7 +653,11 @@ namespace ZENLELIO.MTB.MicControl
 
             byte[] lSendData = MTBTool.ConvertCan29Data((byte)level, (short)position);
             if (!SendMessage(0x19, 0x51, (byte)(m_IsLocked ? 0x12 : 0x02), lSendData))
+            {
+                if (level == m_ActualLevel)
+                    m_Device.UpdateComponentIsBusy(m_ID, BusyState.free);
                 return false;
+            }
             //if motor moves, wait for settled event and update position
             if (!this.DoSynchronous(mode, timeout))
                 return false;
@@ -701,8 +709,9 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns> If the component is warming up</returns>
         protected override bool ReadWarmingUp()
         {
-            if (!IsMonitoring)
-                ReadStatus(out m_Status);
+            int status;
+            if (!IsMonitoring && ReadStatus(out status))
+                m_Status = status;
             return ((m_Status & 0x4000) == 0x4000);
         }
 
