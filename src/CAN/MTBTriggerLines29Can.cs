@@ -201,7 +201,7 @@ namespace ZENLELIO.MTB.MicControl
 
             if(!ReadConfiguration(out input, out signalEdge, out pulseDuration, out pulseDelay))
             {
-                return 0x00;
+                return m_InputSelection;
             }
 
             return input;
@@ -258,7 +258,12 @@ namespace ZENLELIO.MTB.MicControl
         {
             byte input;
 
-            ReadConfiguration(out input, out signalEdge, out pulseDuration, out pulseDelay);
+            if (!ReadConfiguration(out input, out signalEdge, out pulseDuration, out pulseDelay))
+            {
+                signalEdge = m_SignalEdge;
+                pulseDuration = m_PulseDuration;
+                pulseDelay = m_PulseDelay;
+            }
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <param name="triggerMode">The trigger mode.</param>
         /// <param name="cmdSetMode">Synchronous: returns when the mode is set.</param>
         /// <param name="timeout">Time in ms to wait; below 0: <see cref="MTBCtrlComponent.SyncTimeout"/>.</param>
-        /// <returns>false if the command could not be sent</returns>
+        /// <returns>false if the command could not be sent or the node did not confirm a change waited for</returns>
         public bool SetTriggerMode(MTBTriggerMode triggerMode, MTBCmdSetModes cmdSetMode, int timeout)
         {
             m_Owner.CheckWritable();

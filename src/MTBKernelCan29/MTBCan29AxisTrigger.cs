@@ -210,7 +210,7 @@ namespace ZENLELIO.MTB.MicControl
             if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
               (Int16)(0x60 + m_SubIDOffset), dataSend, out data))
             {
-                return MTBTriggerMode.MTBTriggerModeOff;
+                return m_TriggerMode;
             }
             return this.DeviceToMTBTriggerMode(((byte[])(data))[1]);
         }
@@ -218,6 +218,7 @@ namespace ZENLELIO.MTB.MicControl
         protected override bool SetTriggerModeCmd(MTBTriggerMode triggerMode, MTBCmdSetModes cmdSetMode, int timeout)
         {
             Object data = null;
+            bool ok = true;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID, this.MTBToDeviceTriggerMode(triggerMode) };
 
             if (((cmdSetMode & MTBCmdSetModes.Synchron) == MTBCmdSetModes.Synchron) || (triggerMode == MTBTriggerMode.MTBTriggerModeOff))
@@ -230,17 +231,18 @@ namespace ZENLELIO.MTB.MicControl
                                 timeout < 0 ? m_OwnerContinual.SyncTimeout : timeout))
                 {
                     log.ErrorFormat("Failed to set trigger mode synchronously for {0}", m_OwnerContinual.ID);
+                    ok = false;
                 }
             }
             else
             {
-                m_OwnerContinual.SendMessage((Int16)27, m_CmdNr, (Int16)(0x60 + m_SubIDOffset), dataSend);
+                ok = m_OwnerContinual.SendMessage((Int16)27, m_CmdNr, (Int16)(0x60 + m_SubIDOffset), dataSend);
             }
             if (triggerMode == MTBTriggerMode.MTBTriggerModeOff)
             {
                 m_OwnerContinual.UpdatePosition(m_OwnerContinual.ReadPosition());
             }
-            return true;
+            return ok;
         }
 
         protected override int ReadMaxTriggerPositionListLength()

@@ -124,6 +124,33 @@ namespace MTBKernelCan29.Tests
         }
 
         [Fact]
+        public void ChannelKeepsItsRecordWhenTheReadFailsOrIsShort()
+        {
+            CanBench bench = Start();
+            IMTBAMPTriggerChannel channel = Watch(bench.Get<IMTBAMPTrigger>("MTBTrigger").Channels[0]);
+            Assert.True(channel.SetInputSelection(7) && channel.SetEdgeModeConfiguration(MTBAMPTriggerEdgeDetection.ecAMP_TriggerFallingEdge, 1000, 20));
+            MTBAMPTriggerEdgeDetection edge;
+            uint duration, delay;
+
+            m_ChannelRecord = CanBench.B(0, 9, 3);
+            Assert.Equal(7, channel.GetInputSelection());
+            channel.GetEdgeModeConfiguration(out edge, out duration, out delay);
+            Assert.Equal(new object[] { MTBAMPTriggerEdgeDetection.ecAMP_TriggerFallingEdge, 1000u, 20u }, new object[] { edge, duration, delay });
+
+            Func<Frame, object> answer = bench.Answer;
+            bench.Answer = null;
+            Assert.Equal(7, channel.GetInputSelection());
+            channel.GetEdgeModeConfiguration(out edge, out duration, out delay);
+            Assert.Equal(new object[] { MTBAMPTriggerEdgeDetection.ecAMP_TriggerFallingEdge, 1000u, 20u }, new object[] { edge, duration, delay });
+
+            bench.Answer = answer;
+            m_ChannelRecord = new byte[11];
+            m_ChannelRecord[1] = 9;
+            Assert.Equal(9, channel.GetInputSelection());
+            AssertEvents("input 7", "ecAMP_TriggerFallingEdge 1000 20", "input 9");
+        }
+
+        [Fact]
         public void OutputSetsItsRecordAndReadsItBack()
         {
             CanBench bench = Start();

@@ -92,8 +92,8 @@ namespace MTBKernelCan29.Tests
             m_Reads[0x5F70] = B(1, 7);
             Assert.Equal(MTBTriggerMode.MTBTriggerModeFifo, trigger.GetTriggerMode());
             m_Reads.Clear();
-            Assert.Equal(MTBTriggerMode.MTBTriggerModeOff, trigger.GetTriggerMode());
-            Raised("mode 6", "mode 0");
+            Assert.Equal(MTBTriggerMode.MTBTriggerModeFifo, trigger.GetTriggerMode());
+            Raised("mode 6");
 
             Assert.True(bench.Get<MTBCtrlAxis>("MTBFocus").StartMonitoring("MainCtrl"));
             bench.ClearSent();
@@ -102,7 +102,7 @@ namespace MTBKernelCan29.Tests
             bench.Post(0x19, 0x07, 0x5F, 0x70, 0x22, 1, 8);
             Assert.Equal(MTBTriggerMode.MTBTriggerModeSRext, trigger.GetTriggerMode());
             Assert.Empty(bench.Sent);
-            Raised("mode 6", "mode 0", "mode 7");
+            Raised("mode 6", "mode 7");
         }
 
         [Fact]
@@ -195,7 +195,7 @@ namespace MTBKernelCan29.Tests
             Assert.Equal(MTBTriggerMode.UserSteps, trigger.GetTriggerMode());
 
             m_Completes = false;
-            Assert.True(trigger.SetTriggerMode(MTBTriggerMode.Disabled, MTBCmdSetModes.NoWait, 200));
+            Assert.False(trigger.SetTriggerMode(MTBTriggerMode.Disabled, MTBCmdSetModes.NoWait, 200));
             Assert.False(trigger.SetTriggerPositionList(new short[] { 1 }));
         }
 

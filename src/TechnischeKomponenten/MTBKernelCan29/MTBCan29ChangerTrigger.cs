@@ -108,7 +108,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerChanger.CanID };
-			if (!m_OwnerChanger.SendReadMessage(24, m_CmdNr, 0x90, msgData, out deviceData)) return MTBTriggerMode.Disabled;
+			if (!m_OwnerChanger.SendReadMessage(24, m_CmdNr, 0x90, msgData, out deviceData)) return m_TriggerMode;
 
 			return DeviceToMTBTriggerMode(((byte[])deviceData)[1]);
 		}
@@ -124,15 +124,20 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			byte[] msgData = new byte[2] { (byte)m_OwnerChanger.CanID, MTBToDeviceTriggerMode(triggerMode) };
 
+			bool confirmed = true;
 			m_CompletionEvent.Reset();
 			if (!m_OwnerChanger.SendMessage(25, m_CmdNr, 0x90, msgData)) return false;
 			if ((cmdSetMode & MTBCmdSetModes.WaitUntilHasChanged) == MTBCmdSetModes.WaitUntilHasChanged || triggerMode == MTBTriggerMode.Disabled)
 			{
-				if (!m_CompletionEvent.WaitOne(timeout < 0 ? m_OwnerChanger.SyncTimeout : timeout, false)) log.ErrorFormat("Timeout on setting trigger mode synchronously for {0}", m_OwnerChanger.ID);
+				if (!m_CompletionEvent.WaitOne(timeout < 0 ? m_OwnerChanger.SyncTimeout : timeout, false))
+				{
+					log.ErrorFormat("Timeout on setting trigger mode synchronously for {0}", m_OwnerChanger.ID);
+					confirmed = false;
+				}
 			}
 			if (triggerMode == MTBTriggerMode.Disabled) m_OwnerChanger.UpdatePosition(m_OwnerChanger.ReadPosition());
 
-			return true;
+			return confirmed;
 		}
 
 		#endregion general
@@ -291,7 +296,7 @@ namespace ZENLELIO.MTB.MicControl
 			}
 			startPosition = MTBTool.ConvertCan29Short((byte[])deviceData, 1);
 			stepSize = MTBTool.ConvertCan29Short((byte[])deviceData, 3);
-			numOfSteps = MTBTool.ConvertCan29Short((byte[])deviceData, 5);
+			numOfSteps = MTBTool.ConvertCan29UShort((byte[])deviceData, 5);
 			return true;
 		}
 

@@ -110,7 +110,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
-			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x90, msgData, out deviceData)) return MTBTriggerMode.Disabled;
+			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x90, msgData, out deviceData)) return m_TriggerMode;
 
 			return DeviceToMTBTriggerMode(((byte[])deviceData)[1]);
 		}
@@ -126,15 +126,20 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			byte[] msgData = new byte[2] { (byte)m_OwnerContinual.CanID, MTBToDeviceTriggerMode(triggerMode) };
 
+			bool confirmed = true;
 			m_CompletionEvent.Reset();
 			if (!m_OwnerContinual.SendMessage(25, m_CmdNr, 0x90, msgData)) return false;
 			if ((cmdSetMode & MTBCmdSetModes.WaitUntilHasChanged) == MTBCmdSetModes.WaitUntilHasChanged || triggerMode == MTBTriggerMode.Disabled)
 			{
-				if (!m_CompletionEvent.WaitOne(timeout < 0 ? m_OwnerContinual.SyncTimeout : timeout, false)) log.ErrorFormat("Timeout on setting trigger mode synchronously for {0}", m_OwnerContinual.ID);
+				if (!m_CompletionEvent.WaitOne(timeout < 0 ? m_OwnerContinual.SyncTimeout : timeout, false))
+				{
+					log.ErrorFormat("Timeout on setting trigger mode synchronously for {0}", m_OwnerContinual.ID);
+					confirmed = false;
+				}
 			}
 			if (triggerMode == MTBTriggerMode.Disabled) m_OwnerContinual.UpdatePosition(m_OwnerContinual.ReadPosition());
 
-			return true;
+			return confirmed;
 		}
 
 		#endregion general
@@ -296,7 +301,7 @@ namespace ZENLELIO.MTB.MicControl
 			}
 			startPosition = MTBTool.ConvertCan29Short((byte[])deviceData, 1);
 			stepSize = MTBTool.ConvertCan29Short((byte[])deviceData, 3);
-			numOfSteps = MTBTool.ConvertCan29Short((byte[])deviceData, 5);
+			numOfSteps = MTBTool.ConvertCan29UShort((byte[])deviceData, 5);
 			return true;
 		}
 

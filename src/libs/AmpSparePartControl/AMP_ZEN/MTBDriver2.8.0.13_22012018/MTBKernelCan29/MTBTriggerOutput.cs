@@ -164,7 +164,7 @@ namespace ZENLELIO.MTB.MicControl
             ushort             ANDmask;
             ushort             ORmask;
             if (!ReadConfiguration(out signalMode, out invert, out directInput, out ANDmask, out ORmask))
-                return MTBAMPTriggerInput.Direct;
+                return m_InputSignalMode;
             return signalMode;
         }
 
@@ -207,7 +207,7 @@ namespace ZENLELIO.MTB.MicControl
             ushort             ANDmask;
             ushort             ORmask;
             if (!ReadConfiguration(out signalMode, out invert, out directInput, out ANDmask, out ORmask))
-                return false;
+                return m_InvertSignal;
             return invert;
         }
 
@@ -250,7 +250,7 @@ namespace ZENLELIO.MTB.MicControl
             ushort             ANDmask;
             ushort             ORmask;
             if (!ReadConfiguration(out signalMode, out invert, out directInput, out ANDmask, out ORmask))
-                return (byte)0;
+                return m_DirectInput;
             return directInput;
         }
 
@@ -294,7 +294,7 @@ namespace ZENLELIO.MTB.MicControl
             ushort             ANDmask;
             ushort             ORmask;
             if (!ReadConfiguration(out signalMode, out invert, out directInput, out ANDmask, out ORmask))
-                return (ushort)0;
+                return m_ChannelMask[operation];
             return operation == MTBAMPTriggerMaskOperation.AND ? ANDmask : ORmask;
         }
 
