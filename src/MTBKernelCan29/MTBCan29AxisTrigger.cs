@@ -85,8 +85,8 @@ namespace ZENLELIO.MTB.MicControl
             switch (cmdClass)
             {
                 case 7:
-                    int subIDOffset = cmdSubNr - m_SubIDOffset;
-                    switch (subIDOffset)
+                    int relativeSubNr = cmdSubNr - m_SubIDOffset;
+                    switch (relativeSubNr)
                     {
                         case 0x60:      // TRIGGER_MODE
                             MTBTriggerMode triggerMode = this.DeviceToMTBTriggerMode(data[1]);

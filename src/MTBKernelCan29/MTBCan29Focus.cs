@@ -100,9 +100,9 @@ namespace ZENLELIO.MTB.MicControl
                             break;
 
                         case 0xD6:		// MAPPING_ON_OFF
-                            MTBOnOff onOff1 = (MTBOnOff)data[1];
-                            this.OnMappingOnOffChanged(onOff1);
-                            m_OnOff = onOff1;
+                            MTBOnOff mappingOnOff = (MTBOnOff)data[1];
+                            this.OnMappingOnOffChanged(mappingOnOff);
+                            m_OnOff = mappingOnOff;
                             break;
                     }
                     break;
@@ -243,18 +243,18 @@ namespace ZENLELIO.MTB.MicControl
 
             for (int i = 0; i < answers.Length - 1; i++)
             {
-                int posOne = MTBTool.ConvertCan29Long((byte[])answers[i], 3);
-                int posTwo = MTBTool.ConvertCan29Long((byte[])answers[i], 7);
-                if ((posOne == System.Int32.MinValue) || (posTwo == System.Int32.MinValue))
+                int stagePosition = MTBTool.ConvertCan29Long((byte[])answers[i], 3);
+                int focusPosition = MTBTool.ConvertCan29Long((byte[])answers[i], 7);
+                if ((stagePosition == System.Int32.MinValue) || (focusPosition == System.Int32.MinValue))
                 {
                     break;
                 }
 
-                posOne = ((m_MappingMode == MTBFocusMappingMode.MTBFocusMappingModeXFocus) || (m_MappingMode == MTBFocusMappingMode.MTBFocusMappingModeXFocusYFocus)) ?
-                  m_XAxis.UseOffset(posOne, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused) :
-                  m_YAxis.UseOffset(posOne, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused);
-                posTwo = m_OwnerFocus.UseOffset(posTwo, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused);
-                focusEntry.Add(new int[] { posOne, posTwo });
+                stagePosition = ((m_MappingMode == MTBFocusMappingMode.MTBFocusMappingModeXFocus) || (m_MappingMode == MTBFocusMappingMode.MTBFocusMappingModeXFocusYFocus)) ?
+                  m_XAxis.UseOffset(stagePosition, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused) :
+                  m_YAxis.UseOffset(stagePosition, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused);
+                focusPosition = m_OwnerFocus.UseOffset(focusPosition, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused);
+                focusEntry.Add(new int[] { stagePosition, focusPosition });
             }
             return new System.Collections.ArrayList(focusEntry);
         }
@@ -287,17 +287,17 @@ namespace ZENLELIO.MTB.MicControl
             {
                 return new Int32[] { Int32.MinValue, Int32.MinValue };
             }
-            int posOne = MTBTool.ConvertCan29Long((byte[])dataRec, 3);
-            int posTwo = MTBTool.ConvertCan29Long((byte[])dataRec, 7);
-            if ((posOne != System.Int32.MinValue) && (posTwo != System.Int32.MinValue))
+            int stagePosition = MTBTool.ConvertCan29Long((byte[])dataRec, 3);
+            int focusPosition = MTBTool.ConvertCan29Long((byte[])dataRec, 7);
+            if ((stagePosition != System.Int32.MinValue) && (focusPosition != System.Int32.MinValue))
             {
-                posOne = ((m_MappingMode == MTBFocusMappingMode.MTBFocusMappingModeXFocus) || (m_MappingMode == MTBFocusMappingMode.MTBFocusMappingModeXFocusYFocus)) ?
-                  m_XAxis.UseOffset(posOne, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused) :
-                  m_YAxis.UseOffset(posOne, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused);
-                posTwo = m_OwnerFocus.UseOffset(posTwo,
+                stagePosition = ((m_MappingMode == MTBFocusMappingMode.MTBFocusMappingModeXFocus) || (m_MappingMode == MTBFocusMappingMode.MTBFocusMappingModeXFocusYFocus)) ?
+                  m_XAxis.UseOffset(stagePosition, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused) :
+                  m_YAxis.UseOffset(stagePosition, MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused);
+                focusPosition = m_OwnerFocus.UseOffset(focusPosition,
                   MTBCtrlContinual.UseOffsetReturn.MTBUO_OffsetToUnused);
             }
-            return new Int32[] { posOne, posTwo };
+            return new Int32[] { stagePosition, focusPosition };
         }
 
         protected override bool SetMappingPositionListEntryCmd(int index, int[] entry)

@@ -181,9 +181,9 @@ namespace ZENLELIO.MTB.MicControl
 
                                 case (short)AutoFocusCommandSet.MTBDescNumber.ZTubeShiftingFocusMonitoring:
                                     { 
-                                        Int32 lockState = MTBTool.ConvertCan29Long(bytes, 1);
-                                        OnMTBFocusPositionOffsetChanged(lockState);
-                                        m_FocusPositionOffset = lockState;
+                                        Int32 focusPositionOffset = MTBTool.ConvertCan29Long(bytes, 1);
+                                        OnMTBFocusPositionOffsetChanged(focusPositionOffset);
+                                        m_FocusPositionOffset = focusPositionOffset;
                                     }
                                     break;
 
@@ -204,17 +204,17 @@ namespace ZENLELIO.MTB.MicControl
                                 case (Int16)MTBCanSubClass.AutoFocus_Set_Focus_Position_Offset_For_Current_Position:
                                 case (Int16)MTBCanSubClass.AutoFocus_Set_Focus_Position_Offset_For_Current_Position_Start_Stop_Authorization:
                                     {                                        
-                                        int error = 3; /*Auto Focus + Monitor Writing Sequence Handling Descriptor => 1 (CMF Error) + 2(CT Err) = 3 Bytes */                                                                 
+                                        int answerLength = 3; /*Auto Focus + Monitor Writing Sequence Handling Descriptor => 1 (CMF Error) + 2(CT Err) = 3 Bytes */                                                                 
                                         if ((cmdSubNr == (Int16)MTBCanSubClass.AutoFocus_Set_Focus_Position_Offset)
                                             || (cmdSubNr == (Int16)MTBCanSubClass.AutoFocus_Set_Focus_Position_Offset_Start_Stop_Authorization))
                                         {
                                             //autofocus 1 Byte + int 4 Bytes = 5 => +2 CT Error
-                                            error = 7;
+                                            answerLength = 7;
                                         }
                                         UInt16 ctError = 0;
-                                        if (bytes.Length >= error)
+                                        if (bytes.Length >= answerLength)
                                         {                                            
-                                            ctError = MTBTool.ConvertCan29UShort(bytes, error - 2);                                       
+                                            ctError = MTBTool.ConvertCan29UShort(bytes, answerLength - 2);                                       
                                         }
                                         m_Error = ctError;
                                         if (ctError != 0)
@@ -326,10 +326,10 @@ namespace ZENLELIO.MTB.MicControl
             m_Device.UpdateComponentIsBusy(m_ID, ((aftest || calculates) ? BusyState.Busy : BusyState.Free));
 
             string errMsg = String.Empty;
-            MTBExceptionCode exception;
-            if ((exception = GetMTBExceptionCode(m_Error, out errMsg)) != MTBExceptionCode.Success)
+            MTBExceptionCode exceptionCode;
+            if ((exceptionCode = GetMTBExceptionCode(m_Error, out errMsg)) != MTBExceptionCode.Success)
             {
-                OnMTBError(exception, errMsg);
+                OnMTBError(exceptionCode, errMsg);
             }
         }
 
@@ -339,62 +339,62 @@ namespace ZENLELIO.MTB.MicControl
         private MTBExceptionCode GetMTBExceptionCode(UInt16 autoFocusCode, out string errorMsg)
         {
             //GetCtErrorMsg bzw. GetAutoFocusMsg aus ctfw\ctfw.cpp
-            MTBExceptionCode exception;
-            string mtbErrorCode;
+            MTBExceptionCode exceptionCode;
+            string errorFormat;
             switch (autoFocusCode & 0x00FF) // Bits 8..15 ignorieren: darueber laeuft MTBOU/FFP-Fehlercode
             {
                 case 0:
-                    mtbErrorCode = String.Empty;
-                    exception = MTBExceptionCode.Success;
+                    errorFormat = String.Empty;
+                    exceptionCode = MTBExceptionCode.Success;
                     break;
 
                 case 96: // ct_file_open_error_imt_file  convert_error_imt s.u., aber in ctdefs.h fehlt ct_file_open_error_imt_file auch im Resource File;
-                    mtbErrorCode = MTBResource.Instance.GetResString("errAutoFocusObjective"); //"Objektiv mit diesem Autofokus-Parametersatz nicht verwendbar.";
-                    exception = MTBExceptionCode.IndividualObjectiveTypeFailure;
+                    errorFormat = MTBResource.Instance.GetResString("errAutoFocusObjective"); //"Objektiv mit diesem Autofokus-Parametersatz nicht verwendbar.";
+                    exceptionCode = MTBExceptionCode.IndividualObjectiveTypeFailure;
                     break;
 
                 case 97: // CT_AUTO_FOCUS_FAULT_FOCUS_LOCKED
-                    mtbErrorCode = MTBResource.Instance.GetResString("errAutoFocusFocusLocked"); //"Focustaste oder externer Fokustrieb ist aktiv.";
-                    exception = MTBExceptionCode.FocusLocked;
+                    errorFormat = MTBResource.Instance.GetResString("errAutoFocusFocusLocked"); //"Focustaste oder externer Fokustrieb ist aktiv.";
+                    exceptionCode = MTBExceptionCode.FocusLocked;
                     break;
 
                 case 98: // CT_AUTO_FOCUS_FAULT_FOCUS_LOCK
-                    mtbErrorCode = MTBResource.Instance.GetResString("errAutoFocusFocusLockingFailed"); //"Focus lässt sich nicht verriegeln";
-                    exception = MTBExceptionCode.FocusLockingFault;
+                    errorFormat = MTBResource.Instance.GetResString("errAutoFocusFocusLockingFailed"); //"Focus lässt sich nicht verriegeln";
+                    exceptionCode = MTBExceptionCode.FocusLockingFault;
                     break;
 
                 case 99: // CT_AUTO_FOCUS_FAULT_FOCUS_LIMIT
-                    mtbErrorCode = MTBResource.Instance.GetResString("errAutoFocusFocusOnLimit"); //"Schärfeanschlag: Focus steht bereits auf der optischen Schärfe bzw. auf Anschlag.";
-                    exception = MTBExceptionCode.AutoFocusLimitNotReached;
+                    errorFormat = MTBResource.Instance.GetResString("errAutoFocusFocusOnLimit"); //"Schärfeanschlag: Focus steht bereits auf der optischen Schärfe bzw. auf Anschlag.";
+                    exceptionCode = MTBExceptionCode.AutoFocusLimitNotReached;
                     break;
 
                 case 100: // CT_AUTO_FOCUS_FAULT_CAMERA
-                    mtbErrorCode = MTBResource.Instance.GetResString("errAutoFocusCamera"); //"Kamerafehler.";
-                    exception = MTBExceptionCode.CameraFault;
+                    errorFormat = MTBResource.Instance.GetResString("errAutoFocusCamera"); //"Kamerafehler.";
+                    exceptionCode = MTBExceptionCode.CameraFault;
                     break;
 
                 case 101: // CT_AUTO_FOCUS_FAULT_MAXIMUM
-                    mtbErrorCode =  MTBResource.Instance.GetResString("errAutoFocusMaximum"); //"Keine Schärfe gefunden.";
-                    exception = MTBExceptionCode.AutoFocusMaximumNotReached;
+                    errorFormat =  MTBResource.Instance.GetResString("errAutoFocusMaximum"); //"Keine Schärfe gefunden.";
+                    exceptionCode = MTBExceptionCode.AutoFocusMaximumNotReached;
                     break;
 
                 case 102: // CT_AUTO_FOCUS_FAULT_AE_TIME_OUT
-                    mtbErrorCode = MTBResource.Instance.GetResString("errAutoFocusAutoexposureFailed"); //"Autofokus: Keine Helligkeit (z. B. Kamera-Shutter-Fehler).";
-                    exception = MTBExceptionCode.AutoExposureTimeOut;
+                    errorFormat = MTBResource.Instance.GetResString("errAutoFocusAutoexposureFailed"); //"Autofokus: Keine Helligkeit (z. B. Kamera-Shutter-Fehler).";
+                    exceptionCode = MTBExceptionCode.AutoExposureTimeOut;
                     break;
 
                 case 103: // CT_AUTO_FOCUS_FAULT_EE
-                    mtbErrorCode = MTBResource.Instance.GetResString("errAutoFocusMicroscope"); //"Mikroskopfehler.";
-                    exception = MTBExceptionCode.MicroscopeFault;
+                    errorFormat = MTBResource.Instance.GetResString("errAutoFocusMicroscope"); //"Mikroskopfehler.";
+                    exceptionCode = MTBExceptionCode.MicroscopeFault;
                     break;
 
                 default:
-                    mtbErrorCode = MTBResource.Instance.GetResString("errAutoFocus"); //"Autofokus-Fehler: {0}.";
-                    exception = MTBExceptionCode.AutoFocusFault;
+                    errorFormat = MTBResource.Instance.GetResString("errAutoFocus"); //"Autofokus-Fehler: {0}.";
+                    exceptionCode = MTBExceptionCode.AutoFocusFault;
                     break;
             }
-            errorMsg = String.Format(mtbErrorCode, String.Format("0x{0:X2}", (autoFocusCode & 0xFF)));
-            return exception;
+            errorMsg = String.Format(errorFormat, String.Format("0x{0:X2}", (autoFocusCode & 0xFF)));
+            return exceptionCode;
         }
         #endregion
 
@@ -666,9 +666,9 @@ namespace ZENLELIO.MTB.MicControl
             // Return-Werte konvertieren
             byte[] btValues = (byte[])oValues;
 
-            Int32 lockState = MTBTool.ConvertCan29Long(btValues, 1);
+            Int32 focusPositionOffset = MTBTool.ConvertCan29Long(btValues, 1);
 
-            return lockState;
+            return focusPositionOffset;
         }
         
         /// <summary>
@@ -835,9 +835,9 @@ namespace ZENLELIO.MTB.MicControl
 
             byte[] btValues = (byte[])oValues;
 
-            Int32 lockState = MTBTool.ConvertCan29Long(btValues, 1);
+            Int32 additionalFocusPosition = MTBTool.ConvertCan29Long(btValues, 1);
 
-            return lockState;
+            return additionalFocusPosition;
         }
 
         /// <summary>
@@ -936,12 +936,12 @@ namespace ZENLELIO.MTB.MicControl
             m_SpecimenType = specimenType;
 
             // Aufklappen: jetzt im neuen StartMonitoring
-            Int32 additionalFocusPosition = ReadFocusPositionOffset();
-            OnMTBFocusPositionOffsetChanged(additionalFocusPosition);
-            m_FocusPositionOffset = additionalFocusPosition;
+            Int32 focusPositionOffset = ReadFocusPositionOffset();
+            OnMTBFocusPositionOffsetChanged(focusPositionOffset);
+            m_FocusPositionOffset = focusPositionOffset;
 
             //initial lesen 
-            additionalFocusPosition = ReadAdditionalFocusPosition();
+            Int32 additionalFocusPosition = ReadAdditionalFocusPosition();
             OnMTBAdditionalFocusPositionChanged(additionalFocusPosition);
             m_AdditionalFocusPosition = additionalFocusPosition;
 

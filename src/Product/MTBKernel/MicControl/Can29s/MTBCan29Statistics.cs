@@ -153,14 +153,14 @@ namespace ZENLELIO.MTB.MicControl
         public List<StatisticsParameter> ReadStatisticsParameters()
         {
             List<StatisticsParameter> StatisticsParameters = new List<StatisticsParameter>();
-            List<StatisticsParameter> StatisticsParameters2;
+            List<StatisticsParameter> DeviceParameters;
             foreach (ushort DeviceCanID in m_StatisticsDeviceNames.Keys)
             {
-                if ((StatisticsParameters2 = ReadStatisticsParameters((byte)(DeviceCanID & 0xFF), true)) != null)
-                    StatisticsParameters.AddRange(StatisticsParameters2);
+                if ((DeviceParameters = ReadStatisticsParameters((byte)(DeviceCanID & 0xFF), true)) != null)
+                    StatisticsParameters.AddRange(DeviceParameters);
 
-                if ((StatisticsParameters2 = ReadStatisticsParameters((byte)(DeviceCanID & 0xFF), false)) != null)
-                    StatisticsParameters.AddRange(StatisticsParameters2);
+                if ((DeviceParameters = ReadStatisticsParameters((byte)(DeviceCanID & 0xFF), false)) != null)
+                    StatisticsParameters.AddRange(DeviceParameters);
             }
 
             return StatisticsParameters;
