@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.Api.Can;
 using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.MicControl
@@ -179,7 +180,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     if (answer == 1)
                     {
-                        StartMonitoring("MainCtrl");
+                        StartMonitoring(MainClientID);
                     }
                     else
                     {
@@ -212,7 +213,7 @@ namespace ZENLELIO.MTB.MicControl
             status = 0;
             object answer;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg(((MTBCtrlCan29Device)m_Device).CanNodeAddress, 0x10, 0x15, 0xC0, 0x07,
+            if (((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg(((MTBCtrlCan29Device)m_Device).CanNodeAddress, 0x10, (short)MTBCmdClass.READ, 0xC0, 0x07,
                 data, out answer, ((MTBCtrlCan29Device)m_Device).CanProcID) == false)
             {
                 return false;
@@ -246,7 +247,7 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             }
 
-            if (clientID != "MainCtrl")
+            if (clientID != MainClientID)
             {
                 byte[] data = new byte[] { (byte)m_CanID, 0x10 };
                 SendMessage(0x1B, 0xC0, 0x05, ((MTBCtrlCanPortDevice)m_Device).CanProcID, data);
@@ -273,7 +274,7 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             }
 
-            if (clientID != "MainCtrl")
+            if (clientID != MainClientID)
             {
                 byte[] data = new byte[] { (byte)m_CanID, 0x10 };
                 SendMessage(0x1B, 0xC0, 0x06, ((MTBCtrlCanPortDevice)m_Device).CanProcID, data);
@@ -294,7 +295,7 @@ namespace ZENLELIO.MTB.MicControl
                 log.Debug("Lock ID " + clientID);
             }
 
-            bool global = clientID == "MainCtrl";
+            bool global = clientID == MainClientID;
 
             // if allready locked
             if (IsLocked)
@@ -341,7 +342,7 @@ namespace ZENLELIO.MTB.MicControl
                 log.Debug("Unlock ID " + clientID);
             }
 
-            bool global = clientID == "MainCtrl";
+            bool global = clientID == MainClientID;
 
             // if not locked for the client
             if (!global && !IsLockedForClient(clientID))

@@ -1,5 +1,6 @@
 using System;
 using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.Api.Can;
 using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.MicControl
@@ -276,7 +277,7 @@ namespace ZENLELIO.MTB.MicControl
             MTBCtrlCan29Device device = (MTBCtrlCan29Device)m_OwnerContinual.Device;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
             if (!device.SendReadMultipleCan29Msg((Int16)device.CanNodeAddress,
-                (Int16)16, (Int16)21,
+                (Int16)16, (Int16)MTBCmdClass.READ,
                 m_CmdNr, (Int16)(0x68 + m_SubIDOffset), dataSend, out dataRec, device.CanProcID, 0))
             {
                 return new int[]{};

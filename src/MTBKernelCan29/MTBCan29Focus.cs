@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.Api.Can;
 using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.MicControl
@@ -232,7 +233,7 @@ namespace ZENLELIO.MTB.MicControl
             MTBCtrlCan29Device device = (MTBCtrlCan29Device)m_OwnerFocus.Device;
             byte[] dataSend = new byte[] { (byte)m_OwnerFocus.CanID };
             if (!device.SendReadMultipleCan29Msg((Int16)device.CanNodeAddress,
-                (Int16)16, (Int16)21,
+                (Int16)16, (Int16)MTBCmdClass.READ,
                 m_CmdNr, 0xD1, dataSend, out dataRec, device.CanProcID, 0))
             {
                 return new ArrayList();

@@ -4,6 +4,7 @@ using System.Threading;
 using log4net;
 
 using ZENLELIO.MTB.Api;
+using MTBCAN;
 
 namespace ZENLELIO.MTB.MicControl
 {
@@ -41,14 +42,14 @@ namespace ZENLELIO.MTB.MicControl
                 (lBuf[0] != m_CanID && lBuf[0] != 0) ||
                 msgType != CZCANSRVLib.CZCom_MessageType.CZMT_Write || 
                 sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress || 
-                cmdNr != 179)
+                cmdNr != (short)eCanNodeItem.MTBStab)
             {
                 return;
             }
 
             switch (cmdClass)
             {
-                case 7:
+                case (short)eCanClass.MTBPropertyEvent:
                     MTBOnOff onOff;
                     MTBFocusStabilizerPeriodicallyOnOffChangedReason reason;
                     int len;
@@ -58,7 +59,7 @@ namespace ZENLELIO.MTB.MicControl
 
                     switch (cmdSubNr)
                     {
-                        case 1:
+                        case (short)eCanMTBStab.MTBStabOnOff:
                             onOff = (MTBOnOff)(lBuf[1]);
                             reason = (MTBFocusStabilizerPeriodicallyOnOffChangedReason)(lBuf[2]);
                             this.OnMTBPeriodicallyOnOffChanged(onOff, reason);
@@ -66,7 +67,7 @@ namespace ZENLELIO.MTB.MicControl
                             this.m_OnOff = onOff;
                             break;
 
-                        case 2:
+                        case (short)eCanMTBStab.MTBStabData:
                             len = (int)lBuf[1];
                             if (len > lBuf.Length - 2)
                             {
@@ -88,7 +89,7 @@ namespace ZENLELIO.MTB.MicControl
                             this.OnMTBDataChanged(data, MTBFocusStabilizerDataType.MTBDATA_INIT_DATA);
                             break;
 
-                        case 4:
+                        case (short)eCanMTBStab.MTBStabPeriod:
                             period = MTBTool.ConvertCan29ULong(lBuf, 1);
                             this.OnMTBPeriodChanged(period);
                             this.m_Period = period;
@@ -106,13 +107,13 @@ namespace ZENLELIO.MTB.MicControl
                             this.m_ExclusiveMode = onOff;
                             break;
 
-                        case 16:
+                        case (short)eCanMTBStab.MTBStabStatus:
                             this.m_Status = MTBTool.ConvertCan29UShort(lBuf, 1);
                             this.m_Error = MTBTool.ConvertCan29UShort(lBuf, 3);
                             this.ProcessStatus();
                             break;
 
-                        case 17:
+                        case (short)eCanMTBStab.MTBStabLock:
                             if (m_LockingChanging)
                             {
                                 break;
@@ -122,24 +123,24 @@ namespace ZENLELIO.MTB.MicControl
                             {
                                 if (!IsLocked)
                                 {
-                                    Lock("MainCtrl");
+                                    Lock(MainClientID);
                                 }
                             }
                             else
                             {
                                 if (IsLocked)
                                 {
-                                    Unlock("MainCtrl");
+                                    Unlock(MainClientID);
                                 }
                             }
                             break;
                     }
                     break;
-                case 9:
+                case (short)eCanClass.StandardCommands:
                     switch (cmdSubNr)
                     {
-                        case 2:
-                        case 130:
+                        case (short)eCanMTBStab.MTBStabFindFocusWithData:
+                        case (short)eCanMTBStab.MTBStabFindFocusWithData_CIDFlag:
                             byte dataLen = lBuf[1];
                             if (dataLen <= lBuf.Length - 2)
                             {
@@ -160,8 +161,8 @@ namespace ZENLELIO.MTB.MicControl
                             m_SettledEvent.Set();
                             m_Device.UpdateComponentIsBusy(m_ID, BusyState.BUSY_FINISHED);
                             break;
-                        case 3:
-                        case 131:
+                        case (short)eCanMTBStab.MTBStabStep:
+                        case (short)eCanMTBStab.MTBStabStep_CIDFlag:
                             error = 0;
                             if (lBuf.Length >= 3)
                             {
@@ -197,14 +198,14 @@ namespace ZENLELIO.MTB.MicControl
             
             object lReply;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg((short)((MTBCtrlCan29Device)m_Device).CanNodeAddress, 16, 21, 179, 5, data, out lReply, ((MTBCtrlCan29Device)m_Device).CanProcID))
+            if (!((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg((short)((MTBCtrlCan29Device)m_Device).CanNodeAddress, 16, (short)eCanClass.MTBReadMultipleProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabMonitor, data, out lReply, ((MTBCtrlCan29Device)m_Device).CanProcID))
             {
                 return false;
             }
 
             foreach (byte[] buf in (object[])lReply)
             {
-                if (buf[1] == 16)
+                if (buf[1] == (byte)eMTBStab.Monitor)
                 {
                     status = 1;
                     break;
@@ -217,7 +218,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object lReply;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!SendReadMessage(24, 179, 16, data, out lReply))
+            if (!SendReadMessage((short)eCanClass.MTBReadProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabStatus, data, out lReply))
             {
                 return false;
             }
@@ -313,7 +314,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     if (status != 0)
                     {
-                        StartMonitoring("MainCtrl");
+                        StartMonitoring(MainClientID);
                     }
                     else
                     {
@@ -348,7 +349,7 @@ namespace ZENLELIO.MTB.MicControl
             
             object lReply;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!SendReadMessage(24, 179, 1, data, out lReply))
+            if (!SendReadMessage((short)eCanClass.MTBReadProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabOnOff, data, out lReply))
             {
                 return default(MTBOnOff);
             }
@@ -361,7 +362,7 @@ namespace ZENLELIO.MTB.MicControl
         protected override bool StabilizePeriodicallyCmd(MTBOnOff onOff, uint period)
         {
             byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, (byte)(int)onOff, period);
-            if (!SendMessage(27, 179, (short)(m_IsLocked ? 129 : 1), data))
+            if (!SendMessage((short)eCanClass.MTBWriteProperty, (short)eCanNodeItem.MTBStab, (short)(m_IsLocked ? eCanMTBStab.MTBStabOnOff_CIDFlag : eCanMTBStab.MTBStabOnOff), data))
             {
                 return false;
             }
@@ -373,7 +374,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object lReply;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!SendReadMessage(24, 179, 4, data, out lReply))
+            if (!SendReadMessage((short)eCanClass.MTBReadProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabPeriod, data, out lReply))
             {
                 return (uint)0;
             }
@@ -384,7 +385,7 @@ namespace ZENLELIO.MTB.MicControl
         protected override bool SetPeriodCmd(uint period)
         {
             byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, period);
-            if (!SendMessage(27, 179, (short)(m_IsLocked ? 132 : 4), data))
+            if (!SendMessage((short)eCanClass.MTBWriteProperty, (short)eCanNodeItem.MTBStab, (short)(m_IsLocked ? eCanMTBStab.MTBStabPeriod_CIDFlag : eCanMTBStab.MTBStabPeriod), data))
             {
                 return false;
             }
@@ -398,7 +399,7 @@ namespace ZENLELIO.MTB.MicControl
 
             m_Device.UpdateComponentIsBusy(m_ID, BusyState.BUSY_STARTED);
             m_SettledEvent.Reset();
-            if (!SendMessage(25, 179, (short)(m_IsLocked ? 131 : 3), data))
+            if (!SendMessage((short)eCanClass.MTBExecute, (short)eCanNodeItem.MTBStab, (short)(m_IsLocked ? eCanMTBStab.MTBStabStep_CIDFlag : eCanMTBStab.MTBStabStep), data))
             {
                 m_Device.UpdateComponentIsBusy(m_ID, BusyState.BUSY_FINISHED);
                 return false;
@@ -418,7 +419,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             byte[] lNullData = new byte[0];
 
-            if (data != null && data.Length > 0xFF)
+            if (data != null && data.Length > byte.MaxValue)
             {
                 return lNullData;
             }
@@ -436,7 +437,7 @@ namespace ZENLELIO.MTB.MicControl
 
             m_SettledEvent.Reset();
             m_CompletionData = lNullData;
-            if (!SendMessage(25, 179, (short)(m_IsLocked ? 130 : 2), lData))
+            if (!SendMessage((short)eCanClass.MTBExecute, (short)eCanNodeItem.MTBStab, (short)(m_IsLocked ? eCanMTBStab.MTBStabFindFocusWithData_CIDFlag : eCanMTBStab.MTBStabFindFocusWithData), lData))
             {
                 m_Device.UpdateComponentIsBusy(m_ID, BusyState.BUSY_FINISHED);
                 return lNullData;
@@ -457,7 +458,7 @@ namespace ZENLELIO.MTB.MicControl
             object lReply;
 
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!SendReadMessage(24, 179, (short)(type == MTBFocusStabilizerDataType.MTBDATA_RESULT_DATA ? 2 : 11), data, out lReply))
+            if (!SendReadMessage((short)eCanClass.MTBReadProperty, (short)eCanNodeItem.MTBStab, (short)(type == MTBFocusStabilizerDataType.MTBDATA_RESULT_DATA ? 2 : 11), data, out lReply))
             {
                 return null;
             }
@@ -478,7 +479,7 @@ namespace ZENLELIO.MTB.MicControl
             if (len > 0 && m_Device.ApplicationVersion < 1.0061)
             {
                 object lReply2;
-                SendReadMessage(24, 179, 19, data, out lReply2);
+                SendReadMessage((short)eCanClass.MTBReadProperty, (short)eCanNodeItem.MTBStab, 19, data, out lReply2);
 
                 if (lReply2 != null)
                 {
@@ -505,7 +506,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object lReply;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!SendReadMessage(24, 179, 7, data, out lReply))
+            if (!SendReadMessage((short)eCanClass.MTBReadProperty, (short)eCanNodeItem.MTBStab, 7, data, out lReply))
             {
                 return int.MinValue;
             }
@@ -517,7 +518,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object lReply;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!SendReadMessage(24, 179, 10, data, out lReply))
+            if (!SendReadMessage((short)eCanClass.MTBReadProperty, (short)eCanNodeItem.MTBStab, 10, data, out lReply))
             {
                 return default(MTBOnOff);
             }
@@ -528,7 +529,7 @@ namespace ZENLELIO.MTB.MicControl
         protected override bool SetExclusiveModeCmd(MTBOnOff onOff)
         {
             byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, (byte)(int)onOff);
-            if (!SendMessage(27, 179, (short)(m_IsLocked ? 138 : 10), data))
+            if (!SendMessage((short)eCanClass.MTBWriteProperty, (short)eCanNodeItem.MTBStab, (short)(m_IsLocked ? 138 : 10), data))
             {
                 return false;
             }
@@ -545,8 +546,8 @@ namespace ZENLELIO.MTB.MicControl
 
             //Set the bit for the focus stabilizer component monitoring (0x10)
             //Enable monitoring in the device
-            byte[] data = new byte[] { (byte)m_CanID, 16 };
-            if (!SendMessage(27, 179, 5, data))
+            byte[] data = new byte[] { (byte)m_CanID, (byte)eMTBStab.Monitor };
+            if (!SendMessage((short)eCanClass.MTBWriteProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabMonitor, data))
             {
                 return false;
             }
@@ -587,8 +588,8 @@ namespace ZENLELIO.MTB.MicControl
 
             //Clear the bit for the focus stabilizer component monitoring (0x10)
             //Disable monitoring in the device
-            byte[] data = new byte[] { (byte)m_CanID, 16 };
-            return SendMessage(27, 179, 6, data);
+            byte[] data = new byte[] { (byte)m_CanID, (byte)eMTBStab.Monitor };
+            return SendMessage((short)eCanClass.MTBWriteProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabMonitorStop, data);
         }
 
         public override bool Lock(string clientID)
@@ -601,7 +602,7 @@ namespace ZENLELIO.MTB.MicControl
             m_LockingChanging = true;
             try
             {
-                bool lMainClient = clientID == "MainCtrl";
+                bool lMainClient = clientID == MainClientID;
 
                 if (IsLocked)
                 {
@@ -628,7 +629,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     byte[] data = new byte[] { (byte)m_CanID, 1 };
                     object lReply;
-                    if (!SendReadMessage(25, 179, 17, data, out lReply))
+                    if (!SendReadMessage((short)eCanClass.MTBExecute, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabLock, data, out lReply))
                     {
                         return false;
                     }
@@ -655,7 +656,7 @@ namespace ZENLELIO.MTB.MicControl
             m_LockingChanging = true;
             try
             {
-                bool lMainClient = clientID == "MainCtrl";
+                bool lMainClient = clientID == MainClientID;
 
                 if (!lMainClient && !IsLockedForClient(clientID))
                 {
@@ -666,7 +667,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     byte[] data = new byte[] { (byte)m_CanID, 0 };
                     object lReply;
-                    SendReadMessage(25, 179, 17, data, out lReply);
+                    SendReadMessage((short)eCanClass.MTBExecute, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabLock, data, out lReply);
                 }
 
                 m_LockerClientID = "";

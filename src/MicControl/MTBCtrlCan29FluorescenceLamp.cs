@@ -448,7 +448,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             if (!base.Lock(clientID))
                 return false;
-            if (((int)m_Accessibility & 6) != 0)
+            if ((m_Accessibility & (MTBAccessibility.SyncRead | MTBAccessibility.SyncWrite)) != 0)
             {
                 byte[] lSendData = MTBTool.ConvertCan29Data((byte)0, (byte)1);
                 if (!this.SendMessage(0x1b, 0x51, 0x61, lSendData))
@@ -468,7 +468,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             if (!base.Unlock(clientID))
                 return false;
-            if (((int)m_Accessibility & 6) != 0)
+            if ((m_Accessibility & (MTBAccessibility.SyncRead | MTBAccessibility.SyncWrite)) != 0)
             {
                 byte[] lSendData = MTBTool.ConvertCan29Data((byte)0, (byte)0);
                 if (!this.SendMessage(0x1b, 0x51, 0x61, lSendData))

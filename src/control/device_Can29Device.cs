@@ -115,7 +115,7 @@ namespace ZENLELIO.MTB.MicControl
     {
       object ret;
 
-      if(!CanPort.SendReadCan29Msg(canNodeAddress, 0x10, 0x18, 0x02, subNumber, "", out ret, CanProcID, 0))
+      if(!CanPort.SendReadCan29Msg(canNodeAddress, 0x10, (short)MTBCmdCode.PORT_INFO, 0x02, subNumber, "", out ret, CanProcID, 0))
         return string.Empty;
 
       return (MTBTool.ByteArrayToString((byte[])ret));

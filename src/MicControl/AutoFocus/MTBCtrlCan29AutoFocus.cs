@@ -55,7 +55,7 @@ namespace ZENLELIO.MTB.MicControl
                                         {
                                             UInt16 unit = (UInt16)oValues[0];
                                             Byte logAdr = (Byte)oValues[1];
-                                            if ((unit != (UInt16)0x2000) || (logAdr != (Byte)AutoFocusCommandSet.MTBLogAddress.MTBMountingAngle))
+                                            if ((unit != (UInt16)MTBUnit.Mic) || (logAdr != (Byte)AutoFocusCommandSet.MTBLogAddress.MTBMountingAngle))
                                             {
                                                 // Fehler 
                                                 break;
@@ -142,7 +142,7 @@ namespace ZENLELIO.MTB.MicControl
                                             {
                                                 break;
                                             }
-                                            Lock("MainCtrl");
+                                            Lock(MainClientID);
                                         }
                                         else
                                         {
@@ -150,7 +150,7 @@ namespace ZENLELIO.MTB.MicControl
                                             {
                                                 break;
                                             }
-                                            Unlock("MainCtrl");
+                                            Unlock(MainClientID);
                                         }
                                     }
                                     break;
@@ -266,10 +266,10 @@ namespace ZENLELIO.MTB.MicControl
 
             if (!((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg(
                             (Int16)((MTBCtrlCan29Device)m_Device).CanNodeAddress, 
-                            (Int16)AutoFocusCommandSet.MTBDescNumber.AFStatus,
+                            0x10,
                             (Int16)MTBCanClass.Base,
                             (Int16)MTBCanClass.AutoFocus,
-                            5 /* max. Anzahl an Bytes */,
+                            (Int16)AutoFocusCommandSet.MTBDescNumber.StartMonitoring,
                             bytes,
                             out oValues,
                             ((MTBCtrlCan29Device)m_Device).CanProcID)) /* processor ID */
@@ -420,7 +420,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     if (status != (uint)MTBOnOff.Off) 
                     {
-                        StartMonitoring("MainCtrl"); 
+                        StartMonitoring(MainClientID); 
                     }
                     else
                     {                        
@@ -983,7 +983,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 log.Debug("Lock ID " + clientID);
             }
-            bool isMain = (clientID == "MainCtrl");
+            bool isMain = (clientID == MainClientID);
 
             if (IsLocked)
             {
@@ -1041,7 +1041,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 log.Debug("Unlock ID " + clientID);
             }
-            bool isMain = (clientID == "MainCtrl");
+            bool isMain = (clientID == MainClientID);
 
             if ((!isMain) && (!IsLockedForClient(clientID)))
             {

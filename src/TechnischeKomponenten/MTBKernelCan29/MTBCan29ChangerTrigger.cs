@@ -4,6 +4,7 @@ using System.Reflection;
 using CZCANSRVLib;
 using log4net;
 using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.Api.Can;
 
 namespace ZENLELIO.MTB.MicControl
 {
@@ -178,7 +179,7 @@ namespace ZENLELIO.MTB.MicControl
 			// read with multi message
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerChanger.CanID };
-			if (!((MTBCtrlCan29Device)m_OwnerChanger.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_OwnerChanger.Device).CanNodeAddress, 16, 21, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerChanger.Device).CanProcID)) return new short[0];
+			if (!((MTBCtrlCan29Device)m_OwnerChanger.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_OwnerChanger.Device).CanNodeAddress, 16, (short)MTBCmdClass.READ, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerChanger.Device).CanProcID)) return new short[0];
 
             object[] deviceArray = (object[])deviceData;
             short[] posArr = new short[deviceArray.Length - 1];
@@ -186,7 +187,7 @@ namespace ZENLELIO.MTB.MicControl
             for (i = 0; i < deviceArray.Length - 1; i++)
             {
                 short pos = MTBTool.ConvertCan29Short((byte[])((object[])deviceData)[i], 3);
-                if (pos == -32768) break;
+                if (pos == short.MinValue) break;
                 posArr[i] = pos;
             }
             Array.Resize(ref posArr, i);

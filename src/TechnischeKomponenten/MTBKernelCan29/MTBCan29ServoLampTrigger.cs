@@ -4,6 +4,7 @@ using System.Reflection;
 using CZCANSRVLib;
 using log4net;
 using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.Api.Can;
 
 
 namespace ZENLELIO.MTB.MicControl
@@ -180,7 +181,7 @@ namespace ZENLELIO.MTB.MicControl
 			// read with multi message
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
-			if (!((MTBCtrlCan29Device)m_OwnerContinual.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanNodeAddress, 16, 21, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanProcID)) return new int[0];
+			if (!((MTBCtrlCan29Device)m_OwnerContinual.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanNodeAddress, 16, (short)MTBCmdClass.READ, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanProcID)) return new int[0];
 
 			object[] deviceArray = (object[])deviceData;
 			int[] posArr = new int[deviceArray.Length - 1];

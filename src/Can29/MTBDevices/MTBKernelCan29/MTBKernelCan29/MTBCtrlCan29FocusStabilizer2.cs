@@ -151,14 +151,14 @@ namespace ZENLELIO.MTB.MicControl
                                     {
                                         if (IsLocked)
                                         {
-                                            Unlock("MainCtrl");
+                                            Unlock(MainClientID);
                                         }
                                     }
                                     else
                                     {
                                         if (!IsLocked)
                                         {
-                                            Lock("MainCtrl");
+                                            Lock(MainClientID);
                                         }
                                     }
                                 } break;
@@ -930,7 +930,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     if (status != 0)
                     {
-                        StartMonitoring("MainCtrl");
+                        StartMonitoring(MainClientID);
                     }
                     else
                     {
@@ -1208,7 +1208,7 @@ namespace ZENLELIO.MTB.MicControl
         public override bool Lock(String clientID)
         {
             if (log.IsDebugEnabled) log.Debug("Lock ID " + clientID);
-            bool isMainCtrl = (clientID == "MainCtrl");
+            bool isMainCtrl = (clientID == MainClientID);
             if (IsLocked)
             {
                 if (isMainCtrl)		// MainCtrl is always allowed to lock again
@@ -1259,7 +1259,7 @@ namespace ZENLELIO.MTB.MicControl
         public override bool Unlock(String clientID)
         {
             if (log.IsDebugEnabled) log.Debug("Unlock ID " + clientID);
-            bool isMainCtrl = (clientID == "MainCtrl");
+            bool isMainCtrl = (clientID == MainClientID);
             if (!(isMainCtrl) && !IsLockedForClient(clientID))
             {
                 return false;

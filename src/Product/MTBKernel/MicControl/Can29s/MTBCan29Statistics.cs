@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using CZCANSRVLib;
 using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.Api.Can;
 using System.Xml;
 using System.Resources;
 
@@ -94,7 +95,7 @@ namespace ZENLELIO.MTB.MicControl
                         fv = FirmwareVersion[Param.DeviceCanAddress];
                     else
                     {
-                        fv = m_StatisticsDevice.ReadApplicationInfoString(Param.DeviceCanAddress, 7);
+                        fv = m_StatisticsDevice.ReadApplicationInfoString(Param.DeviceCanAddress, (short)MTBCmdSubNr.CAN_INFO_APP_VERSION);
                         FirmwareVersion.Add(Param.DeviceCanAddress, fv);                       
                     }
 
@@ -172,7 +173,7 @@ namespace ZENLELIO.MTB.MicControl
             
             object answer;            
             byte[] request = new byte[] { 0x00, StatisticsDeviceID, (byte)(Active ? 0x01 : 0x00) };                        
-            if (!m_StatisticsDevice.SendReadMultipleCan29Msg((short)m_StatisticsDevice.CanNodeAddress, 0x10, /* cmdClass:Device */ 0x15,
+            if (!m_StatisticsDevice.SendReadMultipleCan29Msg((short)m_StatisticsDevice.CanNodeAddress, 0x10, /* cmdClass:Device */ (short)MTBCmdClass.READ,
                 0x60, /* cmdNr: Statistics */ 0x34, request, out answer, m_StatisticsDevice.CanProcID, 0))
             {
                 return null;

@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Reflection;
 using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.Api.Can;
 using log4net;
 
 
@@ -173,7 +174,7 @@ namespace ZENLELIO.MTB.MicControl
                 byte[] data = MTBTool.ConvertCan29Data(new object[] { Objective.OrderNumber });
 
                 if (!(m_Device as MTBCtrlCan29Device).SendReadMultipleCan29Msg((short)((MTBCtrlCan29Device)m_Device).CanNodeAddress,
-                     (byte)0x10, /* cmdClass:Device */ (byte)0x15, (byte)0xA5, /* cmdNr: objective */ (byte)0x10, data, out answer, ((MTBCtrlCan29Device)m_Device).CanProcID))
+                     (byte)0x10, /* cmdClass:Device */ (short)MTBCmdClass.READ, (byte)0xA5, /* cmdNr: objective */ (byte)0x10, data, out answer, ((MTBCtrlCan29Device)m_Device).CanProcID))
                 {
                     return false;
                 }
