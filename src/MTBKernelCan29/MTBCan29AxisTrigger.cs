@@ -77,7 +77,7 @@ namespace ZENLELIO.MTB.MicControl
                 && (data[0] != 0)                                           // command to all
                 && (data[0] != 1)) ||                                       // command to focus
                 (msgType         != CZCom_MessageType.czmsUnrequestedAnswer ||  // message type is command
-                 sourceAddr     != (Int16)((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanNodeAddress  ||  // Message sender was MCU address
+                 sourceAddr     != ((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanNodeAddress  ||  // Message sender was MCU address
                  cmdNr          != m_CmdNr))                                   // Command number is as set in ctor
             {
                 return;
@@ -190,12 +190,12 @@ namespace ZENLELIO.MTB.MicControl
             if (synchronous)
             {
                 MTBCtrlCanPortDevice pd = (MTBCtrlCanPortDevice)m_OwnerContinual.Device;
-                ok = pd.CanPort.SendReadCan29Msg((Int16)pd.CanNodeAddress, (Int16)16, (Int16)25,
+                ok = pd.CanPort.SendReadCan29Msg(pd.CanNodeAddress, 16, 25,
                   m_CmdNr, (Int16)(0x61 + m_SubIDOffset), dataSend, out dataRec, pd.CanProcID, 20000);
             }
             else
             {
-                ok = m_OwnerContinual.SendMessage((Int16)27, m_CmdNr, (Int16)(0x61 + m_SubIDOffset), dataSend);
+                ok = m_OwnerContinual.SendMessage(27, m_CmdNr, (Int16)(0x61 + m_SubIDOffset), dataSend);
             }
             if (!ok)
             {
@@ -208,7 +208,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               (Int16)(0x60 + m_SubIDOffset), dataSend, out data))
             {
                 return m_TriggerMode;
@@ -227,7 +227,7 @@ namespace ZENLELIO.MTB.MicControl
                 MTBCtrlCanPortDevice pd = (MTBCtrlCanPortDevice)m_OwnerContinual.Device;
 
                 // Using synch mode here because the axis must be ready before USB chip is stopped
-                if (!pd.CanPort.SendReadCan29Msg((Int16)pd.CanNodeAddress, (Int16)16, (Int16)25,
+                if (!pd.CanPort.SendReadCan29Msg(pd.CanNodeAddress, 16, 25,
                       m_CmdNr, (Int16)(0x60 + m_SubIDOffset), dataSend, out data, pd.CanProcID,
                                 timeout < 0 ? m_OwnerContinual.SyncTimeout : timeout))
                 {
@@ -237,7 +237,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             else
             {
-                ok = m_OwnerContinual.SendMessage((Int16)27, m_CmdNr, (Int16)(0x60 + m_SubIDOffset), dataSend);
+                ok = m_OwnerContinual.SendMessage(27, m_CmdNr, (Int16)(0x60 + m_SubIDOffset), dataSend);
             }
             if (triggerMode == MTBTriggerMode.MTBTriggerModeOff)
             {
@@ -250,7 +250,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               (Int16)(0x64 + m_SubIDOffset), dataSend, out data))
             {
                 return 0;
@@ -262,7 +262,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               (Int16)(0x63 + m_SubIDOffset), dataSend, out data))
             {
                 return 0;
@@ -276,8 +276,8 @@ namespace ZENLELIO.MTB.MicControl
 
             MTBCtrlCan29Device device = (MTBCtrlCan29Device)m_OwnerContinual.Device;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!device.SendReadMultipleCan29Msg((Int16)device.CanNodeAddress,
-                (Int16)16, (Int16)MTBCmdClass.READ,
+            if (!device.SendReadMultipleCan29Msg(device.CanNodeAddress,
+                16, (Int16)MTBCmdClass.READ,
                 m_CmdNr, (Int16)(0x68 + m_SubIDOffset), dataSend, out dataRec, device.CanProcID, 0))
             {
                 return new int[]{};
@@ -288,7 +288,7 @@ namespace ZENLELIO.MTB.MicControl
             int i = 0;
             for (i = 0; i < answers.Length - 1; i++)
             {
-                Int32 pos = MTBTool.ConvertCan29Long((byte[])((Object[])dataRec)[i], 3);
+                Int32 pos = MTBTool.ConvertCan29Long((byte[])answers[i], 3);
                 if (pos == m_UndefinedListValue)
                 {
                     break;
@@ -328,7 +328,7 @@ namespace ZENLELIO.MTB.MicControl
             Object dataRec = null;
 
             byte[] dataSend = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, (UInt16)index);
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr, (Int16)(0x61 + m_SubIDOffset), dataSend, out dataRec))
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, (Int16)(0x61 + m_SubIDOffset), dataSend, out dataRec))
             {
                 return 0;
             }
@@ -349,7 +349,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)25,
+            if (!m_OwnerContinual.SendReadMessage(25,
               m_CmdNr, (Int16)(0x62 + m_SubIDOffset), dataSend, out data))
             {
                 return false;
@@ -361,7 +361,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               (Int16)(0x65 + m_SubIDOffset), dataSend, out data))
             {
                 return 0;
@@ -374,7 +374,7 @@ namespace ZENLELIO.MTB.MicControl
             Object data = null;
             byte[] dataSend = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID,
               (UInt16)pointer);
-            if (!m_OwnerContinual.SendReadMessage((Int16)25, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr,
               (Int16)(0x65 + m_SubIDOffset), dataSend, out data))
             {
                 return false;
@@ -386,7 +386,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               (Int16)(0x66 + m_SubIDOffset), dataSend, out data))
             {
 
@@ -412,7 +412,7 @@ namespace ZENLELIO.MTB.MicControl
 
             Object data = null;
             byte[] dataSend = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, startPosition, stepSize, (UInt16)numOfSteps);
-            if (!m_OwnerContinual.SendReadMessage((Int16)25, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr,
               (Int16)(0x66 + m_SubIDOffset), dataSend, out data))
             {
                 return false;
@@ -424,7 +424,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               (Int16)(0x67 + m_SubIDOffset), dataSend, out data))
             {
                 return 0;
@@ -436,7 +436,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, (UInt16)stepNumber);
-            if (!m_OwnerContinual.SendReadMessage((Int16)25, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr,
               (Int16)(0x67 + m_SubIDOffset), dataSend, out data))
             {
                 return false;
@@ -448,7 +448,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               0x99, dataSend, out data))
             {
                 lowerLimitIndex = 0;
@@ -465,7 +465,7 @@ namespace ZENLELIO.MTB.MicControl
             Object data = null;
             byte[] dataSend = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID,
               (UInt16)lowerLimitIndex, (UInt16)upperLimitIndex);
-            if (!m_OwnerContinual.SendReadMessage((Int16)25, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr,
               0x99, dataSend, out data))
             {
                 return false;
@@ -477,7 +477,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               0x9A, dataSend, out data))
             {
                 lowerLimitStep = 0;
@@ -494,7 +494,7 @@ namespace ZENLELIO.MTB.MicControl
             Object data = null;
             byte[] dataSend = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID,
               (UInt16)lowerLimitStep, (UInt16)upperLimitStep);
-            if (!m_OwnerContinual.SendReadMessage((Int16)25, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr,
               0x9A, dataSend, out data))
             {
                 return false;
@@ -506,7 +506,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerContinual.CanID };
-            if (!m_OwnerContinual.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr,
               0x9B, dataSend, out data))
             {
                 lowerLimit = 0;
@@ -526,7 +526,7 @@ namespace ZENLELIO.MTB.MicControl
             upperLimit = m_OwnerContinual.UseOffset(upperLimit, MTBCtrlContinual.UseOffsetReturn.MTBUO_UnusedToOffset);
             Object data = null;
             byte[] dataSend = MTBTool.ConvertCan29Data((byte)m_OwnerContinual.CanID, lowerLimit, upperLimit);
-            if (!m_OwnerContinual.SendReadMessage((Int16)25, m_CmdNr,
+            if (!m_OwnerContinual.SendReadMessage(25, m_CmdNr,
               0x9B, dataSend, out data))
             {
                 return false;

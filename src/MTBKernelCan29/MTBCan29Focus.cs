@@ -76,7 +76,7 @@ namespace ZENLELIO.MTB.MicControl
                 && (data[0] != 0)                                           // command to all
                 && (data[0] != 1)) ||                                       // command to focus
                 (msgType         != CZCom_MessageType.czmsUnrequestedAnswer ||  // message type is command
-                 sourceAddr     != (Int16)((MTBCtrlCan29Device)m_OwnerFocus.Device).CanNodeAddress  ||  // Message sender was MCU address
+                 sourceAddr     != ((MTBCtrlCan29Device)m_OwnerFocus.Device).CanNodeAddress  ||  // Message sender was MCU address
                  cmdNr          != m_CmdNr))                                   // Command number is as set in ctor
             {
                 return;
@@ -132,12 +132,12 @@ namespace ZENLELIO.MTB.MicControl
             if (synchronous)
             {
                 MTBCtrlCanPortDevice pd = (MTBCtrlCanPortDevice)m_OwnerFocus.Device;
-                ok = pd.CanPort.SendReadCan29Msg((Int16)pd.CanNodeAddress, (Int16)16, (Int16)25,
+                ok = pd.CanPort.SendReadCan29Msg(pd.CanNodeAddress, 16, 25,
                   m_CmdNr, 0xD1, dataSend, out dataRec, pd.CanProcID, 20000);
             }
             else
             {
-                ok = m_OwnerFocus.SendMessage((Int16)27, m_CmdNr, 0xD1, dataSend);
+                ok = m_OwnerFocus.SendMessage(27, m_CmdNr, 0xD1, dataSend);
             }
             if (!ok)
             {
@@ -155,7 +155,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerFocus.CanID };
-            if (!m_OwnerFocus.SendReadMessage((Int16)24, m_CmdNr, 0xD6, dataSend, out data))
+            if (!m_OwnerFocus.SendReadMessage(24, m_CmdNr, 0xD6, dataSend, out data))
             {
                 return MTBOnOff.MTBOnOffOff;
             }
@@ -180,7 +180,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 Object data = null;
                 byte[] dataSend = new byte[] { (byte)m_OwnerFocus.CanID, (byte)onOff };
-                return m_OwnerFocus.SendReadMessage((Int16)25, m_CmdNr,
+                return m_OwnerFocus.SendReadMessage(25, m_CmdNr,
                   0xD6, dataSend, out data);
             }
         }
@@ -189,7 +189,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerFocus.CanID };
-            if (!m_OwnerFocus.SendReadMessage((Int16)24, m_CmdNr, 0xD0, dataSend, out data))
+            if (!m_OwnerFocus.SendReadMessage(24, m_CmdNr, 0xD0, dataSend, out data))
             {
                 return MTBFocusMappingMode.MTBFocusMappingModeUnused;
             }
@@ -200,7 +200,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerFocus.CanID, (byte)mappingMode };
-            return m_OwnerFocus.SendReadMessage((Int16)25, m_CmdNr,
+            return m_OwnerFocus.SendReadMessage(25, m_CmdNr,
               0xD0, dataSend, out data);
         }
 
@@ -208,7 +208,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerFocus.CanID };
-            if (!m_OwnerFocus.SendReadMessage((Int16)24, m_CmdNr, 0xD4, dataSend, out data))
+            if (!m_OwnerFocus.SendReadMessage(24, m_CmdNr, 0xD4, dataSend, out data))
             {
                 return 0;
             }
@@ -219,7 +219,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = new byte[] { (byte)m_OwnerFocus.CanID };
-            if (!m_OwnerFocus.SendReadMessage((Int16)24, m_CmdNr, 0xD3, dataSend, out data))
+            if (!m_OwnerFocus.SendReadMessage(24, m_CmdNr, 0xD3, dataSend, out data))
             {
                 return 0;
             }
@@ -232,8 +232,8 @@ namespace ZENLELIO.MTB.MicControl
 
             MTBCtrlCan29Device device = (MTBCtrlCan29Device)m_OwnerFocus.Device;
             byte[] dataSend = new byte[] { (byte)m_OwnerFocus.CanID };
-            if (!device.SendReadMultipleCan29Msg((Int16)device.CanNodeAddress,
-                (Int16)16, (Int16)MTBCmdClass.READ,
+            if (!device.SendReadMultipleCan29Msg(device.CanNodeAddress,
+                16, (Int16)MTBCmdClass.READ,
                 m_CmdNr, 0xD1, dataSend, out dataRec, device.CanProcID, 0))
             {
                 return new ArrayList();
@@ -283,7 +283,7 @@ namespace ZENLELIO.MTB.MicControl
 
             byte[] dataSend = MTBTool.ConvertCan29Data((byte)m_OwnerFocus.CanID, (UInt16)index);
 
-            if (!m_OwnerFocus.SendReadMessage((Int16)24, m_CmdNr,
+            if (!m_OwnerFocus.SendReadMessage(24, m_CmdNr,
               0xD1, dataSend, out dataRec))
             {
                 return new Int32[] { Int32.MinValue, Int32.MinValue };
@@ -310,7 +310,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = { (byte)m_OwnerFocus.CanID };
-            if (!m_OwnerFocus.SendReadMessage((Int16)25, m_CmdNr,
+            if (!m_OwnerFocus.SendReadMessage(25, m_CmdNr,
               0xD2, dataSend, out data))
             {
                 return false;
@@ -322,7 +322,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             Object data = null;
             byte[] dataSend = { (byte)m_OwnerFocus.CanID };
-            if (!m_OwnerFocus.SendReadMessage((Int16)25, m_CmdNr,
+            if (!m_OwnerFocus.SendReadMessage(25, m_CmdNr,
               0xD5, dataSend, out data))
             {
                 return false;

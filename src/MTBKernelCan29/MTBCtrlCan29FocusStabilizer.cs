@@ -68,7 +68,7 @@ namespace ZENLELIO.MTB.MicControl
                             break;
 
                         case (short)eCanMTBStab.MTBStabData:
-                            len = (int)lBuf[1];
+                            len = lBuf[1];
                             if (len > lBuf.Length - 2)
                             {
                                 break;
@@ -79,7 +79,7 @@ namespace ZENLELIO.MTB.MicControl
                             break;
 
                         case 11:
-                            len = (int)lBuf[1];
+                            len = lBuf[1];
                             if (len > lBuf.Length - 2)
                             {
                                 break;
@@ -198,7 +198,7 @@ namespace ZENLELIO.MTB.MicControl
             
             object lReply;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg((short)((MTBCtrlCan29Device)m_Device).CanNodeAddress, 16, (short)eCanClass.MTBReadMultipleProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabMonitor, data, out lReply, ((MTBCtrlCan29Device)m_Device).CanProcID))
+            if (!((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg(((MTBCtrlCan29Device)m_Device).CanNodeAddress, 16, (short)eCanClass.MTBReadMultipleProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabMonitor, data, out lReply, ((MTBCtrlCan29Device)m_Device).CanProcID))
             {
                 return false;
             }
@@ -361,7 +361,7 @@ namespace ZENLELIO.MTB.MicControl
 
         protected override bool StabilizePeriodicallyCmd(MTBOnOff onOff, uint period)
         {
-            byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, (byte)(int)onOff, period);
+            byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, (byte)onOff, period);
             if (!SendMessage((short)eCanClass.MTBWriteProperty, (short)eCanNodeItem.MTBStab, (short)(m_IsLocked ? eCanMTBStab.MTBStabOnOff_CIDFlag : eCanMTBStab.MTBStabOnOff), data))
             {
                 return false;
@@ -376,7 +376,7 @@ namespace ZENLELIO.MTB.MicControl
             byte[] data = new byte[] { (byte)m_CanID };
             if (!SendReadMessage((short)eCanClass.MTBReadProperty, (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabPeriod, data, out lReply))
             {
-                return (uint)0;
+                return 0;
             }
 
             return MTBTool.ConvertCan29ULong((byte[])lReply, 1);
@@ -528,7 +528,7 @@ namespace ZENLELIO.MTB.MicControl
 
         protected override bool SetExclusiveModeCmd(MTBOnOff onOff)
         {
-            byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, (byte)(int)onOff);
+            byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, (byte)onOff);
             if (!SendMessage((short)eCanClass.MTBWriteProperty, (short)eCanNodeItem.MTBStab, (short)(m_IsLocked ? 138 : 10), data))
             {
                 return false;

@@ -75,7 +75,7 @@ namespace ZENLELIO.MTB.MicControl
                                             short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
         {
             byte[] data = null;
-            if (message != (object)System.DBNull.Value)
+            if (message != System.DBNull.Value)
                 data = (byte[])message;
             if (data == null || data.Length == 0)
                 return;
@@ -197,7 +197,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             status = -1;
             object data;
-            byte[] sendData = {(byte) 0};
+            byte[] sendData = { 0 };
 
             if (!SendReadMessage(24, 0x51, 0x01, (object) sendData, out data))
                 return false;
@@ -274,7 +274,7 @@ namespace ZENLELIO.MTB.MicControl
             object data;
             byte[] sendData = { (byte)m_CanID };
 
-            if (!SendReadMessage(24, 0x51, 0x1f, (object)sendData, out data))
+            if (!SendReadMessage(24, 0x51, 0x1f, sendData, out data))
                 return false;
             status = ((byte[])data)[1];
 
@@ -330,14 +330,13 @@ namespace ZENLELIO.MTB.MicControl
 
                 byte[] indata = { 0 };
                 object outData;
-                if (!((CZCANSRVLib.IPort)((MTBCtrlCan29Device)m_Device).CanPort).SendReadCan29Msg(25, 16, 24, 0xa0, 0x30, indata, out outData, ((MTBCtrlCan29Device)m_Device).CanProcID, m_EventAdapterCheckTimeout))
+                if (!((MTBCtrlCan29Device)m_Device).CanPort.SendReadCan29Msg(25, 16, 24, 0xa0, 0x30, indata, out outData, ((MTBCtrlCan29Device)m_Device).CanProcID, m_EventAdapterCheckTimeout))
                 {
                     m_MonitoringCanAddress = 0x10;
                     if (log.IsWarnEnabled)
                         log.Warn("Event adapter could not be found, so assuming FluoArc is working standalone.");
                 }
                 int l_Status = 0;
-                indata = new byte[] { (byte)m_CanID };
                 if (ReadStatus(out l_Status))
                 {
                     ProcessStatusByte(l_Status, false);
@@ -378,7 +377,7 @@ namespace ZENLELIO.MTB.MicControl
                 for (byte lMask = 0; lMask < 3; lMask++)
                 {
                     byte[] sendData = MTBTool.ConvertCan29Data((byte)0, (byte)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, lMask);
-                    if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(CZCom_MessageType.msgtREQ, 25, 0x10, 25, 0xa0, 0x30, ((MTBCtrlCanPortDevice)m_Device).CanProcID, (object)sendData))
+                    if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendMessage(CZCom_MessageType.msgtREQ, 25, 0x10, 25, 0xa0, 0x30, ((MTBCtrlCanPortDevice)m_Device).CanProcID, sendData))
                     {
                         return false;
                     }
@@ -386,7 +385,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             //event handler
             byte[] lSendData = MTBTool.ConvertCan29Data((byte)0, (byte)18, (short)100, (byte)m_MonitoringCanAddress, (byte)((MTBCtrlCanPortDevice)m_Device).CanProcID);
-            if (!SendMessage(0x1b, 0x51, 0x1f, (object)lSendData))
+            if (!SendMessage(0x1b, 0x51, 0x1f, lSendData))
             {
                 return false;
             }
@@ -429,7 +428,7 @@ namespace ZENLELIO.MTB.MicControl
             if (!base.StopMonitoring(clientID))
                     return false;
             byte[] lSendData = MTBTool.ConvertCan29Data((byte)0, (byte)0, (short)100, (byte)m_MonitoringCanAddress, (byte)((MTBCtrlCanPortDevice)m_Device).CanProcID);
-            if (!SendMessage(0x1b, 0x51, 0x1f, (object)lSendData))
+            if (!SendMessage(0x1b, 0x51, 0x1f, lSendData))
             {
                 return false;
             }
@@ -534,7 +533,7 @@ namespace ZENLELIO.MTB.MicControl
             object data;
             byte[] sendData = { (byte)m_CanID };
 
-            if (!SendReadMessage(24, 0x51, 0x02, (object)sendData, out data))
+            if (!SendReadMessage(24, 0x51, 0x02, sendData, out data))
                 return -1;
             //2Bytes prüfen
             return MTBTool.ConvertCan29Short((byte[])data, 1);
@@ -607,7 +606,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object data;
             byte[] sendData = new byte[] { 0x3 };
-            if (!SendReadMessage(24, 0x51, 0x02, (object)sendData, out data))
+            if (!SendReadMessage(24, 0x51, 0x02, sendData, out data))
                 return -1;
             return MTBTool.ConvertCan29Short((byte[])data, 1);
         }
@@ -683,7 +682,7 @@ namespace ZENLELIO.MTB.MicControl
             object data;
             byte[] sendData = { (byte)level };
 
-            if (!SendReadMessage(24, 0x51, 0x02, (object)sendData, out data))
+            if (!SendReadMessage(24, 0x51, 0x02, sendData, out data))
                 return -1;
             return MTBTool.ConvertCan29Short((byte[])data, 1);
         }
@@ -695,9 +694,9 @@ namespace ZENLELIO.MTB.MicControl
         protected override int ReadLampHours()
         {
             object data;
-            byte[] sendData = { (byte)0 };
+            byte[] sendData = { 0 };
 
-            if (!SendReadMessage(24, 0x51, 0x41, (object)sendData, out data))
+            if (!SendReadMessage(24, 0x51, 0x41, sendData, out data))
                 return -1;
             return MTBTool.ConvertCan29Short((byte[])data, 1);
                 

@@ -92,8 +92,7 @@ namespace ZENLELIO.MTB.MicControl
             try
             {
                 string lErrorMessage = string.Format(MTBResource.Instance.GetResString("errCan29"), errorCode.ToString("X2"));
-                MTBExceptionCode lCode = MTBExceptionCode.SpecificCommandNotSupported;
-                OnMTBError(lCode, lErrorMessage.ToString());
+                OnMTBError(MTBExceptionCode.SpecificCommandNotSupported, lErrorMessage);
             }
             catch
             {

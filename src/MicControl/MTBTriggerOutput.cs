@@ -21,8 +21,8 @@ namespace ZENLELIO.MTB.MicControl
             : base(parent, number)
         {
             m_ChannelMask = new Dictionary<MTBAMPTriggerMaskOperation, ushort>(2);
-            m_ChannelMask[MTBAMPTriggerMaskOperation.AND] = (ushort)0;
-            m_ChannelMask[MTBAMPTriggerMaskOperation.OR]  = (ushort)0;
+            m_ChannelMask[MTBAMPTriggerMaskOperation.AND] = 0;
+            m_ChannelMask[MTBAMPTriggerMaskOperation.OR]  = 0;
         }
 
         #endregion
@@ -61,16 +61,16 @@ namespace ZENLELIO.MTB.MicControl
                                          ushort             ORmask)
         {
             object reply;
-            byte   data = (byte)0;
+            byte   data = 0;
 
-            if (invert) data |= (byte)0x40;
+            if (invert) data |= 0x40;
             switch (inputSignalMode)
             {
                 case MTBAMPTriggerInput.SynthesizedImageValid:
-                    data |= (byte)0x21;
+                    data |= 0x21;
                     break;
                 case MTBAMPTriggerInput.SynthesizedImageInvalid:
-                    data |= (byte)0x22;
+                    data |= 0x22;
                     break;
                 case MTBAMPTriggerInput.Direct:
                     data |= directInput;
@@ -82,13 +82,13 @@ namespace ZENLELIO.MTB.MicControl
                                                        ORmask,
                                                        data);
                                           
-            if (!m_Parent.SendReadMessage((short)0x19, (short)0xC0,
-                                          (m_Parent.IsLocked ? (short)0x13 : (short)0x03),
+            if (!m_Parent.SendReadMessage(0x19, 0xC0,
+                                          (short)(m_Parent.IsLocked ? 0x13 : 0x03),
                                           msgBytes, out reply, 0)) return false;
             if (reply != null)
             {
                 byte[] resultMsg = (byte[])reply;
-                if (resultMsg.Length > 1 && MTBTool.ConvertCan29Short(resultMsg, 1) != (short)0) return false;
+                if (resultMsg.Length > 1 && MTBTool.ConvertCan29Short(resultMsg, 1) != 0) return false;
             }
 
             OnMTBInputSignalModeChanged(inputSignalMode);
@@ -115,13 +115,13 @@ namespace ZENLELIO.MTB.MicControl
             inputSignalMode = MTBAMPTriggerInput.Direct;
             invert          = false;
             directInput     = m_DirectInput;
-            ANDmask         = (ushort)0;
-            ORmask          = (ushort)0;
+            ANDmask         = 0;
+            ORmask          = 0;
 
             object reply;
             byte[] msgBytes = new byte[] { m_Number };
 
-            if (!m_Parent.SendReadMessage((short)0x18, (short)0xC0, (short)0x03,
+            if (!m_Parent.SendReadMessage(0x18, 0xC0, 0x03,
                                           msgBytes, out reply, 0)) return false;
 
             byte[] resultMsg = (byte[])reply;

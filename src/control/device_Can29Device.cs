@@ -133,7 +133,7 @@ namespace ZENLELIO.MTB.MicControl
         object ds;
 
         // 0x19/0x15/0x20: Lock the descriptor of node CanNodeAddress
-        if(!CanPort.SendReadCan29Msg((short)CanNodeAddress, 0x10, (short)MTBCmdCode.PORT_CAXISDESCRLOCK, 0x15, (short)MTBCmdSubNr.CAN_DESCR_LOCK, data, out ds, CanProcID, 0))
+        if(!CanPort.SendReadCan29Msg(CanNodeAddress, 0x10, (short)MTBCmdCode.PORT_CAXISDESCRLOCK, 0x15, (short)MTBCmdSubNr.CAN_DESCR_LOCK, data, out ds, CanProcID, 0))
         { // don´t lock-failure
           m_DescriptorLocked = ! bLock;
           return false;
@@ -163,7 +163,7 @@ namespace ZENLELIO.MTB.MicControl
         object ret;
 
         // Node has to save the changes in permanant storage ; 0x19/0x15/0x1f
-        CanPort.SendReadCan29Msg((short)CanNodeAddress, 0x10, (short)MTBCmdCode.PORT_CAXISDESCRLOCK, 0x15, (short)MTBCmdSubNr.CAN_DESCR_UNLOCK, null, out ret, CanProcID, 0);
+        CanPort.SendReadCan29Msg(CanNodeAddress, 0x10, (short)MTBCmdCode.PORT_CAXISDESCRLOCK, 0x15, (short)MTBCmdSubNr.CAN_DESCR_UNLOCK, null, out ret, CanProcID, 0);
         // if unlock failed the client has to reset the node
       }
       catch {}
@@ -222,7 +222,7 @@ namespace ZENLELIO.MTB.MicControl
 
       byte[] data = MTBTool.ConvertCan29Data(blockID, (byte)entryID);
         
-      bool lSuccess = CanPort.SendReadCan29Msg((short)CanNodeAddress, 0x10, (short)MTBCmdCode.PORT_CAXISDESCR, (short)MTBCmdClass.READ, (short)(permanent ? MTBCmdSubNr.CAN_DESCR_READ_PERMANENT : MTBCmdSubNr.CAN_DESCR_READ_TEMPORARY), data, out returnData, CanProcID, 0);
+      bool lSuccess = CanPort.SendReadCan29Msg(CanNodeAddress, 0x10, (short)MTBCmdCode.PORT_CAXISDESCR, (short)MTBCmdClass.READ, (short)(permanent ? MTBCmdSubNr.CAN_DESCR_READ_PERMANENT : MTBCmdSubNr.CAN_DESCR_READ_TEMPORARY), data, out returnData, CanProcID, 0);
 
       byte[] retData = (byte[])returnData;
 
@@ -339,7 +339,7 @@ namespace ZENLELIO.MTB.MicControl
       byte[] dataSend = MTBTool.ConvertCan29Data(blockID, (byte)entryID, dataType, data);
       // Write descriptor
 
-      if(!CanPort.SendReadCan29Msg((short)CanNodeAddress, 0x10, 0x19, 0x15,
+      if(!CanPort.SendReadCan29Msg(CanNodeAddress, 0x10, 0x19, 0x15,
                                    (short)(permanent ? MTBCmdSubNr.CAN_DESCR_WRITE_PERMANENT : MTBCmdSubNr.CAN_DESCR_WRITE_TEMPORARY), dataSend, out returnData, CanProcID, 0) ||
        (returnData != null && ((byte[])returnData).Length == 2 && MTBTool.ConvertCan29UShort((byte[])returnData, 0) != 0))
       {
@@ -461,7 +461,7 @@ namespace ZENLELIO.MTB.MicControl
       if((m_Accessibility & MTBCtrlAccessType.AT_HWRWMASK) == 0)
         return string.Empty;
 
-      m_ApplicationName = ReadApplicationInfoString((short)CanNodeAddress, (short)MTBCmdSubNr.CAN_INFO_APP_NAME);
+      m_ApplicationName = ReadApplicationInfoString(CanNodeAddress, (short)MTBCmdSubNr.CAN_INFO_APP_NAME);
 
       return m_ApplicationName;
     }
@@ -480,7 +480,7 @@ namespace ZENLELIO.MTB.MicControl
 
       try
       {
-        m_ApplicationVersionString = ReadApplicationInfoString((short)CanNodeAddress, (short)MTBCmdSubNr.CAN_INFO_APP_VERSION);
+        m_ApplicationVersionString = ReadApplicationInfoString(CanNodeAddress, (short)MTBCmdSubNr.CAN_INFO_APP_VERSION);
 
         if(m_ApplicationVersionString.Length > 6)
           m_ApplicationVersionString = m_ApplicationVersionString.Substring(0, 6);
@@ -507,7 +507,7 @@ namespace ZENLELIO.MTB.MicControl
       if((m_Accessibility & MTBCtrlAccessType.AT_HWRWMASK) == 0)
         return string.Empty;
 
-      m_ApplicationDateString = ReadApplicationInfoString((short)CanNodeAddress, (short)MTBCmdSubNr.CAN_INFO_APP_DATE);
+      m_ApplicationDateString = ReadApplicationInfoString(CanNodeAddress, (short)MTBCmdSubNr.CAN_INFO_APP_DATE);
       return m_ApplicationDateString;
     }
 
@@ -722,12 +722,12 @@ namespace ZENLELIO.MTB.MicControl
     }
     public int   IntVal
     {
-      get {return (int) m_IntVal;}
+      get {return m_IntVal;}
       set {m_DataType = DescriptorDataType.LongD;m_IntVal=value;}
     }
     public uint  UIntVal
     {
-      get {return (uint) m_UIntVal;}
+      get {return m_UIntVal;}
       set {m_DataType = DescriptorDataType.ULongD;m_UIntVal=value;}
     }
     public float FloatVal
@@ -737,7 +737,7 @@ namespace ZENLELIO.MTB.MicControl
     }
     public double DoubleVal
     {
-      get {return (double) m_DoubleVal;}
+      get {return m_DoubleVal;}
       set {m_DataType = DescriptorDataType.DoubleD;m_DoubleVal=value;}
     }
 

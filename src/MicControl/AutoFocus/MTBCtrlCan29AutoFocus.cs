@@ -34,7 +34,7 @@ namespace ZENLELIO.MTB.MicControl
             byte[] bytes = null;
             if (message != System.DBNull.Value)
                 bytes = (byte[])message;
-            if ((msgType != CZCom_MessageType.Com_Info) || ((sourceAddr != (Int16)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress)))
+            if ((msgType != CZCom_MessageType.Com_Info) || ((sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress)))
                 return;
 
             switch (cmdNr)
@@ -117,7 +117,7 @@ namespace ZENLELIO.MTB.MicControl
                                     {
                                         UInt32 period = MTBTool.ConvertCan29ULong(bytes, 1);
                                         OnMTBPeriodChanged(period);
-                                        m_Period = (uint)period;
+                                        m_Period = period;
                                     }
                                     break;
 
@@ -265,7 +265,7 @@ namespace ZENLELIO.MTB.MicControl
             bytes[0] = (byte)m_CanID;
 
             if (!((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg(
-                            (Int16)((MTBCtrlCan29Device)m_Device).CanNodeAddress, 
+                            ((MTBCtrlCan29Device)m_Device).CanNodeAddress, 
                             0x10,
                             (Int16)MTBCanClass.Base,
                             (Int16)MTBCanClass.AutoFocus,
@@ -490,7 +490,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>True wenn OK.</returns>
         protected override bool FocusPeriodicallyCmd(MTBOnOff onOff, UInt32 period)
         {
-            byte[] bytes = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (byte)(int)onOff, period });
+            byte[] bytes = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (byte)onOff, period });
 
             if (!SendMessage((Int16)MTBCommandNumber.WriteDescriptor,
                             (Int16)MTBCanClass.AutoFocus,
@@ -757,7 +757,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>True wenn OK.</returns>
         protected override bool SetOperationModeCmd(MTBAutoFocusOperationMode mode)
         {
-            byte[] bytes = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (byte)(int)mode});
+            byte[] bytes = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (byte)mode});
 
             if (!SendMessage((Int16)MTBCommandNumber.WriteDescriptor,
                             (Int16)MTBCanClass.AutoFocus,
@@ -800,7 +800,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>True wenn OK.</returns>
         protected override bool SetSpecimenTypeCmd(MTBAutoFocusSpecimenType specimenType)
         {
-            byte[] bytes = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (byte)(int)specimenType });
+            byte[] bytes = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (byte)specimenType });
 
             if (!SendMessage((Int16)MTBCommandNumber.WriteDescriptor,
                             (Int16)MTBCanClass.AutoFocus,
@@ -896,7 +896,7 @@ namespace ZENLELIO.MTB.MicControl
 
             byte[] bytes = new byte[2];
             bytes[0] = (Byte)m_CanID;
-            bytes[1] = (Byte)0x10; // bitmask for AF, EF mount error >> neuer bit wird beim mf einmal gelesen >> osd
+            bytes[1] = 0x10; // bitmask for AF, EF mount error >> neuer bit wird beim mf einmal gelesen >> osd
 
             // Send the command  
             if (!SendMessage((Int16)MTBCommandNumber.WriteDescriptor,
@@ -915,15 +915,14 @@ namespace ZENLELIO.MTB.MicControl
             ProcessStatus();
 
             // Aufklappen: jetzt im neuen StartMonitoring
-            MTBOnOff onOff;
-            onOff = ReadFocusPeriodically(out m_Reason);
+            MTBOnOff onOff = ReadFocusPeriodically(out m_Reason);
             OnMTBPeriodicallyOnOffChanged(onOff, default(MTBAutoFocusResultType)); // Last reason irrelevant!
             m_OnOff = onOff;
 
             // Aufklappen: jetzt im neuen StartMonitoring
             UInt32 period = ReadPeriod();
             OnMTBPeriodChanged(period);
-            m_Period = (uint)period;
+            m_Period = period;
 
             // Aufklappen: jetzt im neuen StartMonitoring
             MTBAutoFocusOperationMode operationMode = ReadOperationMode();
@@ -966,7 +965,7 @@ namespace ZENLELIO.MTB.MicControl
 
             Byte[] bytes = new Byte[2];
             bytes[0] = (Byte)m_CanID;
-            bytes[1] = (Byte)0x10; // bitmask for AF, EF mount error >> neuer bit wird beim mf einmal gelesen >> osd
+            bytes[1] = 0x10; // bitmask for AF, EF mount error >> neuer bit wird beim mf einmal gelesen >> osd
 
             return SendMessage((Int16)MTBCommandNumber.WriteDescriptor,
                                (Int16)MTBCanClass.AutoFocus,
@@ -1012,7 +1011,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 Byte[] bytes = new Byte[2];
                 bytes[0] = (Byte)m_CanID;
-                bytes[1] = (Byte)(int)MTBOnOff.On; // Aktiv
+                bytes[1] = (Byte)MTBOnOff.On; // Aktiv
 
                 Object oValues;
                 if (!SendReadMessage((Int16)MTBCommandNumber.CmdWriteWait, 
@@ -1054,7 +1053,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 Byte[] bytes = new Byte[2];
                 bytes[0] = (Byte)m_CanID;
-                bytes[1] = (Byte)(int)MTBOnOff.Off; // NOT Aktiv
+                bytes[1] = (Byte)MTBOnOff.Off; // NOT Aktiv
 
                 Object oValues;
                 SendReadMessage((Int16)MTBCommandNumber.CmdWriteWait,

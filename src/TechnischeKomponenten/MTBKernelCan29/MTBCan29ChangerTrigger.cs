@@ -78,13 +78,13 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			switch (mtbTriggerMode)
 			{
-				case MTBTriggerMode.Disabled: return (byte)0;
-				case MTBTriggerMode.StartPosition: return (byte)0;
-				case MTBTriggerMode.SingleStep: return (byte)0;
-				case MTBTriggerMode.UserStep: return (byte)0;
-				case MTBTriggerMode.UserSteps: return (byte)1;
-				case MTBTriggerMode.UserList: return (byte)2;
-				default: return (byte)0;
+				case MTBTriggerMode.Disabled: return 0;
+				case MTBTriggerMode.StartPosition: return 0;
+				case MTBTriggerMode.SingleStep: return 0;
+				case MTBTriggerMode.UserStep: return 0;
+				case MTBTriggerMode.UserSteps: return 1;
+				case MTBTriggerMode.UserList: return 2;
+				default: return 0;
 			}
 		}
 
@@ -154,7 +154,7 @@ namespace ZENLELIO.MTB.MicControl
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerChanger.CanID };
 			if (!m_OwnerChanger.SendReadMessage(24, m_CmdNr, 0x94, msgData, out deviceData)) return 0;
-			return (int)MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
+			return MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
 		}
 
 		/// <summary>
@@ -166,7 +166,7 @@ namespace ZENLELIO.MTB.MicControl
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerChanger.CanID };
 			if (!m_OwnerChanger.SendReadMessage(24, m_CmdNr, 0x93, msgData, out deviceData)) return 0;
-			return (int)MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
+			return MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
 		}
 
 		/// <summary>
@@ -179,14 +179,14 @@ namespace ZENLELIO.MTB.MicControl
 			// read with multi message
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerChanger.CanID };
-			if (!((MTBCtrlCan29Device)m_OwnerChanger.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_OwnerChanger.Device).CanNodeAddress, 16, (short)MTBCmdClass.READ, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerChanger.Device).CanProcID)) return new short[0];
+			if (!((MTBCtrlCan29Device)m_OwnerChanger.Device).SendReadMultipleCan29Msg(((MTBCtrlCanPortDevice)m_OwnerChanger.Device).CanNodeAddress, 16, (short)MTBCmdClass.READ, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerChanger.Device).CanProcID)) return new short[0];
 
             object[] deviceArray = (object[])deviceData;
             short[] posArr = new short[deviceArray.Length - 1];
             int i = 0;
             for (i = 0; i < deviceArray.Length - 1; i++)
             {
-                short pos = MTBTool.ConvertCan29Short((byte[])((object[])deviceData)[i], 3);
+                short pos = MTBTool.ConvertCan29Short((byte[])deviceArray[i], 3);
                 if (pos == short.MinValue) break;
                 posArr[i] = pos;
             }

@@ -80,13 +80,13 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			switch (mtbTriggerMode)
 			{
-				case MTBTriggerMode.Disabled: return (byte)0;
-				case MTBTriggerMode.StartPosition: return (byte)0;
-				case MTBTriggerMode.SingleStep: return (byte)0;
-				case MTBTriggerMode.UserStep: return (byte)0;
-				case MTBTriggerMode.UserSteps: return (byte)1;
-				case MTBTriggerMode.UserList: return (byte)2;
-				default: return (byte)0;
+				case MTBTriggerMode.Disabled: return 0;
+				case MTBTriggerMode.StartPosition: return 0;
+				case MTBTriggerMode.SingleStep: return 0;
+				case MTBTriggerMode.UserStep: return 0;
+				case MTBTriggerMode.UserSteps: return 1;
+				case MTBTriggerMode.UserList: return 2;
+				default: return 0;
 			}
 		}
 
@@ -156,7 +156,7 @@ namespace ZENLELIO.MTB.MicControl
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
 			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x94, msgData, out deviceData)) return 0;
-			return (int)MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
+			return MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
 		}
 
 		/// <summary>
@@ -168,7 +168,7 @@ namespace ZENLELIO.MTB.MicControl
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
 			if (!m_OwnerContinual.SendReadMessage(24, m_CmdNr, 0x93, msgData, out deviceData)) return 0;
-			return (int)MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
+			return MTBTool.ConvertCan29UShort((byte[])deviceData, 1);
 		}
 
 		/// <summary>
@@ -181,14 +181,14 @@ namespace ZENLELIO.MTB.MicControl
 			// read with multi message
 			object deviceData;
 			byte[] msgData = new byte[] { (byte)m_OwnerContinual.CanID };
-			if (!((MTBCtrlCan29Device)m_OwnerContinual.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanNodeAddress, 16, (short)MTBCmdClass.READ, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanProcID)) return new int[0];
+			if (!((MTBCtrlCan29Device)m_OwnerContinual.Device).SendReadMultipleCan29Msg(((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanNodeAddress, 16, (short)MTBCmdClass.READ, m_CmdNr, 0x98, msgData, out deviceData, ((MTBCtrlCanPortDevice)m_OwnerContinual.Device).CanProcID)) return new int[0];
 
 			object[] deviceArray = (object[])deviceData;
 			int[] posArr = new int[deviceArray.Length - 1];
 			int i = 0;
 			for (i = 0; i < deviceArray.Length - 1; i++)
 			{
-				int pos = MTBTool.ConvertCan29Short((byte[])((object[])deviceData)[i], 3);
+				int pos = MTBTool.ConvertCan29Short((byte[])deviceArray[i], 3);
 			    if (pos == (short)m_UndefinedListValue) break;
 				posArr[i] = pos;
 			}

@@ -69,7 +69,7 @@ namespace ZENLELIO.MTB.MicControl
                 return;
             }
             // Check SourceAdr
-            if (sourceAddr != (short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress)
+            if (sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress)
             {
                 return;
             }
@@ -329,7 +329,7 @@ namespace ZENLELIO.MTB.MicControl
 
             object answer;
             byte[] data = { (byte)m_CanID };
-            if (!((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg((short)((MTBCtrlCan29Device)m_Device).CanNodeAddress,
+            if (!((MTBCtrlCan29Device)m_Device).SendReadMultipleCan29Msg(((MTBCtrlCan29Device)m_Device).CanNodeAddress,
                     (short)CZCANSRVLib.CZCom_Constants.CZCom_Const_AllNodes, (short)eCanClass.MTBReadMultipleProperty,
                     (short)eCanNodeItem.MTBStab, (short)eCanMTBStab.MTBStabMonitor, data, out answer,
                     ((MTBCtrlCan29Device)m_Device).CanProcID, 0))
@@ -744,8 +744,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             int length = ((byte[])answer).Length - 1;
-            byte[] result = null;
-            result = new byte[length];
+            byte[] result = new byte[length];
             Array.Copy((byte[])answer, 1, result, 0, length);
             return result;
         }
@@ -1534,7 +1533,7 @@ namespace ZENLELIO.MTB.MicControl
                 throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
             }
             return DetermineStabilizingPositionCmd(data, mode, -1,
-                ((MTBCtrlContinual)m_Focus).PositionScales[unit].GetADValue(offset));
+                m_Focus.PositionScales[unit].GetADValue(offset));
         }
 
         public bool SetFocusPositionOffset(MTBCmdSetModes mode, byte[] data, double offset, String unit, int timeout)
@@ -1549,7 +1548,7 @@ namespace ZENLELIO.MTB.MicControl
                 throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
             }
             return DetermineStabilizingPositionCmd(data, mode, timeout,
-                ((MTBCtrlContinual)m_Focus).PositionScales[unit].GetADValue(offset));
+                m_Focus.PositionScales[unit].GetADValue(offset));
         }
 
         public bool SetFocusPositionOffset(String clientID, MTBCmdSetModes mode, byte[] data, double offset, String unit)
@@ -1565,7 +1564,7 @@ namespace ZENLELIO.MTB.MicControl
                     MTBExceptionCode.WrongLockingID);
             }
             return DetermineStabilizingPositionCmd(data, mode, -1,
-                ((MTBCtrlContinual)m_Focus).PositionScales[unit].GetADValue(offset));
+                m_Focus.PositionScales[unit].GetADValue(offset));
         }
 
         public bool SetFocusPositionOffset(String clientID, MTBCmdSetModes mode, byte[] data, double offset,
@@ -1582,7 +1581,7 @@ namespace ZENLELIO.MTB.MicControl
                     MTBExceptionCode.WrongLockingID);
             }
             return DetermineStabilizingPositionCmd(data, mode, timeout,
-                ((MTBCtrlContinual)m_Focus).PositionScales[unit].GetADValue(offset));
+                m_Focus.PositionScales[unit].GetADValue(offset));
         }
 
         public bool SetFocusPositionOffset(byte[] data, double offset, String unit, out byte[] newData)
@@ -1597,7 +1596,7 @@ namespace ZENLELIO.MTB.MicControl
                 throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
             }
             return DetermineStabilizingPositionCmd(data, MTBCmdSetModes.Result, -1,
-                ((MTBCtrlContinual)m_Focus).PositionScales[unit].GetADValue(offset), out newData);
+                m_Focus.PositionScales[unit].GetADValue(offset), out newData);
         }
 
         public bool SetFocusPositionOffset(byte[] data, double offset, String unit, out byte[] newData, int timeout)
@@ -1612,7 +1611,7 @@ namespace ZENLELIO.MTB.MicControl
                 throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.Locked);
             }
             return DetermineStabilizingPositionCmd(data, MTBCmdSetModes.Result, timeout,
-                ((MTBCtrlContinual)m_Focus).PositionScales[unit].GetADValue(offset), out newData);
+                m_Focus.PositionScales[unit].GetADValue(offset), out newData);
         }
 
         public bool SetFocusPositionOffset(String clientID, byte[] data, double offset,
@@ -1629,7 +1628,7 @@ namespace ZENLELIO.MTB.MicControl
                     MTBExceptionCode.WrongLockingID);
             }
             return DetermineStabilizingPositionCmd(data, MTBCmdSetModes.Result, -1,
-                ((MTBCtrlContinual)m_Focus).PositionScales[unit].GetADValue(offset), out newData);
+                m_Focus.PositionScales[unit].GetADValue(offset), out newData);
         }
 
         public bool SetFocusPositionOffset(String clientID, byte[] data, double offset,
@@ -1646,7 +1645,7 @@ namespace ZENLELIO.MTB.MicControl
                     MTBExceptionCode.WrongLockingID);
             }
             return DetermineStabilizingPositionCmd(data, MTBCmdSetModes.Result, timeout,
-                ((MTBCtrlContinual)m_Focus).PositionScales[unit].GetADValue(offset), out newData);
+                m_Focus.PositionScales[unit].GetADValue(offset), out newData);
         }
 
         public Byte[] GetStabilizerData()
@@ -1840,7 +1839,7 @@ namespace ZENLELIO.MTB.MicControl
 
                 if ((lChanger != null) && (lChanger.Position > 0))
                 {
-                    MTBCtrlChangerElement lElement = (MTBCtrlChangerElement)lChanger.GetElement((Int16)(lChanger.Position - 1));
+                    MTBCtrlChangerElement lElement = lChanger.GetElement((Int16)(lChanger.Position - 1));
 
                     if ((lElement != null) && (lElement is MTBCtrlObjective))
                     {

@@ -27,7 +27,7 @@ namespace ZENLELIO.MTB.MicControl
 
             if (msgBytes == null || msgBytes.Length == 0 ||
                 ((msgBytes[0] != m_OwnerAxis.CanID) && (msgBytes[0] != 0)) ||
-                (msgType != CZCom_MessageType.MSG_SPONTANEOUS) || ((short)(m_OwnerAxis.Device as MTBCtrlCan29Device).CanNodeAddress != sourceAddr) || (cmdNr != 95))
+                (msgType != CZCom_MessageType.MSG_SPONTANEOUS) || ((m_OwnerAxis.Device as MTBCtrlCan29Device).CanNodeAddress != sourceAddr) || (cmdNr != 95))
             {
                 return;
             }            
@@ -72,7 +72,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object answer;
             byte[] data = new byte[1];
-            if (!m_OwnerAxis.SendReadMessage((short)0x18, /* cmdClass:manipulator */ (short)0x5F, /* cmdNr: control */ (short)184, (object)data, out answer))
+            if (!m_OwnerAxis.SendReadMessage(0x18, /* cmdClass:manipulator */ 0x5F, /* cmdNr: control */ 184, data, out answer))
                 return MTBOnOff.OFF;
 
             if (((byte[])answer)[1] != 0x02)
@@ -91,7 +91,7 @@ namespace ZENLELIO.MTB.MicControl
             object answer;
 
             byte[] data = new byte[] { 0x00, (onOff == MTBOnOff.ON) ? (byte)0x02 : (byte)0x01 };
-            return m_OwnerAxis.SendReadMessage((short)0x19, /* cmdClass:manipulator */ (short)0x5F, /* cmdNr: control */ (short)184, (object)data, out answer);
+            return m_OwnerAxis.SendReadMessage(0x19, /* cmdClass:manipulator */ 0x5F, /* cmdNr: control */ 184, data, out answer);
         }
 
 		/// <summary>
@@ -103,7 +103,7 @@ namespace ZENLELIO.MTB.MicControl
             object answer;
             byte[] data = new byte[1];
             //send message for analog control in a step mode
-            if (!m_OwnerAxis.SendReadMessage((short)0x18, /* cmdClass:manipulator */ (short)0x5F, /* cmdNr: control */ (short)185, (object)data, out answer))
+            if (!m_OwnerAxis.SendReadMessage(0x18, /* cmdClass:manipulator */ 0x5F, /* cmdNr: control */ 185, data, out answer))
                 return m_MaxScaleRange;
             //convert into a data elements
             return (int)Math.Round(MTBTool.ConvertCan29ULong((byte[])answer, 1) / 10.0);
@@ -118,7 +118,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object answer;
             byte[] data = MTBTool.ConvertCan29Data(new object[] { (byte)0x00, (uint)(scale * 10) });
-            return m_OwnerAxis.SendReadMessage((short)0x19, /* cmdClass:manipulator */ (short)0x5F, /* cmdNr: control */ (short)185, (object)data, out answer);
+            return m_OwnerAxis.SendReadMessage(0x19, /* cmdClass:manipulator */ 0x5F, /* cmdNr: control */ 185, data, out answer);
         }
 		#endregion
 	}

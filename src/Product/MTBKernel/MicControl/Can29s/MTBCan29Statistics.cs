@@ -173,7 +173,7 @@ namespace ZENLELIO.MTB.MicControl
             
             object answer;            
             byte[] request = new byte[] { 0x00, StatisticsDeviceID, (byte)(Active ? 0x01 : 0x00) };                        
-            if (!m_StatisticsDevice.SendReadMultipleCan29Msg((short)m_StatisticsDevice.CanNodeAddress, 0x10, /* cmdClass:Device */ (short)MTBCmdClass.READ,
+            if (!m_StatisticsDevice.SendReadMultipleCan29Msg(m_StatisticsDevice.CanNodeAddress, 0x10, /* cmdClass:Device */ (short)MTBCmdClass.READ,
                 0x60, /* cmdNr: Statistics */ 0x34, request, out answer, m_StatisticsDevice.CanProcID, 0))
             {
                 return null;
@@ -199,7 +199,7 @@ namespace ZENLELIO.MTB.MicControl
                 else
                     request = new byte[] { 0x00, IDPackage[1], IDPackage[2], IDPackage[3] };
 
-                if (m_StatisticsDevice.CanPort.SendReadCan29Msg((short)m_StatisticsDevice.CanNodeAddress, 0x10, /* cmdClass:device */ 0x18, 
+                if (m_StatisticsDevice.CanPort.SendReadCan29Msg(m_StatisticsDevice.CanNodeAddress, 0x10, /* cmdClass:device */ 0x18, 
                     0x60, /* cmdNr: Statistics */ 0x31, request, out answer, m_StatisticsDevice.CanProcID, 0))
                 {
                     byte[] StatInfo = (byte[])answer;
@@ -214,7 +214,7 @@ namespace ZENLELIO.MTB.MicControl
                     Param.ParameterLimit = MTBTool.ConvertCan29ULong(StatInfo, 3);
 
                     request = new byte[] { 0x00, Param.ParameterID };
-                    if (m_StatisticsDevice.CanPort.SendReadCan29Msg((short)m_StatisticsDevice.CanNodeAddress, 0x10, /* cmdClass:device */ 0x18, 
+                    if (m_StatisticsDevice.CanPort.SendReadCan29Msg(m_StatisticsDevice.CanNodeAddress, 0x10, /* cmdClass:device */ 0x18, 
                         0x60, /* cmdNr: Statistics */ 0x32, request, out answer, m_StatisticsDevice.CanProcID, 0))
                     {
                         Param.ParameterDescription = MTBTool.ConvertCan29String((byte[])answer, 1);

@@ -29,7 +29,7 @@ namespace ZENLELIO.MTB.MicControl
             if (msgBytes == null || msgBytes.Length == 0)
                 return;
 
-            if ((msgType != CZCom_MessageType.MSG_SPONTANEOUS) || ((short)(m_OwnerMicroscopeManager.Device as MTBCtrlCanPortDevice).CanNodeAddress != sourceAddr) || (cmdNr != 0xA0))
+            if ((msgType != CZCom_MessageType.MSG_SPONTANEOUS) || ((m_OwnerMicroscopeManager.Device as MTBCtrlCanPortDevice).CanNodeAddress != sourceAddr) || (cmdNr != 0xA0))
                 return;
 
             switch (cmdClass)
@@ -38,11 +38,11 @@ namespace ZENLELIO.MTB.MicControl
                     switch (cmdSubNr)
                     {
                         case 0x70:
-                            UInt16 dialogID = (ushort)MTBTool.ConvertCan29UShort(msgBytes, 0);
+                            UInt16 dialogID = MTBTool.ConvertCan29UShort(msgBytes, 0);
                             UpdateDialog(dialogID);																			
                             break;
                         case 0x71:
-                            UInt16 popupID = (ushort)MTBTool.ConvertCan29UShort(msgBytes, 0);
+                            UInt16 popupID = MTBTool.ConvertCan29UShort(msgBytes, 0);
                             UpdatePopup(popupID);
                             break;
                         default:
@@ -66,11 +66,11 @@ namespace ZENLELIO.MTB.MicControl
             object msgAnswer;
             byte[] data = null;
 
-            if (!m_OwnerMicroscopeManager.SendReadMessage((short)(0x18), /*cmdClass:7=ctrl.*/(short)0xa0, (short)0x70, (object)data, out msgAnswer))
+            if (!m_OwnerMicroscopeManager.SendReadMessage(0x18, /*cmdClass:7=ctrl.*/0xa0, 0x70, data, out msgAnswer))
             {
                 return 0;
             }
-            return (ushort)MTBTool.ConvertCan29UShort((byte[])msgAnswer, 0);
+            return MTBTool.ConvertCan29UShort((byte[])msgAnswer, 0);
         }
 
 		/// <summary>
@@ -84,7 +84,7 @@ namespace ZENLELIO.MTB.MicControl
             object msgAnswer;
             byte[] data = MTBTool.ConvertCan29Data(new object[]{(ushort)dialogID});
 
-            if (!m_OwnerMicroscopeManager.SendReadMessage((short)(0x19),/*cmdClass:7=ctrl.*/(short)0xa0, (short)0x70, (object)data, out msgAnswer))
+            if (!m_OwnerMicroscopeManager.SendReadMessage(0x19,/*cmdClass:7=ctrl.*/0xa0, 0x70, data, out msgAnswer))
             {
                 return false;
             }
@@ -107,12 +107,12 @@ namespace ZENLELIO.MTB.MicControl
         {
             object msgAnswer;
             byte[] data = null;
-            if (!m_OwnerMicroscopeManager.SendReadMessage((short)(0x18), (short)0xa0/*cmdClass:7*/, (short)0x71, (object)data, out msgAnswer))
+            if (!m_OwnerMicroscopeManager.SendReadMessage(0x18, 0xa0/*cmdClass:7*/, 0x71, data, out msgAnswer))
             {
                 return 0;
             }
 
-            return (ushort)MTBTool.ConvertCan29UShort((byte[])msgAnswer, 0);
+            return MTBTool.ConvertCan29UShort((byte[])msgAnswer, 0);
         }
 
 		/// <summary>
@@ -126,7 +126,7 @@ namespace ZENLELIO.MTB.MicControl
             object msgAnswer;
 
             byte[] data = MTBTool.ConvertCan29Data(new object[]{ (ushort)popupID });
-            if (!m_OwnerMicroscopeManager.SendReadMessage((short)(0x19),/*cmdClass:7*/(short)0xa0, (short)0x71, (object)data, out msgAnswer))
+            if (!m_OwnerMicroscopeManager.SendReadMessage(0x19,/*cmdClass:7*/0xa0, 0x71, data, out msgAnswer))
             {
                 return false;
             }

@@ -62,7 +62,7 @@ namespace ZENLELIO.MTB.MicControl
             object data;
 
             if ((data = (m_Device as MTBCtrlCan29Device).TryReadDescriptorCmd(true, true,
-                (ushort)(0x2000 + m_CorrectionServo1.CanID), (ushort)0x0016, typeof(int))) != null)
+                (ushort)(0x2000 + m_CorrectionServo1.CanID), 0x0016, typeof(int))) != null)
             {
                 calCorr1 = (int)data;
             }
@@ -70,7 +70,7 @@ namespace ZENLELIO.MTB.MicControl
             if (m_CorrectionServo2 != null)
             {
                 calCorr2 = (int)(m_Device as MTBCtrlCan29Device).ReadDescriptorCmd(true, (ushort)(0x2000 + m_CorrectionServo2.CanID),
-                    (ushort)0x0016, typeof(int));
+                    0x0016, typeof(int));
             }
             else
             {
@@ -173,8 +173,8 @@ namespace ZENLELIO.MTB.MicControl
                 object answer;
                 byte[] data = MTBTool.ConvertCan29Data(new object[] { Objective.OrderNumber });
 
-                if (!(m_Device as MTBCtrlCan29Device).SendReadMultipleCan29Msg((short)((MTBCtrlCan29Device)m_Device).CanNodeAddress,
-                     (byte)0x10, /* cmdClass:Device */ (short)MTBCmdClass.READ, (byte)0xA5, /* cmdNr: objective */ (byte)0x10, data, out answer, ((MTBCtrlCan29Device)m_Device).CanProcID))
+                if (!(m_Device as MTBCtrlCan29Device).SendReadMultipleCan29Msg(((MTBCtrlCan29Device)m_Device).CanNodeAddress,
+                     0x10, /* cmdClass:Device */ (short)MTBCmdClass.READ, 0xA5, /* cmdNr: objective */ 0x10, data, out answer, ((MTBCtrlCan29Device)m_Device).CanProcID))
                 {
                     return false;
                 }
@@ -190,8 +190,7 @@ namespace ZENLELIO.MTB.MicControl
              
                 foreach (object o in objects)
                 {
-                    string tempString = MTBTool.ByteArrayToString((byte[])o);
-                    xmlDoc.Append(tempString);
+                    xmlDoc.Append(MTBTool.ByteArrayToString((byte[])o));
                 }
 
                 if (!SetCorrXML(xmlDoc.ToString()))
